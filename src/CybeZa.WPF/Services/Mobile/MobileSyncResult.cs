@@ -1,0 +1,6 @@
+namespace CybeZa.WPF.Services.Mobile;
+
+public record MobileSyncResult(
+    MobileSyncStatus Status,
+    int PushedDays,
+    string? Error);

@@ -1,0 +1,3 @@
+namespace CybeZa.WPF.ViewModels;
+
+public sealed record SektorSecenek(string Key, string Etiket);

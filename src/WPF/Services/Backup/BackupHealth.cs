@@ -1,0 +1,26 @@
+namespace CybeZa.WPF.Services.Backup;
+
+public record BackupHealthStatus(BackupHealthLevel Level, string? Message);
+
+public static class BackupHealth
+{
+    public const int StaleAfterDays = 3;
+
+    public static BackupHealthStatus Evaluate(
+        string? lastBackupDate, string? lastBackupError, DateTime today,
+        int staleAfterDays = StaleAfterDays)
+    {
+        if (!string.IsNullOrWhiteSpace(lastBackupError))
+            return new(BackupHealthLevel.Failed, Strings.Son_yedekleme_basarisiz + lastBackupError.Trim() + Strings.Ana_Bilgisayar_sekmesindeki_Hesapla_butonuyla_surucu);
+
+        if (!DateTime.TryParseExact(lastBackupDate, "yyyy-MM-dd HH:mm:ss",
+                System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out var last))
+            return new(BackupHealthLevel.Never, Strings.Henuz_surucu_yedegi_alinmamis);
+
+        var days = (today.Date - last.Date).Days;
+        return days > staleAfterDays
+            ? new(BackupHealthLevel.Stale, Strings.Son_surucu_yedegi + days + Strings.gun_once_asiri_surucu_yedegi_haftalik_politikadir)
+            : new(BackupHealthLevel.Ok, null);
+    }
+}

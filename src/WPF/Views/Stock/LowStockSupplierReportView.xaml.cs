@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using CybeZa.WPF.ViewModels;
+
+namespace CybeZa.WPF.Views.Stock;
+
+public partial class LowStockSupplierReportView : UserControl
+{
+    public LowStockSupplierReportView()
+    {
+        InitializeComponent();
+        DataContext = new LowStockSupplierReportViewModel();
+    }
+}

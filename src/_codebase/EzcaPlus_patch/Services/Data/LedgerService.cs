@@ -1,0 +1,32 @@
+using System;
+using Npgsql;
+
+namespace CybeZa.WPF.Services.Data
+{
+    public record LedgerRow(
+        string Date,
+        string Type,
+        decimal Amount,
+        decimal BalanceAfter,
+        string Description,
+        int Id,
+        string? CreatedBy = null,
+        string? ReceiptNo = null,
+        bool IsCancelled = false
+    );
+
+    public record AccountEntry(
+        string Date,
+        string Type,
+        string Description,
+        decimal Amount,
+        decimal RunningBalance,
+        int Id,
+        string? CreatedBy = null,
+        string? ReceiptNo = null,
+        bool IsCancelled = false
+    );
+
+    public record CollectionResult(int LedgerId, string? ReceiptNo, decimal PreviousBalance, decimal NewBalance);
+    public record OpeningBalanceResult(int LedgerId, decimal NewBalance);
+}

@@ -1,0 +1,209 @@
+using CybeZa.WPF.Data;
+using CybeZa.WPF.Data.Entities;
+using CybeZa.WPF.Services.Printing;
+using System.Linq;
+
+namespace CybeZa.WPF.Services.Data;
+
+// Sales history read straight from the entity model.
+public class SalesHistoryService
+{
+    private readonly Func<EczaDbContext> _dbFactory;
+
+    // Current retail price per product, used to work out line cost.
+    private Dictionary<int, double>? _priceLookup;
+
+    public SalesHistoryService(Func<EczaDbContext> factory) => _dbFactory = factory;
+
+    // formats an ISO date column value for display; unparsable values pass through.
+    internal static string DateStamp(string? s) =>
+        DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
+                          System.Globalization.DateTimeStyles.None,
+                          out var d) ? d.ToString(Ui.Day_StampClock) : s ?? Ui.Fn;
+
+    private static string InvDoc(Invoice d) => d.InvoiceType switch
+    {
+        AppConfigKeys.InvoiceTypes_i0 => Ui.InvoiceReceipt,
+        AppConfigKeys.InvoiceTypes_i1 => d.CancelledAt != null ? Ui.InvoiceReturned : Ui.InvoiceSale,
+        AppConfigKeys.InvoiceTypes_i2 => Ui.Invoice,
+        AppConfigKeys.InvoiceTypes_i3 => Ui.InvoiceReturn,
+        _ => d.InvoiceType
+    };
+
+    // Highest current retail price per product.
+    private static Dictionary<int, double> LoadPriceLookup(EczaDbContext db) =>
+        db.Set<CybeZa.WPF.Data.Entities.ProductPrice>()
+            .Where(p => p.PriceType == AppConfigKeys.PriceType_i0 && p.IsCurrent == 1)
+            .GroupBy(p => p.ProductId)
+            .Select(g => new { Key = g.Key, Price = g.Max(p => p.Price) })
+            .ToDictionary(x => x.Key, x => x.Price);
+
+    // most recent invoices, newest first.
+    public List<SaleRow> GetSales(int take = 1000)
+    {
+        using var db = _dbFactory();
+        var rows = db.Set<Invoice>()
+            .Where(d => d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
+                     || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
+                     || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+            .OrderByDescending(d => d.InvoiceDate)
+            .Take(take)
+            .ToList();
+        return Wrap(db, rows);
+    }
+
+    // Date range variant; ISO dates compare lexicographically.
+    public List<SaleRow> GetSales(string? fromYmd, string? toYmd)
+    {
+        using var db = _dbFactory();
+        var rows = db.Set<Invoice>()
+            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+                     && string.Compare(d.InvoiceDate, fromYmd) >= 0
+                     && string.Compare(d.InvoiceDate, toYmd + Ui.Day_EndOfDayStamp) <= 0)
+            .OrderByDescending(d => d.InvoiceDate)
+            .ToList();
+        return Wrap(db, rows);
+    }
+
+    // every invoice of one customer, newest first.
+    public List<SaleRow> GetForCustomer(int customerId)
+    {
+        using var db = _dbFactory();
+        var rows = db.Set<Invoice>()
+            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+                     && d.CustomerId == customerId)
+            .OrderByDescending(d => d.InvoiceDate)
+            .ToList();
+        return Wrap(db, rows);
+    }
+
+    // ISO date range narrows the customer's full history.
+    public List<SaleRow> GetForCustomer(int customerId, string? fromYmd, string? toYmd)
+    {
+        using var db = _dbFactory();
+        var rows = db.Set<Invoice>()
+            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
+                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+                     && d.CustomerId == customerId
+                     && d.InvoiceDate != null
+                     && String.Compare(d.InvoiceDate, fromYmd) >= 0
+                     && String.Compare(d.InvoiceDate, toYmd + Ui.Day_EndOfDayStamp) <= 0)
+            .OrderByDescending(d => d.InvoiceDate)
+            .ToList();
+        return Wrap(db, rows);
+    }
+
+    // Shared mapping: batch-load the item lines once, then group per invoice
+    // (replaces a per-invoice item query — N+1).
+    private List<SaleRow> Wrap(EczaDbContext db, List<Invoice> rows)
+    {
+        var ids = rows.Select(d => d.Id).ToList();
+        var items = db.Set<InvoiceItem>().Where(i => ids.Contains(i.InvoiceId)).ToList();
+        // Cost per invoice is null as soon as one line has no known price.
+        _priceLookup = LoadPriceLookup(db);
+        var totalByInvoice = items
+            .GroupBy(i => i.InvoiceId)
+            .ToDictionary(
+                g => g.Key,
+                g => g.Aggregate<InvoiceItem, double?>( 0.0, (sum, i) =>
+                {
+                    double p;
+                    if (!i.ProductId.HasValue || !_priceLookup.TryGetValue(i.ProductId.Value, out p)) return null;
+                    return sum + p * i.Quantity;
+                })
+            );
+        return rows.Select(d =>
+        {
+            var tracedTotal = totalByInvoice.TryGetValue(d.Id, out var found) ? found : 0.0;
+            return new SaleRow(
+                d.Id,
+                d.InvoiceNumber ?? d.Id.ToString(),
+                DateStamp(d.InvoiceDate),
+                InvDoc(d),
+                d.Payment2Type == null ? (d.PaymentType ?? Ui.Fn) : $"{d.PaymentType}{Ui.Day_PaymentJoiner}{d.Payment2Type}",
+                d.Customer ?? Ui.Fn,
+                d.UserName ?? Ui.Fn,
+                (decimal)d.Total,
+                (decimal)d.TaxAmount,
+                (decimal)d.Discount,
+                (decimal?)tracedTotal,
+                (decimal?)(tracedTotal == null ? (double?)null : (d.Total - tracedTotal)),
+                d.CreatedBy ?? Ui.Fn,
+                d.Payment2Type,
+                (decimal)(d.Payment2Amount ?? 0),
+                d.CancelledAt != null,
+                d.InvoiceType);
+        }).ToList();
+    }
+
+    // Detail lines for one invoice.
+    public List<SaleItemRow> GetItems(int invoiceId)
+    {
+        using var db = _dbFactory();
+        var items = db.Set<InvoiceItem>().Where(i => i.InvoiceId == invoiceId).ToList();
+        _priceLookup = _priceLookup ?? LoadPriceLookup(db);
+        return items.Select(d =>
+        {
+            double unitOrig;
+            var uOrig = (double?)null;
+            if (d.ProductId.HasValue && _priceLookup.TryGetValue(d.ProductId.Value, out unitOrig)) uOrig = unitOrig * d.Quantity;
+            return new SaleItemRow(
+                d.Barcode ?? Ui.Fn,
+                d.ProductName,
+                d.Quantity,
+                (decimal)d.UnitPrice,
+                (decimal)d.Total,
+                (decimal?)uOrig,
+                (decimal?)(uOrig == null ? (double?)null : (d.Total - uOrig)),
+                (decimal)d.TaxRate,
+                (decimal)d.TaxAmount,
+                d.ProductId);
+        }).ToList();
+    }
+
+    // Build the receipt: body lines grouped by tax rate for the VAT
+    // breakdown, store header + footer from settings.
+    public static CybeZa.WPF.Services.Printing.ReceiptData BuildReceipt(
+        SaleRow sale, List<SaleItemRow> items, AppSettings settings, bool isCopy = false)
+    {
+        var vat = items
+            .GroupBy(i => i.TaxRate)
+            .OrderBy(g => g.Key)
+            .Select(g => new VatLine(g.Key, g.Sum(i => i.LineTotal), g.Sum(i => i.TaxAmount)))
+            .ToList();
+
+        var lines = items
+            .Select(i => new CybeZa.WPF.Services.Printing.ReceiptLine(i.Product, i.Qty, i.UnitPrice, i.LineTotal))
+            .ToList();
+
+        var payment = sale.Payment2Type != null
+            ? sale.Payment.Substring(0, sale.Payment.IndexOf(Ui.Day_PaymentJoiner, StringComparison.Ordinal))
+            : sale.Payment;
+
+        return new CybeZa.WPF.Services.Printing.ReceiptData(
+            settings.StoreName,
+            settings.StoreAddress,
+            sale.SaleNo,
+            sale.Date,
+            lines,
+            vat,
+
+            sale.Total,
+            payment,
+            grossTotal: sale.Total,
+            payment2Amt: 0m,
+            footer: settings.ReceiptFooter,
+            discount: sale.Discount,
+            payment2Type: sale.Payment2Type,
+            payment2Amount: sale.Payment2Amount,
+            customerName: null,
+            customerTaxId: null,
+            receiptTitle: isCopy ? Ui.Copy : null,
+            pharmacyCaption: null);
+    }
+}

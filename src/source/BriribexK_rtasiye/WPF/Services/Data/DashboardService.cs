@@ -1,0 +1,11 @@
+using CybeZa.WPF.Data;
+using CybeZa.WPF.Services;
+using CybeZa.WPF.Services.Business;
+using CybeZa.WPF.Writers;
+using Microsoft.EntityFrameworkCore;
+
+namespace CybeZa.WPF.Services.Data;
+
+public record PaymentBreakdown(string PaymentType, int Count, decimal Amount);
+
+public record VatReportLine(decimal Rate, decimal Gross, decimal Vat);
