@@ -1,0 +1,24 @@
+using Npgsql;
+
+namespace CybeZa.WPF.Tests;
+
+/// <summary>.ci/run'ın başlattığı PostgreSQL'de her çalışma için boş bir veritabanı açar.</summary>
+public static class TestDb
+{
+    public static string Server =>
+        Environment.GetEnvironmentVariable("CYBEZA_TEST_PG")
+        ?? throw new InvalidOperationException("CYBEZA_TEST_PG tanımlı değil (.ci/run ayarlar).");
+
+    /// <summary>Yeni, boş bir veritabanı yaratır ve bağlantı cümlesini döndürür.</summary>
+    public static string CreateEmpty()
+    {
+        var name = "t_" + Guid.NewGuid().ToString("N")[..16];
+        using (var c = new NpgsqlConnection(Server))
+        {
+            c.Open();
+            using var cmd = new NpgsqlCommand($"CREATE DATABASE {name}", c);
+            cmd.ExecuteNonQuery();
+        }
+        return new NpgsqlConnectionStringBuilder(Server) { Database = name, Pooling = false }.ConnectionString;
+    }
+}
