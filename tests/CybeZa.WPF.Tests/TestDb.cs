@@ -1,5 +1,8 @@
 using Npgsql;
 
+// Program kodu statik durum (DbConfig, SettingsService, Session) taşır: testler sırayla çalışır.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CybeZa.WPF.Tests;
 
 /// <summary>.ci/run'ın başlattığı PostgreSQL'de her çalışma için boş bir veritabanı açar.</summary>
