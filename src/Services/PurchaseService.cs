@@ -8,8 +8,6 @@ using System.Data;
 
 namespace CybeZa.WPF.Services.Data
 {
-    public record PurchaseLine(int ProductId, string ProductName, int Quantity, decimal UnitCost);
-
     public partial class PurchaseService
     {
         private readonly Func<EczaDbContext> _ctx;
@@ -55,7 +53,7 @@ namespace CybeZa.WPF.Services.Data
         internal int RegisterPurchaseInCtx(EczaDbContext ctx, PurchaseRequest req)
         {
             Validate(req.Lines);
-            var mType = GetOrCreateMovementType(ctx, "PURCHASE", "Alış", 1);
+            var mType = GetOrCreateMovementType(ctx, MovementTypeCodes.Purchase, MovementGroups.Purchase, 1);
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             decimal Line(PurchaseLine l) => R(l.UnitCost * l.Quantity);
 
@@ -63,7 +61,7 @@ namespace CybeZa.WPF.Services.Data
 
             var purchase = new PurchaseInvoice
             {
-                DocType     = "Alış",
+                DocType     = "purchase",
                 SupplierId  = req.SupplierId,
                 InvoiceNo   = req.InvoiceNo,
                 InvoiceDate = req.InvoiceDate,
@@ -120,9 +118,9 @@ namespace CybeZa.WPF.Services.Data
                     product.Quantity = now2;
                 }
 
-                var priceRow = product.Prices.FirstOrDefault(p => p.IsCurrent == 1 && p.PriceType == "Alış");
+                var priceRow = product.Prices.FirstOrDefault(p => p.IsCurrent == 1 && p.PriceType == PriceTypes.Purchase);
                 if (priceRow == null)
-                    product.Prices.Add(new ProductPrice { PriceType = "Alış", Price = (double)line.UnitCost, IsCurrent = 1 });
+                    product.Prices.Add(new ProductPrice { PriceType = PriceTypes.Purchase, Price = (double)line.UnitCost, IsCurrent = 1 });
                 else
                     priceRow.Price = (double)line.UnitCost;
             }
@@ -147,7 +145,7 @@ namespace CybeZa.WPF.Services.Data
 
             var ret = new PurchaseInvoice
             {
-                DocType     = "İade",
+                DocType     = "return",
                 SupplierId  = req.SupplierId,
                 InvoiceNo   = req.InvoiceNo,
                 InvoiceDate = req.InvoiceDate,

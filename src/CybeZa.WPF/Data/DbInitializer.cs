@@ -64,8 +64,8 @@ public static class DbInitializer
             CREATE TABLE IF NOT EXISTS users (
                 id              INTEGER GENERATED ALWAYS AS IDENTITY PRIMARY KEY,
                 old_id          TEXT,
-                username        TEXT    NOT NULL UNIQUE,
-                password        TEXT    NOT NULL,
+                username        TEXT    UNIQUE,
+                password        TEXT,
                 fullname        TEXT,
                 perm_products   INTEGER DEFAULT 0,
                 perm_categories INTEGER DEFAULT 0,
@@ -131,8 +131,6 @@ public static class DbInitializer
         EnsureColumn(conn, "invoices", "payment2_amount", "payment2_amount DOUBLE PRECISION");
         EnsureColumn(conn, "customer_ledger", "created_by", "created_by TEXT");
         EnsureColumn(conn, "stock_movements", "created_by", "created_by TEXT");
-        EnsureColumn(conn, "expenses", "created_by", "created_by TEXT");
-        EnsureColumn(conn, "purchase_invoices", "created_by", "created_by TEXT");
 
         // Bireysel/Kurumsal müşteri ayrımı; mevcut satırlar Bireysel'e düşer.
         EnsureColumn(conn, "customers", "customer_type", "customer_type TEXT NOT NULL DEFAULT 'Bireysel'");
@@ -202,6 +200,7 @@ public static class DbInitializer
             );
             CREATE INDEX IF NOT EXISTS idx_expenses_date ON expenses(expense_date);
             """);
+        EnsureColumn(conn, "expenses", "created_by", "created_by TEXT");
 
         // Bekleyen istek listesi; product_id boş olabilir.
         EnsureTable(conn, """
@@ -252,6 +251,7 @@ public static class DbInitializer
             );
             CREATE INDEX IF NOT EXISTS idx_purchase_date ON purchase_invoices(invoice_date);
             """);
+        EnsureColumn(conn, "purchase_invoices", "created_by", "created_by TEXT");
         EnsurePartialUniqueIndexBestEffort(conn, "purchase_invoices", """
             CREATE UNIQUE INDEX IF NOT EXISTS ux_purchase_supplier_invoice
                 ON purchase_invoices(supplier_id, invoice_no)

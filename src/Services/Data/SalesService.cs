@@ -142,7 +142,7 @@ public class SalesService
             var newBalance = Math.Round((decimal)c.CurrentBalance + tip1, 2, MidpointRounding.AwayFromZero);
             db.CustomerLedger.Add(new CustomerLedgerEntry
             {
-                CustomerId = c.Id, InvoiceId = invoice.Id, EntryType = "Satis",
+                CustomerId = c.Id, InvoiceId = invoice.Id, EntryType = LedgerEntryType.Debit,
                 Amount = (double)tip1, BalanceAfter = (double)newBalance,
                 Description = req.Payment2Type is not null
                     ? $"Veresiye Satış {invoiceNo} (kalan)" : $"Veresiye Satış {invoiceNo}",

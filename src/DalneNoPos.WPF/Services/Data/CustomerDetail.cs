@@ -1,12 +1,10 @@
 using Microsoft.Data.Sqlite;
-using CybeZa.WPF.Core;
 using CybeZa.WPF.Data;
-using CybeZa.WPF.Models.Entities;
-using CybeZa.WPF.Models.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Services.Data;
 
+/// <summary>Tam müşteri profili — düzenleme formundaki verileri taşır.</summary>
 public record CustomerDetail(
     int Id,
     string Name,

@@ -1,12 +1,10 @@
 using Microsoft.Data.Sqlite;
-using CybeZa.WPF.Core;
 using CybeZa.WPF.Data;
-using CybeZa.WPF.Models.Entities;
-using CybeZa.WPF.Models.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Services.Data;
 
+/// <summary>Müşteri listesi için kullanıcı arabirimine uygun satır tasarımı.</summary>
 public record CustomerRow(
     int Id,
     string Name,

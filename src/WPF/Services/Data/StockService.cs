@@ -27,8 +27,8 @@ public class StockService
                  .ToList()
                  .Select(p =>
                  {
-                     double buy = CurrentPrice(p, "buy");
-                     double sell = CurrentPrice(p, "sell");
+                     double buy = CurrentPrice(p, PriceTypes.Purchase);
+                     double sell = CurrentPrice(p, PriceTypes.Sales);
                      string status = p.Quantity <= 0 ? "Tukendi"
                                    : p.Quantity <= p.MinStock ? "Az"
                                    : "Stokta";

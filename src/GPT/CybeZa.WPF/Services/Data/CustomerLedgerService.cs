@@ -387,19 +387,3 @@ public class CustomerLedgerService
             Note: e.CancelledAt == null ? null : "İPTAL EDİLMİŞ TAHSİLAT");
     }
 }
-
-/// <summary>Hareket hesabı ekstresi için kullanılan bir satır modeli.</summary>
-public record AccountEntry(
-    string Klas,
-    string Receipt,
-    string? Description,
-    decimal Amount,
-    decimal Balance,
-    int Id = 0,
-    string? CreatedBy = null,
-    string? ReceiptNo = null,
-    bool IsCancelled = false);
-
-/// <summary>İşlem defteri satırı — fatura/iade/tahsilat/mahsup/açılış bakiyesi dökümü.</summary>
-public record LedgerRow(string Date, string Kind, decimal Amount, decimal Balance, string? Description,
-    int Id = 0, string? CreatedBy = null, string? ReceiptNo = null, bool IsCancelled = false);

@@ -3,6 +3,7 @@ using Npgsql;
 
 namespace CybeZa.WPF.Services.Data
 {
+    /// <summary>İşlem defteri satırı — fatura/iade/tahsilat/mahsup/açılış bakiyesi dökümü.</summary>
     public record LedgerRow(
         string Date,
         string Type,
@@ -15,10 +16,11 @@ namespace CybeZa.WPF.Services.Data
         bool IsCancelled = false
     );
 
+    /// <summary>Hareket hesabı ekstresi için kullanılan bir satır modeli.</summary>
     public record AccountEntry(
         string Date,
         string Type,
-        string Description,
+        string? Description,
         decimal Amount,
         decimal RunningBalance,
         int Id,

@@ -4,31 +4,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Services.Data;
 
-/// <summary>Müşteri listesi için kullanıcı arabirimine uygun satır tasarımı.</summary>
-public record CustomerRow(
-    int Id,
-    string Name,
-    string TaxId,
-    string? Phone,
-    decimal CreditLimit,
-    decimal CurrentBalance,
-    string CustomerType,
-    string ParentCompany);
-
-/// <summary>Tam müşteri profili — düzenleme formundaki verileri taşır.</summary>
-public record CustomerDetail(
-    int Id,
-    string Name,
-    string CustomerType,
-    string? TaxId,
-    string? Phone,
-    string? Email,
-    string? Address,
-    string? Notes,
-    decimal CreditLimit,
-    int? ParentCustomerId,
-    string? ContactTitle);
-
 /// <summary>Müşterilerin listelenmesi, aranması ve kaydedilmesi. Listeler yalnız aktif
 /// (`IsActive=1`) müşterileri ada göre sıralı getirir.</summary>
 public class CustomerService
