@@ -27,7 +27,7 @@ public static class NavigationCatalog
     {
         return new List<SidebarItemModel>
         {
-            new() { Id = Tm.SG_ProductsAndServices(), Label = Tm.W_UruHizmetler(), Icon = Tm.SG_ProductsAndServices() },
+            new() { Id = Tm.SG_ProductsAndServices(), Label = Tm.W_UruHizmetler(), Icon = Tm.GI_Box() },
             new() { Id = Tm.SK_SalesChannels(), Label = Tm.W_SatisKanallari(), Icon = Tm.GI_WorldGlobe() }
         };
     }
@@ -91,8 +91,8 @@ public static class NavigationCatalog
             },
             _ when menuId == Tm.GF_ExportOperations() => new List<QuickAccessItemModel>
             {
-                Qa(Tm.QA_ReportSource(), Tm.QN_ReportSource(), Tm.QA_ReportSource(), Tm.TB_Slate(), Tm.QD_ReportSource(), Tm.QK_ReportSource()),
-                Qa(Tm.GI_Clipboard(), Tm.QN_ExchangeRate(), Tm.GI_Clipboard(), Tm.TB_Blue(), Tm.QD_ExchangeRate(), Tm.QK_ExchangeRate())
+                Qa(Tm.QA_ReportSource(), Tm.QN_ReportSource(), Tm.GI_Settings(), Tm.TB_Slate(), Tm.QD_ReportSource(), Tm.QK_ReportSource()),
+                Qa(Tm.QA_ExchangeRate(), Tm.QN_ExchangeRate(), Tm.GI_Clipboard(), Tm.TB_Blue(), Tm.QD_ExchangeRate(), Tm.QK_ExchangeRate())
             },
             _ when menuId == Tm.GA_Settings() => new List<QuickAccessItemModel>
             {
@@ -166,6 +166,6 @@ public static class NavigationCatalog
         [Tm.QA_ABCClassification()] = Tm.PC_ViewReports(),
         [Tm.QA_ProfitabilityAnalysis()] = Tm.PC_ViewReports(),
         [Tm.QA_ReportSource()] = Tm.PC_ManageSettings(),
-        [Tm.GI_Clipboard()] = Tm.PC_ManageUsers()
+        [Tm.QA_ExchangeRate()] = Tm.PC_ManageUsers()
     };
 }

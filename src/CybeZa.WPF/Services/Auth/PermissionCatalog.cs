@@ -6,8 +6,18 @@ namespace CybeZa.WPF.Services.Auth;
 /// <summary>12 ekran + 11 işlem + 2 alan = sabit kod listesi.</summary>
 public record PermissionDef(string Code, string Name, string Module, PermKind Kind);
 
+public enum PermKind { Screen, Action, Field }
+
 public static class PermissionCatalog
 {
+    public const string ViewReports = "ekran.raporlar";
+    public const string ChangePrice = "eylem.fiyat_degistir";
+    public const string Discount = "eylem.iskonto";
+    public const string DeleteRecords = "eylem.kayit_sil";
+    public const string Refund = "eylem.iade";
+    public const string ManageSettings = "ekran.ayarlar";
+    public const string ManageUsers = "ekran.kullanicilar";
+
     public static readonly IReadOnlyList<PermissionDef> All = new List<PermissionDef>
     {
         new("scr.operations", "Operasyon ekranları",    "Satış", PermKind.Screen),
@@ -35,5 +45,20 @@ public static class PermissionCatalog
         new("act.reports_export", "Rapor dışa aktarma", "Rapor", PermKind.Action),
         new("fld.cost_price",  "Alış fiyatı gösterimi", "Alım",  PermKind.Field),
         new("fld.unit_profit", "Birim kar gösterimi",    "Kasa",  PermKind.Field),
+        new(ViewReports,       "Raporlar ekranı",        "Rapor", PermKind.Screen),
+        new("ekran.on_muhasebe", "Ön muhasebe ekranı",   "Rapor", PermKind.Screen),
+        new("ekran.isletme",   "İşletme ekranı",         "Rapor", PermKind.Screen),
+        new(ManageSettings,    "Ayarları yönetme",       "Patron",PermKind.Screen),
+        new(ManageUsers,       "Kullanıcıları yönetme",  "Patron",PermKind.Screen),
+        new(ChangePrice,       "Fiyatı elle değiştirme", "Satış", PermKind.Action),
+        new(Discount,          "İskonto yapma",          "Satış", PermKind.Action),
+        new(DeleteRecords,     "Kayıt silme",            "Genel", PermKind.Action),
+        new(Refund,            "İade alma",              "Satış", PermKind.Action),
+        new("eylem.tahsilat_duzelt", "Tahsilat düzeltme", "Kasa", PermKind.Action),
+        new("eylem.devir_bakiye", "Devir bakiyesi girişi", "Kasa", PermKind.Action),
+        new("eylem.toplu_urun_duzenle", "Toplu ürün düzenleme", "Stok", PermKind.Action),
+        new("eylem.urun_birlestir", "Ürün birleştirme",  "Stok",  PermKind.Action),
+        new("alan.karlilik",   "Kârlılık gösterimi",     "Rapor", PermKind.Field),
+        new("alan.maliyet",    "Maliyet gösterimi",      "Stok",  PermKind.Field),
     };
 }
