@@ -6,7 +6,7 @@ namespace CybeZa.WPF.Services;
 
 /// Oturum açmış kullanıcıyı (login'den set edilir, logout'ta temizlenir) ve fişteki
 
-/// "Personel" damgasını verir. Kurucu kullanıcı Role="patron" ile tanınır.
+/// "Personel" damgasını verir. Kurucu kullanıcı Role="Patron" ile tanınır.
 
 /// </summary>
 
@@ -32,9 +32,9 @@ public static class Session
 
 
 
-    /// <summary>Oturum yoksa ya da kullanıcının rolü "patron" ise true.</summary>
+    /// <summary>Oturum yoksa ya da kullanıcının rolü "Patron" ise true.</summary>
 
-    public static bool IsPatron => _current is null || _current.Role == "patron";
+    public static bool IsPatron => _current is null || _current.Role == Data.UserService.Patron;
 
 
 

@@ -260,6 +260,8 @@ public class AppUser
     public int Id { get; set; }
     public string Name { get; set; } = "";
     public string Role { get; set; } = "";
+    public string? Username { get; set; }
+    public string? Password { get; set; }
     public string? PinHash { get; set; }
     public string? PinSalt { get; set; }
     public int IsActive { get; set; } = 1;

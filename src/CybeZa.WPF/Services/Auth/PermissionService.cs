@@ -43,12 +43,12 @@ public class PermissionService
         if (user == null || user.IsActive != 1)
             return false;
         bool hasPatron = db.UserPermissionRows.Any(p =>
-            p.UserId == userId && p.Code == "scr.users" && p.Allowed == 1);
+            p.UserId == userId && p.Code == PermissionCatalog.ManageUsers && p.Allowed == 1);
         if (!hasPatron)
             return false;
         var otherPatrons = from p in db.UserPermissionRows
                            join u in db.AppUsers on p.UserId equals u.Id
-                           where p.Code == "scr.users"
+                           where p.Code == PermissionCatalog.ManageUsers
                               && p.Allowed == 1
                               && u.Id != userId
                               && u.IsActive == 1
@@ -61,13 +61,14 @@ public class PermissionService
     public void ApplyRoleTemplate(int userId, string role, string changedBy)
     {
         using var db = _dbFactory();
-        ApplyRoleTemplateCore(db, userId, role, changedBy);
+        StampRoleTemplate(db, userId, role, changedBy);
         db.SaveChanges();
     }
 
-    internal static void ApplyRoleTemplateCore(EczaDbContext db, int userId, string role, string changedBy)
+    /// <summary>Rol şablonunu çağıranın bağlamına yazar; SaveChanges çağıranda.</summary>
+    public static void StampRoleTemplate(EczaDbContext db, int userId, string role, string changedBy)
     {
-        bool isPatron = role == "patron";
+        bool isPatron = role == UserService.Patron;
         foreach (PermissionDef permissionDef in PermissionCatalog.All)
         {
             bool allowed = isPatron || BaseRoleCodes.Contains(permissionDef.Code);
@@ -106,7 +107,7 @@ public class PermissionService
     {
         if (!PermissionCatalog.All.Any(def => def.Code == code))
             throw new ArgumentException("Bilinmeyen izin kodu: " + code, nameof(code));
-        if (code == "scr.users" && !allowed && IsLastActiveManagerCore(db, userId))
+        if (code == PermissionCatalog.ManageUsers && !allowed && IsLastActiveManagerCore(db, userId))
             throw new InvalidOperationException("Son aktif yöneticinin yetkisi geri alınamaz.");
         UserPermissionRow userPermissionRow = db.UserPermissionRows.FirstOrDefault(p => p.UserId == userId && p.Code == code);
         string oldValue = userPermissionRow == null ? null : (userPermissionRow.Allowed == 0) ? "hayır" : "evet";

@@ -12,6 +12,8 @@ public class UserService
     public const string Patron      = "Patron";
     public const string Tezgahtar   = "Tezgahtar";
     public const string DefaultAdminName = "sytato";
+    /// <summary>Lisanstaki en çok aktif kullanıcı sayısı.</summary>
+    public const int MaxActiveUsers = 1;
 
     private readonly Func<EczaDbContext> _factory;
     public UserService(Func<EczaDbContext> factory) { _factory = factory; }
@@ -31,10 +33,14 @@ public class UserService
 
         var salt = NewSalt();
         using var d = _factory();
+        if (d.AppUsers.Any(x => x.Name == name.Trim()))
+            throw new InvalidOperationException("Bu isimde bir kullanıcı zaten var.");
         using var tx = d.Database.BeginTransaction();
         var u = new AppUser
         {
             Name = name.Trim(),
+            Username = name.Trim(),
+            Password = "", // eski şemanın kolonu; şifre pin_salt/pin_hash'te
             Role = role,
             PinSalt = salt,
             PinHash = HashPin(salt, password),
@@ -82,6 +88,12 @@ public class UserService
                 throw new InvalidOperationException("Son aktif müdürü pasifleştiremezsin.");
             if (Perms.IsLastActiveManager(userId))
                 throw new InvalidOperationException("Son aktif yöneticiyi pasifleştiremezsin.");
+        }
+        if (active && u.IsActive != 1)
+        {
+            var limit = Math.Max(1, MaxActiveUsers);
+            if (d.AppUsers.Count(x => x.IsActive == 1) >= limit)
+                throw new InvalidOperationException($"Aktif kullanıcı sayısı lisansınızdaki en çok {limit} kişi sınırını aşıyor.");
         }
         u.IsActive = active ? 1 : 0;
         d.SaveChanges();
@@ -140,6 +152,10 @@ public class UserService
     // Discount caps
     public void SetDiscountLimits(int userId, double? maxDiscountPct, double? maxDiscountAmount)
     {
+        if (maxDiscountPct is < 0 or > 100)
+            throw new InvalidOperationException("Maksimum iskonto yüzdesi 0-100 arasında olmalı.");
+        if (maxDiscountAmount is < 0)
+            throw new InvalidOperationException("Maksimum iskonto tutarı sıfır veya pozitif olmalı.");
         using var d = _factory();
         var u = d.AppUsers.First(x => x.Id == userId);
         u.MaxDiscountPct = maxDiscountPct;
