@@ -99,7 +99,7 @@ namespace CybeZa.WPF.Views.Controls
         // Panel her açıldığında liste, seçili aralığa uyan preset işaretlenerek baştan kurulur.
         private void PresetListesiTazele()
         {
-            var eslesen = DateRangePresets.Eslesen(From, To);
+            var eslesen = DateRangePresets.Eslesen(From, To, DateTime.Today);
             var items = new List<PresetItem>(Presetler.Length + 2);
             foreach (var (etiket, preset) in Presetler)
                 items.Add(new PresetItem(etiket, preset) { Aktif = eslesen == preset });
