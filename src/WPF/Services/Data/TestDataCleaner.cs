@@ -26,20 +26,12 @@ public class TestDataCleaner
         using var db = _dbFactory();
         using var tx = db.Database.BeginTransaction();
 
-        db.Database.ExecuteSqlRaw("DELETE FROM kasa_sales");
-        db.Database.ExecuteSqlRaw("DELETE FROM kasa_sale_items");
-        db.Database.ExecuteSqlRaw("DELETE FROM kasa_settlements");
-        db.Database.ExecuteSqlRaw("DELETE FROM kasa_transactions");
-
+        // Önce ürüne/müşteriye bağlı kayıtlar, en son ürünler ve müşteriler.
         var tableNames = new[]
         {
-            "products", "customers", "delivery_persons",
-            "purchases", "product_barcodes",
-            "price_history",
-            "recipe_items",
-            "departments", "currencies", "areas",
-            "receipt_sales", "receipt_sale_items", "selection_lists", "checks",
-            "work_shifts", "work_orders", "order_items", "sales", "sale_items",
+            "invoice_items", "stock_movements", "customer_ledger", "invoices",
+            "purchase_items", "purchase_invoices", "school_list_items", "market_products", "needs_list",
+            "product_prices", "product_barcodes", "products", "customers",
         };
 
         foreach (var table in tableNames)
