@@ -18,10 +18,19 @@ public class DataLayerTests
     public void InitializeBuildsAnEmptyDatabaseAndIsHarmlessTheSecondTime()
     {
         var cs = Fresh();
+        using (var db0 = new EczaDbContext(cs))
+        {
+            // Hareket tipi silinmiş eski bir stok hareketi: ikinci açılış onu LEGACY_42 ile onarır.
+            db0.StockMovements.Add(new StockMovement { ProductId = db0.Products.First().Id, MovementTypeId = 42, Quantity = 1, NewStock = 1 });
+            db0.SaveChanges();
+        }
         DbInitializer.Initialize(cs);
 
         using var db = new EczaDbContext(cs);
         Assert.Equal(10, db.Products.Count());
+        Assert.Equal("LEGACY_42", db.MovementTypes.Single(m => m.Id == 42).Code);
+        db.MovementTypes.Add(new MovementType { Code = "SALE", Name = "Satış", Direction = -1 });
+        db.SaveChanges();
         // Tabloları DbInitializer yaratan yazıcılar ilk açılışta da çalışır (created_by kolonu).
         var expenses = new ExpenseService(() => new EczaDbContext(cs));
         expenses.Add("2026-01-05", "Kira", 1500m, "Ocak");
