@@ -39,7 +39,7 @@ public partial class PatronPinWindow : Window
     public static bool Confirm(string actionName)
     {
         var svc = new UserService(() => new EczaDbContext());
-        var patrons = svc.GetAll(false).Where(u => u.Role == "Patron").ToList();
+        var patrons = svc.GetAll(false).Where(u => u.Role == UserService.Patron).ToList();
         var vm = new PatronPinViewModel(svc, actionName, patrons);
         var win = new PatronPinWindow(vm) { Owner = Application.Current?.MainWindow };
         return win.ShowDialog() == true;
