@@ -104,7 +104,7 @@ namespace CybeZa.WPF.Services.EFatura;
                 var line = req.Invoice.Lines[i];
                 int productId;
 
-                var existingId = ProductService.FindIdByBarcode(c, line.Barcode);
+                var existingId = ProductService.FindProductIdByAnyBarcodeInTransaction(c, line.Barcode);
                 if (existingId.HasValue)
                 {
                     productId = existingId.Value;
@@ -140,8 +140,8 @@ namespace CybeZa.WPF.Services.EFatura;
                 req.Invoice.InvoiceNo,
                 req.Invoice.IssueDate,
                 purchaseLines,
-                Note: "e-Fatura (XML) ile aktarıldı");
-            var pid = _purchaseService.Create(c, purReq);
+                Notes: "e-Fatura (XML) ile aktarıldı");
+            var pid = _purchaseService.RegisterPurchaseInCtx(c, purReq);
 
             var total = (decimal)c.PurchaseInvoices.First(x => x.Id == pid).Total;
             tx.Commit();

@@ -63,7 +63,7 @@ namespace CybeZa.WPF.Services.Data
 
             var purchase = new PurchaseInvoice
             {
-                DocType     = "Alış",
+                DocType     = "purchase",
                 SupplierId  = req.SupplierId,
                 InvoiceNo   = req.InvoiceNo,
                 InvoiceDate = req.InvoiceDate,
@@ -120,9 +120,9 @@ namespace CybeZa.WPF.Services.Data
                     product.Quantity = now2;
                 }
 
-                var priceRow = product.Prices.FirstOrDefault(p => p.IsCurrent == 1 && p.PriceType == "Alış");
+                var priceRow = product.Prices.FirstOrDefault(p => p.IsCurrent == 1 && p.PriceType == PriceTypes.Purchase);
                 if (priceRow == null)
-                    product.Prices.Add(new ProductPrice { PriceType = "Alış", Price = (double)line.UnitCost, IsCurrent = 1 });
+                    product.Prices.Add(new ProductPrice { PriceType = PriceTypes.Purchase, Price = (double)line.UnitCost, IsCurrent = 1 });
                 else
                     priceRow.Price = (double)line.UnitCost;
             }
@@ -147,7 +147,7 @@ namespace CybeZa.WPF.Services.Data
 
             var ret = new PurchaseInvoice
             {
-                DocType     = "İade",
+                DocType     = "return",
                 SupplierId  = req.SupplierId,
                 InvoiceNo   = req.InvoiceNo,
                 InvoiceDate = req.InvoiceDate,

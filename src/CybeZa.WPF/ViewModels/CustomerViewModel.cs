@@ -10,7 +10,6 @@ using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.Reporting;
 using CybeZa.WPF.Views.Customers;
 using MessageBox = System.Windows.MessageBox;
-using Wpf.Ui.Controls;
 
 namespace CybeZa.WPF.ViewModels;
 
@@ -59,7 +58,7 @@ public partial class CustomerViewModel : BaseViewModel
     [RelayCommand]
     private void New()
     {
-        if (CustomerCardWindow.Open())
+        if (CustomerCardWindow.Open(null))
             Refresh();
     }
 

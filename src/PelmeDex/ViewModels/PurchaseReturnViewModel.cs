@@ -42,5 +42,9 @@ public partial class PurchaseReturnViewModel : PurchaseEntryViewModelBase
         {
             Info = ex.Message;
         }
+        catch (Microsoft.EntityFrameworkCore.DbUpdateException ex)
+        {
+            Info = ex.InnerException?.Message ?? ex.Message;
+        }
     }
 }

@@ -171,7 +171,7 @@ public partial class CollectionsViewModel : BaseViewModel
                 var adhoc = _ledger.BuildCollectionVoucher(res.LedgerId, settings, false);
                 var text = ReceiptFormatter.FormatVoucher(adhoc, 32);
                 receiptFailed = !(PrintOverride ?? ((t, title) =>
-                    ReceiptRouter.Print(t, settings.PrinterName, useAltPos: true, title: title)))(
+                    ReceiptRouter.Print(t, settings.PrinterName, interactiveFallback: true, title: title)))(
                     text, "Makbuz " + res.ReceiptNo);
             }
             catch { receiptFailed = true; }

@@ -36,11 +36,12 @@ public static class UblInvoiceParser
         string invoiceNo = E(root, "ID")?.Value.Trim() ?? "";
         string date = E(root, "IssueDate")?.Value.Trim() ?? "";
         var party = E(E(root, "AccountingSupplierParty"), "Party");
-        string tax = E(E(party, "PartyTaxScheme"), "Name")?.Value.Trim() ?? "";
+        string tax = Children(party, "PartyIdentification").Select(pi => E(pi, "ID"))
+            .FirstOrDefault(id => id?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim() ?? "";
         string? name = FirstParty(party);
 
         var lines = Children(root, "InvoiceLine").Select(Line).ToList();
-        return new UblInvoice(invoiceNo, date, tax, name, lines);
+        return new UblInvoice(invoiceNo, date, name ?? "", tax, lines);
     }
 
     /// <summary>Raf GTIN'i mi?  8 / 12-14 hane + GS1 modulo-10.</summary>
@@ -64,12 +65,13 @@ public static class UblInvoiceParser
         XElement? name = null;
         foreach (var pn in entities)
         {
-            var nm = E(pn, "ID");
+            var nm = E(pn, "Name");
             var k = nm?.Attribute("schemeName")?.Value;
             if (k == "YASAL_UNVAN" || k == "TICARET_UNVANI") { name = nm; break; }
         }
-        if (name is null) name = entities.Count > 0 ? E(entities[0], "ID") : null;
-        var text = name?.Value.Trim();
+        if (name is null) name = entities.Count > 0 ? E(entities[0], "Name") : null;
+        var person = E(party, "Person");
+        var text = name?.Value.Trim() ?? $"{E(person, "FirstName")?.Value} {E(person, "FamilyName")?.Value}".Trim();
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 
@@ -91,8 +93,8 @@ public static class UblInvoiceParser
             .FirstOrDefault(c => !string.IsNullOrWhiteSpace(c) && IsValidGtin(c!));
         // Kod: GTIN olmayan alıcı ürün kodu.
         string? code = !string.IsNullOrWhiteSpace(buyer) && !IsValidGtin(buyer) ? buyer : null;
-        decimal qty = Num(E(il, "MiktarKutu")?.Value);
-        decimal total = Num(E(il, "MalHizmetTutar")?.Value);
+        decimal qty = Num(E(il, "InvoicedQuantity")?.Value);
+        decimal total = Num(E(il, "LineExtensionAmount")?.Value);
         decimal unitCost = qty != 0 ? total / qty : 0m;
         decimal vat = Num(E(E(E(il, "TaxTotal"), "TaxSubtotal"), "Percent")?.Value);
         decimal gross = Math.Round(unitCost * (1 + vat / 100m), 2, MidpointRounding.AwayFromZero);

@@ -77,11 +77,11 @@ public class CustomerLedgerService
         if (e.EntryKind == LedgerEntryKind.ReceivableOffsetReversal) return "Mahsup iptali";
         if (e.EntryKind == LedgerEntryKind.Reversal) return "Tahsilat iptali";
         if (e.EntryKind == LedgerEntryKind.OpeningBalance)
-            return e.CancelledAt == null ? "Açılış bakiyesi" : "Açılış bakiyesi (iptal)";
-        if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Açılış bakiyesi iptali";
-        if (IsOpeningBalance(e)) return "Fatura";
-        if (e.EntryType == LedgerEntryType.Debit) return "İade (Borç)";
-        return e.CancelledAt == null ? "Tahsilat" : "İptal";
+            return e.CancelledAt == null ? "Devir" : "Devir (İptal)";
+        if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Devir İptali";
+        if (IsOpeningBalance(e)) return "İade";
+        if (e.EntryType == LedgerEntryType.Debit) return "Satış";
+        return e.CancelledAt == null ? "Tahsilat" : "Tahsilat (İptal)";
     }
 
     private static string ReceiptKindShort(CustomerLedgerEntry e)
@@ -90,11 +90,11 @@ public class CustomerLedgerService
         if (e.EntryKind == LedgerEntryKind.ReceivableOffsetReversal) return "Mahsup iptali";
         if (e.EntryKind == LedgerEntryKind.Reversal) return "Tahsilat iptali";
         if (e.EntryKind == LedgerEntryKind.OpeningBalance)
-            return e.CancelledAt == null ? "Açılış bakiyesi" : "Açılış bakiyesi (iptal)";
-        if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Açılış bakiyesi iptali";
-        if (IsOpeningBalance(e)) return "Fatura";
-        if (e.EntryType == LedgerEntryType.Debit) return "İade";
-        return e.CancelledAt == null ? "Tahsilat" : "İptal";
+            return e.CancelledAt == null ? "Devir" : "Devir (İptal)";
+        if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Devir İptali";
+        if (IsOpeningBalance(e)) return "İade";
+        if (e.EntryType == LedgerEntryType.Debit) return "Satış";
+        return e.CancelledAt == null ? "Tahsilat" : "Tahsilat (İptal)";
     }
 
     public List<AccountEntry> GetAccountEntries(int customerId)
@@ -375,16 +375,16 @@ public class CustomerLedgerService
             settings.StoreAddress,
             "TAHSİLAT MAKBUZU",
             e.ReceiptNo,
-            SalesHistoryService.Klas(e.CreatedAt),
+            SalesHistoryService.DateStamp(e.CreatedAt),
             CustomerName: customer.Name,
             PaymentMethod: string.IsNullOrWhiteSpace(e.PaymentMethod) ? "Belirtilmemiş" : e.PaymentMethod!,
             Amount: amount,
-            DebtBefore: debtBefore,
-            DebtAfter: debtAfter,
-            Cashier: e.CreatedBy ?? "",
+            PreviousBalance: debtBefore,
+            NewBalance: debtAfter,
+            CollectedBy: e.CreatedBy ?? "",
             Footer: settings.ReceiptFooter,
-            CopyBanner: isCopy ? "— ÖDEME FİŞİ KOPYASI —" : null,
-            Note: e.CancelledAt == null ? null : "İPTAL EDİLMİŞ TAHSİLAT");
+            CopyNote: isCopy ? "— ÖDEME FİŞİ KOPYASI —" : null,
+            CancelNote: e.CancelledAt == null ? null : "İPTAL EDİLMİŞ TAHSİLAT");
     }
 }
 

@@ -186,12 +186,12 @@ public partial class EFaturaImportViewModel : BaseViewModel
         {
             var l = Lines[i];
             decisions.Add(new ImportLineDecision(
-                Index: i,
+                LineIndex: i,
                 Skip: !l.Included,
                 Category: l.IsNew && !string.IsNullOrWhiteSpace(l.Category) ? l.Category.Trim() : null,
-                SalePriceKdvDahil: l.IsNew ? l.ParsedSalePrice ?? 0m : 0m,
-                VatRateOverride: l.VatRate,
-                QtyOverride: l.ParsedQuantity ?? 0
+                SalePrice: l.IsNew ? l.ParsedSalePrice ?? 0m : 0m,
+                VatRate: l.VatRate,
+                QuantityOverride: l.ParsedQuantity ?? 0
             ));
         }
 

@@ -1,5 +1,8 @@
 namespace CybeZa.WPF.Services.EFatura;
 
+/// <summary>Önizleme satırı barkodla bir ürüne eşleşti mi.</summary>
+public enum LineMatch { Existing, New }
+
 public record ImportPreviewLine(
     UblLine Ubl,
     LineMatch Match,
