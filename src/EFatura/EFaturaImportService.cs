@@ -104,7 +104,7 @@ namespace CybeZa.WPF.Services.EFatura;
                 var line = req.Invoice.Lines[i];
                 int productId;
 
-                var existingId = ProductService.FindProductIdByAnyBarcodeInTransaction(c, line.Barcode);
+                var existingId = ProductService.FindIdByBarcode(c, line.Barcode);
                 if (existingId.HasValue)
                 {
                     productId = existingId.Value;

@@ -8,8 +8,6 @@ using System.Data;
 
 namespace CybeZa.WPF.Services.Data
 {
-    public record PurchaseLine(int ProductId, string ProductName, int Quantity, decimal UnitCost);
-
     public partial class PurchaseService
     {
         private readonly Func<EczaDbContext> _ctx;
