@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Services.Data;
+using CybeZa.WPF.Services.Inventory;
 
 namespace CybeZa.WPF.ViewModels;
 

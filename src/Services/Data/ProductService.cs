@@ -128,6 +128,19 @@ public class ProductService
         return p;
     }
 
+    /// <summary>e-Fatura aktarımı: barkodu birincil ya da ek barkod olarak taşıyan aktif ürünün Id'si.</summary>
+    public static int? FindIdByBarcode(EczaDbContext db, string? barcode) => FindProductIdByAnyBarcodeInTransaction(db, barcode);
+
+    /// <summary>e-Fatura aktarımı: stoksuz yeni ürün (satış + varsa alış fiyatı, tedarikçi); çağıran kaydeder.</summary>
+    public static Product CreateFull(EczaDbContext db, string name, string? barcode, string? category,
+        decimal costPrice, decimal salePrice, decimal vat, bool hasExpiry, int? supplierId)
+    {
+        var p = Add(db, name, barcode, category, 0, salePrice, vat, false, null);
+        if (costPrice > 0) p.Prices.Add(new ProductPrice { PriceType = PriceTypes.Purchase, Price = (double)costPrice, IsCurrent = 1 });
+        p.CompanyId = supplierId;
+        return p;
+    }
+
     /// <summary>Barkodu birincil (Products.Barcode) ya da ek (ProductBarcodes) barkod olarak
     /// taşıyan aktif ürünün Id'si; yoksa null. Çağıranın context'iyle çalışır.</summary>
     internal static int? FindProductIdByAnyBarcodeInTransaction(EczaDbContext db, string? barcode)

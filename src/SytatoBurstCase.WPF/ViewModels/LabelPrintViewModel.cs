@@ -104,7 +104,7 @@ public partial class LabelPrintViewModel : BaseViewModel
         var term = (value ?? "").Trim();
         if (term.Length == 0) return;
 
-        foreach (var r in _svc.Search(term, limit: 20))
+        foreach (var r in _svc.Search(term, take: 20))
             Results.Add(r);
     }
 

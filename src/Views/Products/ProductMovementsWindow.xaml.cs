@@ -11,7 +11,7 @@ public partial class ProductMovementsWindow : Window {
         DataContext = vm;
     }
 
-    public static void Open(int productId, string productName, string? barcode) {
+    public static void Open(int productId, string productName, string? barcode = null) {
         var stockSvc = new StockMovementService(() => new Data.EczaDbContext());
         var w = new ProductMovementsWindow(
             new ProductMovementsViewModel(productId, productName, barcode, stockSvc)) {

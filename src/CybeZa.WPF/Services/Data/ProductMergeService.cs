@@ -174,3 +174,17 @@ public class ProductMergeService
         catch { /* birleşme görsel kopyasında takılmaz */ }
     }
 }
+
+/// <summary>Birleştirme önizlemesi; BlockReason doluysa birleştirme yapılamaz.</summary>
+public record MergePreview(int SourceId, int TargetId, string SourceName, string TargetName,
+    int SalesLines, int PurchaseLines, int SchoolListLines, int NeedsLines,
+    int SourceStock, int TargetStock, int NewStock, List<string> BarcodesToCarry,
+    bool SourceListedOnMarket, List<string> Warnings, string? BlockReason)
+{
+    public static MergePreview Blocked(int sourceId, int targetId, string reason) =>
+        new(sourceId, targetId, "", "", 0, 0, 0, 0, 0, 0, 0, [], false, [], reason);
+}
+
+/// <summary>Uygulanan birleştirmenin özeti.</summary>
+public record MergeResult(int SalesLines, int PurchaseLines, int SchoolListLines, int NeedsLines,
+    int StockMoved, bool SourceWasListedOnMarket);

@@ -123,7 +123,7 @@ public class NeedsListService
             {
                 ProductId = p.Id,
                 Title     = p.Name,
-                Note      = $"Stok: {p.Quantity} (Min: {p.MinStock}",
+                Note      = $"Stok: {p.Quantity} (Min: {p.MinStock})",
                 IsDone    = 0,
                 CreatedAt = ts,
             });

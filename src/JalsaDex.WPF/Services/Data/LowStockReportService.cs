@@ -1,4 +1,5 @@
 using CybeZa.WPF.Data;
+using CybeZa.WPF.Services.Inventory;
 using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Services.Data;

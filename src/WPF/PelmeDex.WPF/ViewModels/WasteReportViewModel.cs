@@ -91,7 +91,7 @@ public partial class WasteReportViewModel : ReportPeriodViewModelBase
         var totals = (object[])["Toplam", null, null, WasteCost, null];
         report.WriteTable(ws, 4, "FİRE/ZAYİ",
             ["Tarih", "Ürün", "Adet", "Maliyet", "Neden"],
-            rows, numericCols: [3], totalsRow: totals);
+            rows, moneyColumns: [3], totalRow: totals);
 
         var path = ExcelExportHelper.SaveWithDialog(report, $"fire-zayi-{from}-{to}.xlsx");
         if (path != null) Info = path;

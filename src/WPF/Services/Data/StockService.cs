@@ -27,11 +27,11 @@ public class StockService
                  .ToList()
                  .Select(p =>
                  {
-                     double buy = CurrentPrice(p, "buy");
-                     double sell = CurrentPrice(p, "sell");
+                     double buy = CurrentPrice(p, PriceTypes.Purchase);
+                     double sell = CurrentPrice(p, PriceTypes.Sales);
                      string status = p.Quantity <= 0 ? "Tukendi"
                                    : p.Quantity <= p.MinStock ? "Az"
-                                   : "Stokta";
+                                   : "Normal";
                      return new StockRow(p.Id, p.Name, p.Barcode, p.Category, p.ShelfLocation,
                                          p.Quantity, p.MinStock, (decimal)buy, (decimal)sell,
                                          (decimal)(buy * p.Quantity), status,

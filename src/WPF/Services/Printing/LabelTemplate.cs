@@ -58,7 +58,7 @@ public static class LabelTemplates
         Rows: 7,
         LabelWmm: 70.0,
         LabelHmm: 42.3,
-        TopMm: 15.1,
+        TopMm: 0.45,
         LeftMm: 0.0,
         GapXmm: 0.0,
         GapYmm: 0.0);
@@ -70,7 +70,7 @@ public static class LabelTemplates
         Rows: 8,
         LabelWmm: 70.0,
         LabelHmm: 37.0,
-        TopMm: 13.5,
+        TopMm: 0.5,
         LeftMm: 0.0,
         GapXmm: 0.0,
         GapYmm: 0.0);
@@ -82,7 +82,7 @@ public static class LabelTemplates
         Rows: 10,
         LabelWmm: 52.5,
         LabelHmm: 29.7,
-        TopMm: 21.5,
+        TopMm: 0.0,
         LeftMm: 0.0,
         GapXmm: 0.0,
         GapYmm: 0.0);

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using CybeZa.WPF.Services;
 using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.Printing;
 using CybeZa.WPF.ViewModels;
