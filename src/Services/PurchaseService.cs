@@ -53,7 +53,7 @@ namespace CybeZa.WPF.Services.Data
         internal int RegisterPurchaseInCtx(EczaDbContext ctx, PurchaseRequest req)
         {
             Validate(req.Lines);
-            var mType = GetOrCreateMovementType(ctx, "PURCHASE", "Alış", 1);
+            var mType = GetOrCreateMovementType(ctx, MovementTypeCodes.Purchase, MovementGroups.Purchase, 1);
             var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             decimal Line(PurchaseLine l) => R(l.UnitCost * l.Quantity);
 
