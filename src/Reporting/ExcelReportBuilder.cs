@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ClosedXML.Excel;
-using CybeZa.Core.Helpers;
 
 namespace CybeZa.WPF.Services.Reporting;
 
@@ -32,7 +31,7 @@ public class ExcelReportBuilder
     public IXLWorksheet AddSheet(string name)
     {
         var ws = _workbook.Worksheets.Add(name);
-        var settings = Core.Helpers.SettingsService.Load();
+        var settings = SettingsService.Load();
 
         var titleCell = ws.Cell(1, 1);
         titleCell.Value = settings.StoreName;

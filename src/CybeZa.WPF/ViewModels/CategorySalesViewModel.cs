@@ -79,7 +79,7 @@ public partial class CategorySalesViewModel : ReportPeriodViewModelBase
         var ws = rep.AddSheet("Kategoriler");
         var rows = _categoryRaw.Select(r => new object?[] { r.Category, r.Revenue, r.Profit, r.Quantity });
         var footer = new object?[] { "Toplam", _categoryRaw.Sum(r => r.Revenue), _categoryRaw.Sum(r => r.Profit), _categoryRaw.Sum(r => r.Quantity) };
-        rep.WriteTable(ws, 4, "KATEGORİ BAZINDA SATIŞ", ["Kategori", "Ciro", "Kâr", "Adet"], rows, moneyIdx: [1, 2], footerRow: footer);
+        rep.WriteTable(ws, 4, "KATEGORİ BAZINDA SATIŞ", ["Kategori", "Ciro", "Kâr", "Adet"], rows, moneyColumns: [1, 2], totalRow: footer);
         var saved = ExcelExportHelper.SaveWithDialog(rep, $"kategori-satis-{from}-{to}.xlsx");
         if (saved != null) Info = saved;
     }

@@ -105,22 +105,21 @@ public partial class AccountingViewModel : ReportPeriodViewModelBase
                 "Alış fiyatı girilmemiş satırlar kâr hesabından hariç tutulmuştur." });
 
         var ws1 = builder.AddSheet("Özet");
-        builder.WriteTable(ws1, 4, "ÖZET", new[] { "Kalem", "Değer" }, summaryRows,
-            rightAlignColumns: new[] { 1 });
+        builder.WriteTable(ws1, 4, "ÖZET", new[] { "Kalem", "Değer" }, summaryRows);
 
         var ws2 = builder.AddSheet("Günlük Seri");
         if (ShowProfitData) {
             builder.WriteTable(ws2, 4, "GÜNLÜK CİRO TRENDİ",
                 new[] { "Tarih", "Ciro", "Kâr" },
                 _dailyRaw.Select(r => (object[])[r.Date, r.Revenue, r.Profit]),
-                rightAlignColumns: new[] { 1, 2 },
-                totalsRow: new object[] { "Toplam", _dailyRaw.Sum(r => r.Revenue), _dailyRaw.Sum(r => r.Profit) });
+                moneyColumns: new[] { 1, 2 },
+                totalRow: new object[] { "Toplam", _dailyRaw.Sum(r => r.Revenue), _dailyRaw.Sum(r => r.Profit) });
         } else {
             builder.WriteTable(ws2, 4, "GÜNLÜK CİRO TRENDİ",
                 new[] { "Tarih", "Ciro" },
                 _dailyRaw.Select(r => (object[])[r.Date, r.Revenue]),
-                rightAlignColumns: new[] { 1 },
-                totalsRow: new object[] { "Toplam", _dailyRaw.Sum(r => r.Revenue) });
+                moneyColumns: new[] { 1 },
+                totalRow: new object[] { "Toplam", _dailyRaw.Sum(r => r.Revenue) });
         }
 
         var path = ExcelExportHelper.SaveWithDialog(builder, $"on-muhasebe-{from}-{to}.xlsx");

@@ -107,13 +107,13 @@ public partial class ExpensesViewModel : ReportPeriodViewModelBase
         report.WriteTable(list, 4, "GİDERLER",
             ["Tarih", "Kategori", "Tutar", "Not"],
             Expenses.Select(e => new object[] { e.Date, e.Category, e.Amount, e.Note ?? "—" }),
-            numericColumns: [2], footer: ["Toplam", null, Total, null]);
+            moneyColumns: [2], totalRow: ["Toplam", null, Total, null]);
 
         var cats = report.AddSheet("Kategori Toplamları");
         report.WriteTable(cats, 4, "KATEGORİ TOPLAMLARI",
             ["Kategori", "Tutar"],
             CategoryTotals.Select(c => new object[] { c.Category, c.Total }),
-            numericColumns: [1], footer: ["Toplam", CategoryTotals.Sum(c => c.Total)]);
+            moneyColumns: [1], totalRow: ["Toplam", CategoryTotals.Sum(c => c.Total)]);
 
         var path = ExcelExportHelper.SaveWithDialog(report, $"giderler-{from}-{to}.xlsx");
         if (path is not null) Info = path;

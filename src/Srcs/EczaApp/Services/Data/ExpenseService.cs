@@ -22,7 +22,7 @@ public class ExpenseService
     {
         if (amount <= 0) throw new InvalidOperationException("Tutar sıfır/negatif olamaz.");
         if (string.IsNullOrWhiteSpace(category)) category = "Diğer";
-        if (string.IsNullOrWhiteSpace(date)) date = DateTime.Now.ToString("dd.MM.yyyy");
+        if (string.IsNullOrWhiteSpace(date)) date = DateTime.Now.ToString("yyyy-MM-dd");
         using var ctx = _factory();
         var e = new Expense
         {
@@ -42,7 +42,7 @@ public class ExpenseService
     {
         if (amount <= 0) throw new InvalidOperationException("Tutar sıfır/negatif olamaz.");
         if (string.IsNullOrWhiteSpace(category)) category = "Diğer";
-        if (string.IsNullOrWhiteSpace(date)) date = DateTime.Now.ToString("dd.MM.yyyy");
+        if (string.IsNullOrWhiteSpace(date)) date = DateTime.Now.ToString("yyyy-MM-dd");
         using var ctx = _factory();
         var e = ctx.Expenses.First(x => x.Id == id);
         e.ExpenseDate = date; e.Category = category; e.Amount = (double)amount; e.Note = note;
