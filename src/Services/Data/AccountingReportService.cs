@@ -52,6 +52,7 @@ public class AccountingReportService
         var invoices = db.Invoices
             .Where(i => (i.InvoiceType == AppConstants.InvoiceTypes.Sale
                          || (includeService && (i.InvoiceType == AppConstants.InvoiceTypes.SalesReturn
+                                                || i.InvoiceType == InvoiceTypes.IadeIptal
                                                 || i.InvoiceType == AppConstants.InvoiceTypes.Service)))
                      && i.Status == 1
                      && i.InvoiceDate != null

@@ -1,0 +1,101 @@
+using System.Globalization;
+using ClosedXML.Excel;
+using CybeZa.WPF.Data;
+using CybeZa.WPF.Services;
+using CybeZa.WPF.Services.Data;
+using CybeZa.WPF.Services.Help;
+using CybeZa.WPF.Services.Reporting;
+
+namespace CybeZa.WPF.Tests;
+
+public class ReportsTests
+{
+    private static Func<EczaDbContext> NewDb()
+    {
+        var cs = TestDb.CreateEmpty();
+        DbInitializer.Initialize(cs, seedIfEmpty: false);
+        return () => new EczaDbContext(cs);
+    }
+
+    [Fact]
+    public void TodosAddDoneDeleteAndTheDaysList()
+    {
+        var svc = new TodoService(NewDb());
+        var id = svc.Add("Kargo gönder", "iki koli", "2026-03-05");
+        svc.Add("Vitrin", null, "2026-03-20");
+        svc.Add("Tarihsiz", null, null);
+        Assert.Throws<InvalidOperationException>(() => svc.Add("  "));
+
+        Assert.Equal(["Kargo gönder"], svc.GetForDate("2026-03-05").Select(t => t.Title));
+        Assert.Equal(["2026-03-05", "2026-03-20"], svc.GetDatesWithTasks("2026-03-01", "2026-03-31"));
+        // Geçmiş tarihli bekleyen görev gecikmiştir ve listenin başında durur.
+        Assert.True(svc.GetAll()[0].IsOverdue);
+
+        svc.SetDone(id, true);
+        Assert.Equal(2, svc.GetAll().Count);
+        Assert.Equal(3, svc.GetAll(includeDone: true).Count);
+        Assert.Equal(["2026-03-20"], svc.GetDatesWithTasks("2026-03-01", "2026-03-31"));
+        Assert.True(svc.GetForDate("2026-03-05").Single().IsDone);
+
+        svc.Delete(id);
+        Assert.Empty(svc.GetForDate("2026-03-05"));
+        Assert.Equal(2, svc.GetAll(includeDone: true).Count);
+    }
+
+    [Fact]
+    public void DateRangePresetsAndPill()
+    {
+        var wed = new DateTime(2026, 1, 14);
+        Assert.Equal((new DateTime(2026, 1, 12), wed), DateRangePresets.Hesapla(DateRangePreset.BuHafta, wed));
+        Assert.Equal((new DateTime(2025, 12, 1), new DateTime(2025, 12, 31)), DateRangePresets.Hesapla(DateRangePreset.GecenAy, wed));
+        Assert.Equal((new DateTime(2025, 12, 16), wed), DateRangePresets.Hesapla(DateRangePreset.Son30Gun, wed));
+
+        Assert.Equal(DateRangePreset.BuAy, DateRangePresets.Eslesen(new DateTime(2026, 1, 1), wed, wed));
+        Assert.Equal(DateRangePreset.Dun, DateRangePresets.Eslesen(wed.AddDays(-1), wed.AddDays(-1), wed));
+        Assert.Null(DateRangePresets.Eslesen(new DateTime(2026, 1, 2), wed, wed));
+
+        Assert.Equal("Tümü", DateRangePresets.PillMetni(DateTime.MinValue, DateTime.MaxValue.Date));
+        Assert.Equal("14.01.2026", DateRangePresets.PillMetni(wed, wed));
+        Assert.Equal("1 – 14.01.2026", DateRangePresets.PillMetni(new DateTime(2026, 1, 1), wed));
+    }
+
+    [Fact]
+    public void ExcelExportHasItsSheetsRowsAndTotals()
+    {
+        var b = new ExcelReportBuilder("GİDERLER", "2026-01-01 - 2026-01-31");
+        var ws = b.AddSheet("Giderler");
+        b.WriteTable(ws, 4, "GİDERLER", ["Tarih", "Kategori", "Tutar"],
+            [["2026-01-02", "Kira", 1000m], ["2026-01-03", "Yemek", 85.5m]],
+            moneyColumns: [2], totalRow: ["Toplam", null, 1085.5m]);
+        b.WriteTable(b.AddSheet("Kategori Toplamları"), 4, "KATEGORİ", ["Kategori", "Tutar"], [["Kira", 1000m]]);
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+        b.Save(path);
+
+        using var wb = new XLWorkbook(path);
+        Assert.Equal(["Giderler", "Kategori Toplamları"], wb.Worksheets.Select(w => w.Name));
+        var s = wb.Worksheet("Giderler");
+        Assert.Equal("GİDERLER — 2026-01-01 - 2026-01-31", s.Cell(2, 1).GetString());
+        Assert.Equal("Tutar", s.Cell(5, 3).GetString());
+        Assert.Equal("Kira", s.Cell(6, 2).GetString());
+        Assert.Equal(85.5, s.Cell(7, 3).GetDouble());
+        Assert.Equal("#,##0.00 ₺", s.Cell(7, 3).Style.NumberFormat.Format);
+        Assert.Equal("Toplam", s.Cell(8, 1).GetString());
+        Assert.Equal(1085.5, s.Cell(8, 3).GetDouble());
+        Assert.True(s.Cell(8, 3).Style.Font.Bold);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void ManualSearchFindsATopic()
+    {
+        // ManualViewModel'in süzgeci: başlık ya da gövde, Türkçe küçük harfle.
+        var tr = CultureInfo.GetCultureInfo("tr-TR");
+        List<string> Find(string q) => ManualContent.Sections
+            .Where(s => s.Title.ToLower(tr).Contains(q.ToLower(tr)) || s.Body.ToLower(tr).Contains(q.ToLower(tr)))
+            .Select(s => s.Title).ToList();
+
+        Assert.Contains("Giderler", Find("GİDER"));
+        Assert.Contains("Gün Sonu", Find("kdv"));
+        Assert.Empty(Find("zzqx"));
+    }
+}
