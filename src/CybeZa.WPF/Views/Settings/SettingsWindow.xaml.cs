@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CybeZa.WPF.Views.Settings;
+
+/// <summary>Ayarlar penceresi; <c>section</c> verilirse o başlıklı bölüm seçili açılır.</summary>
+public partial class SettingsWindow : Window
+{
+    private SettingsWindow()
+    {
+        InitializeComponent();
+    }
+
+    public static void Open(string? section = null)
+    {
+        var w = new SettingsWindow();
+        var main = Application.Current?.MainWindow;
+        if (main != null && main.IsLoaded) w.Owner = main;
+        if (section != null)
+            w.Sections.SelectedItem = w.Sections.Items.OfType<TabItem>().FirstOrDefault(t => (string)t.Header == section);
+        w.ShowDialog();
+    }
+}
