@@ -95,7 +95,7 @@ public class ReportsTests
             .Select(s => s.Title).ToList();
 
         Assert.Contains("Giderler", Find("GİDER"));
-        Assert.Contains("Gün Sonu", Find("kdv"));
+        Assert.Contains("Gün Sonu Raporu", Find("kdv"));
         Assert.Empty(Find("zzqx"));
     }
 }

@@ -30,6 +30,8 @@ public partial class ShellViewModel : ObservableObject
     /// ekranını buraya ekler; burada olmayan kimlik <see cref="PlaceholderTabView"/> açar.</summary>
     private static object? CreateScreen(string id) => id switch
     {
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 
