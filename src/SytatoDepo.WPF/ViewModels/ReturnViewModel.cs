@@ -81,7 +81,7 @@ public partial class ReturnViewModel : ObservableObject
             var s = LoadSettings();
             if (s.PrintReturnReceipt)
             {
-                var data = _svc.BuildReturnReceipt(res.ReturnInvoiceId, s, copy: false);
+                var data = _svc.BuildReturnReceipt(res.ReturnInvoiceId, s, isCopy: false);
                 var title = "İade Fişi " + res.ReturnInvoiceNumber;
                 (PrintOverride ?? ((d, t) => ReceiptRouter.Print(d, s.PrinterName, true, t)))(data, title);
             }

@@ -112,7 +112,7 @@ public partial class SaleDetailViewModel : ObservableObject
         string title;
         if (Sale.InvoiceType == "return")
         {
-            data = new ReturnService(() => new EczaDbContext()).BuildReturnReceipt(Sale.Id, _settings, copy: true);
+            data = new ReturnService(() => new EczaDbContext()).BuildReturnReceipt(Sale.Id, _settings, isCopy: true);
             title = "İade Fişi " + Sale.SaleNo;
         }
         else if (Sale.InvoiceType == "return_cancel")
@@ -125,10 +125,10 @@ public partial class SaleDetailViewModel : ObservableObject
         }
         else
         {
-            data = SalesHistoryService.BuildReceipt(Sale, Items.ToList(), _settings, copy: true);
+            data = SalesHistoryService.BuildReceipt(Sale, Items.ToList(), _settings, isCopy: true);
             title = "Fiş " + Sale.SaleNo;
         }
-        Info = ReceiptRouter.Print(data, _settings.PrinterName, copy: true, title) ? "✓ Fiş yazdırıldı" : "✗ Yazdırma başarısız";
+        Info = ReceiptRouter.Print(data, _settings.PrinterName, interactiveFallback: true, title) ? "✓ Fiş yazdırıldı" : "✗ Yazdırma başarısız";
     }
 
     [RelayCommand]

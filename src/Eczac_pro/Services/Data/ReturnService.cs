@@ -168,11 +168,11 @@ public class ReturnService
             return new ReturnableItem(
                 i.Id, i.ProductId, i.ProductName,
                 SoldQty: i.Quantity,
-                ReturnedQty: returnedQty,
-                AvailableQty: i.Quantity - returnedQty,
-                UnitEffectiveDiscount: unitEffDiscount,
-                EffectiveDiscount: effDiscount,
-                TaxRate: (decimal)i.TaxRate);
+                AlreadyReturnedQty: returnedQty,
+                ReturnableQty: i.Quantity - returnedQty,
+                EffectiveUnitPrice: unitEffDiscount,
+                EffectiveLineTotal: effDiscount,
+                VatRate: (decimal)i.TaxRate);
         }).ToList();
     }
 
@@ -422,17 +422,16 @@ public class ReturnService
             StoreName: settings.StoreName,
             StoreAddress: settings.StoreAddress,
             InvoiceNumber: ret.InvoiceNumber ?? Translations.Invoice,
-            InvoiceDate: SalesHistoryService.ToDateOnlyString(ret.InvoiceDate),
-            Items: receiptItems, VatLines: vatLines,
+            DateText: SalesHistoryService.ToDateOnlyString(ret.InvoiceDate),
+            Lines: receiptItems, VatBreakdown: vatLines,
             Total: Round2((decimal)ret.Total),
             PaymentType: paymentType,
-            Discount: 0m, BaseTotal: 0m,
+            Discount: 0m,
             Footer: settings.ReceiptFooter,
-            CashTendered: 0m, Payment2Type: payment2Type, Payment2Amount: payment2Amount,
-            DisplayState: ret.CancelledAt == null ? Translations.ReturnDisplayNormal : Translations.ReturnDisplayCancelled,
-            RefInvoiceNumber: refNumber,
-            CopyBadge: isCopy ? Translations.CopyLabel : null,
-            DocumentTitle: Translations.ReturnSlipTitle);
+            Paid: 0m, Change: 0m, Payment2Type: payment2Type, Payment2Amount: payment2Amount,
+            RefText: refNumber,
+            CopyNote: isCopy ? Translations.CopyLabel : null,
+            DocTitle: Translations.ReturnSlipTitle + (ret.CancelledAt == null ? Translations.ReturnDisplayNormal : Translations.ReturnDisplayCancelled));
     }
 
     // ── cancel ────────────────────────────────────────────────────────────────

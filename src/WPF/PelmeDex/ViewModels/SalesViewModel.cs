@@ -50,7 +50,7 @@ public partial class SalesViewModel : BaseViewModel
     private void LoadPosCatalog()
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        var snapshot = DataAccess.Run(FetchPosCatalog);
+        var snapshot = DbRetry.Run(FetchPosCatalog);
         ApplyPosCatalog(snapshot);
         App.StartupClock.MarkSub("anaekran", "katalog", sw.Elapsed.TotalSeconds);
     }
@@ -69,7 +69,7 @@ public partial class SalesViewModel : BaseViewModel
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            ApplyPosCatalog(await Task.Run(() => DataAccess.Run(FetchPosCatalog)));
+            ApplyPosCatalog(await Task.Run(() => DbRetry.Run(FetchPosCatalog)));
             App.StartupClock.MarkSub("anaekran", "katalog", sw.Elapsed.TotalSeconds);
         }
         catch (Exception ex)
@@ -88,7 +88,7 @@ public partial class SalesViewModel : BaseViewModel
         try
         {
             Categories.Clear();
-            foreach (var c in DataAccess.Run(_products.GetCategories)) Categories.Add(c);
+            foreach (var c in DbRetry.Run(_products.GetCategories)) Categories.Add(c);
         }
         catch (Exception ex)
         {
@@ -151,7 +151,7 @@ public partial class SalesViewModel : BaseViewModel
         SearchQuery = ""; IsSearchOpen = false;
     }
 
-    private void AddQuick(ProductRow r)
+    [RelayCommand] private void AddQuick(ProductRow r)
     {
         var existing = Cart.FirstOrDefault(c => c.Id == r.Id.ToString());
         if (existing is not null) { existing.Qty++; Recalculate(); return; }
@@ -185,7 +185,7 @@ public partial class SalesViewModel : BaseViewModel
     {
         if (string.IsNullOrWhiteSpace(QuickAddName)) { LastSaleInfo = "⚠ Ürün adı zorunlu."; return; }
         if (QuickAddPrice <= 0) { LastSaleInfo = "⚠ Satış fiyatı 0'dan büyük olmalı."; return; }
-        _products.Add(QuickAddName.Trim(), QuickAddBarcode, QuickAddCategory, 0, QuickAddPrice, QuickAddVatRate);
+        _products.Add(QuickAddName.Trim(), QuickAddBarcode, QuickAddCategory, 0, QuickAddPrice, QuickAddVatRate, false, null);
         var added = _products.FindByBarcode(QuickAddBarcode);
         if (added is not null) AddRowToCart(added);
         IsQuickAddOpen = false;
@@ -280,6 +280,7 @@ public partial class SalesViewModel : BaseViewModel
         };
         Recalculate();
         LoadCategoriesLight();
+        BeginLoadPosCatalog();
     }
 
     // Satır miktarı/fiyatı/iskontosu değişince tüm sepet yeniden hesaplanır.

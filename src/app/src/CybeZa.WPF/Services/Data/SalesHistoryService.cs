@@ -21,6 +21,15 @@ public class SalesHistoryService
                           System.Globalization.DateTimeStyles.None,
                           out var d) ? d.ToString(Ui.Day_StampClock) : s ?? Ui.Fn;
 
+    // Cari makbuz tarihi: DateStamp ile aynı biçim.
+    public static string Klas(string? s) => DateStamp(s);
+
+    // Yalnız tarih (fiş başlığı için).
+    public static string ToDateOnlyString(string? s) =>
+        DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
+                          System.Globalization.DateTimeStyles.None,
+                          out var d) ? d.ToString(Ui.Day_DateOnly) : s ?? Ui.Fn;
+
     private static string InvDoc(Invoice d) => d.InvoiceType switch
     {
         AppConfigKeys.InvoiceTypes_i0 => Ui.InvoiceReceipt,
@@ -137,7 +146,9 @@ public class SalesHistoryService
                 d.Payment2Type,
                 (decimal)(d.Payment2Amount ?? 0),
                 d.CancelledAt != null,
-                d.InvoiceType);
+                d.InvoiceType,
+                (decimal)d.Paid,
+                (decimal)d.ChangeAmount);
         }).ToList();
     }
 
@@ -195,15 +206,12 @@ public class SalesHistoryService
 
             sale.Total,
             payment,
-            grossTotal: sale.Total,
-            payment2Amt: 0m,
-            footer: settings.ReceiptFooter,
-            discount: sale.Discount,
-            payment2Type: sale.Payment2Type,
-            payment2Amount: sale.Payment2Amount,
-            customerName: null,
-            customerTaxId: null,
-            receiptTitle: isCopy ? Ui.Copy : null,
-            pharmacyCaption: null);
+            sale.Paid,
+            sale.Change,
+            Footer: settings.ReceiptFooter,
+            Discount: sale.Discount,
+            Payment2Type: sale.Payment2Type,
+            Payment2Amount: sale.Payment2Amount,
+            CopyNote: isCopy ? Ui.Copy : null);
     }
 }
