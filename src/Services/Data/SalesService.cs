@@ -25,14 +25,17 @@ public class SalesService
         if (vadeli && req.CustomerId is null)
             throw new InvalidOperationException("Cari seçilmeden veresiye satış yapılamaz!");
 
-        var t = SalesTotals.Compute(
-            req.Lines.Select(b => new CartLineModel
+        var cart = req.Lines.Select(b => new CartLineModel
             {
                 Id = b.ProductId?.ToString() ?? "0", Name = b.ProductName,
                 UnitPrice = b.UnitPrice, Qty = b.Quantity, VatRate = b.VatRate,
                 DiscountAmount = b.Discount
-            }).ToList(),
-            req.Discount);
+            }).ToList();
+        var t = SalesTotals.Compute(cart, req.Discount);
+        // Satır KDV'si, fatura KDV'si gibi genel indirimin payı düşülmüş tutardan.
+        var eff = DiscountAllocation.EffectiveForItems(
+            cart.Select(c => (decimal.Round(c.LineTotal, 2, MidpointRounding.AwayFromZero), c.LineDiscount)).ToList(), req.Discount);
+        var li = 0;
 
         // 2. ödeme: iki basamağa yuvarlanır; 0'dan büyük, toplamdan küçük ve farklı tipte olmalı.
         decimal p2displayRoot = 0;
@@ -101,7 +104,7 @@ public class SalesService
             // 198: satır indirimi brütü geçemez; satır KDV'si indirim sonrası matrahtan,
             // Total ise brütten (bkz. DiscountAllocation).
             var disc = Math.Clamp(decimal.Round(line.Discount, 2, MidpointRounding.AwayFromZero), 0, lineGross);
-            var lineTax = DiscountAllocation.VatOf(lineGross - disc, line.VatRate);
+            var lineTax = DiscountAllocation.VatOf(eff[li++], line.VatRate);
             var item = new InvoiceItem
             {
                 InvoiceId = invoice.Id,
@@ -142,7 +145,7 @@ public class SalesService
             var newBalance = Math.Round((decimal)c.CurrentBalance + tip1, 2, MidpointRounding.AwayFromZero);
             db.CustomerLedger.Add(new CustomerLedgerEntry
             {
-                CustomerId = c.Id, InvoiceId = invoice.Id, EntryType = "Satis",
+                CustomerId = c.Id, InvoiceId = invoice.Id, EntryType = LedgerEntryType.Debit,
                 Amount = (double)tip1, BalanceAfter = (double)newBalance,
                 Description = req.Payment2Type is not null
                     ? $"Veresiye Satış {invoiceNo} (kalan)" : $"Veresiye Satış {invoiceNo}",

@@ -218,6 +218,7 @@ public class ReturnService
         var returnPaymentType = GetOrCreateReturnMovementType(
             db, Translations.MovementReturnCode, Translations.MovementReturnSupplier, 1);
 
+        db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
         var invDate = nowDt.ToString(Translations.FormatIsoDateTime);
         var returnPrefix = Translations.ReturnInvoiceNumberPrefix + nowDt.ToString(Translations.FormatDatePrefixYmd) + Translations.ReturnInvoiceNumberSeparator;
@@ -460,6 +461,7 @@ public class ReturnService
 
         var returnItems = db.InvoiceItems.Where(i => i.InvoiceId == ret.Id).OrderBy(i => i.Id).ToList();
 
+        db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
         var invDate = nowDt.ToString(Translations.FormatIsoDateTime);
         var cancelPrefix = Translations.ReturnCancelPrefix + nowDt.ToString(Translations.FormatDatePrefixYmd) + Translations.ReturnInvoiceNumberSeparator;

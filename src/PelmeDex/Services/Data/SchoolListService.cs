@@ -58,7 +58,7 @@ public class SchoolListService
         return items.Select(i =>
         {
             products.TryGetValue(i.ProductId, out var p);
-            var price = p is not null ? p.Prices.Where(pr => pr.IsCurrent == 1 && pr.PriceType == "selling").Select(pr => pr.Price).FirstOrDefault() : 0;
+            var price = p is not null ? p.Prices.Where(pr => pr.IsCurrent == 1 && pr.PriceType == PriceTypes.Sales).Select(pr => pr.Price).FirstOrDefault() : 0;
             var isService = p?.IsService == 1;
             var inStock = p is not null && p.IsActive == 1 && (isService || p.Quantity >= i.Quantity);
             return new SchoolListItemRow(

@@ -1,7 +1,5 @@
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Services;
-using CybeZa.WPF.Services.Business;
-using CybeZa.WPF.Writers;
 using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Services.Data;
