@@ -52,7 +52,7 @@ public class UpdateSourceTester
         }
         catch (Exception ex)
         {
-            return (false, null, Describe(ex));
+            return (false, null, RootMessage(ex));
         }
     }
 
@@ -97,7 +97,7 @@ public class UpdateSourceTester
     }
 
     /// <summary>İstisnayı kullanıcıya gösterilecek kısa bir metne çevirir.</summary>
-    internal static string Describe(Exception ex)
+    internal static string RootMessage(Exception ex)
     {
         for (Exception? e = ex; e is not null; e = e.InnerException)
         {

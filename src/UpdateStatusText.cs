@@ -1,5 +1,8 @@
 namespace CybeZa.WPF.Services;
 
+/// <summary>Güncelleme akışının fazı; Idle: henüz denetlenmedi.</summary>
+public enum UpdatePhase { Idle, Checking, UpToDate, Downloading, ReadyToApply, Failed, Disabled, NewerOnServer }
+
 /// <summary>
 /// Güncelleme fazına göre kullanıcıya gösterilecek durum metnini üretir.
 /// </summary>

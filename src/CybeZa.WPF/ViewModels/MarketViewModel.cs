@@ -98,7 +98,7 @@ public partial class MarketViewModel : BaseViewModel
         try
         {
             var r = await _sync.RemoveFromMarketAsync(SelectedShowcase.ProductId);
-            Info = r.Status == MarketPushStatus.Ok ? "✓ Vitrinden kaldırıldı" : "✗ " + r.Error;
+            Info = r.Status == MarketSyncStatus.Ok ? "✓ Vitrinden kaldırıldı" : "✗ " + r.Error;
             Refresh();
         }
         finally { IsBusy = false; }

@@ -92,10 +92,10 @@ internal sealed class FleetPulseService
                 || existingKey.Length == 0)
             {
                 var regReq = new FleetRegisterReq(
-                    StoreName: string.IsNullOrWhiteSpace(settings.StoreName) ? "DraleNia" : settings.StoreName,
+                    BusinessName: string.IsNullOrWhiteSpace(settings.StoreName) ? "DraleNia" : settings.StoreName,
                     MachineHash: CrashReporter.MachineHash(Environment.MachineName, Environment.UserName),
                     AppVersion: UpdateService.CurrentVersion,
-                    OsInfo: OsDescription(),
+                    OsVersion: OsDescription(),
                     Sector: string.IsNullOrWhiteSpace(settings.Sector) ? null : settings.Sector);
 
                 var (regOk, regResp, regInfo) = await FleetApiClient
@@ -211,22 +211,22 @@ internal sealed class FleetPulseService
 
         var inputs = new FleetHeartbeatBuildInputs(
             AppVersion: UpdateService.CurrentVersion,
-            OsInfo: OsDescription(),
-            WorkMode: workMode,
-            TerminalCountNow: CountTerminals(settings.WorkMode),
+            OsVersion: OsDescription(),
+            Role: workMode,
+            TerminalsConnected: CountTerminals(settings.WorkMode),
             ShopId: ResolveShopId(),
             LastBackupAt: lastBackupAt,
-            LastBackupSizeBytes: lastBackupSizeBytes,
-            LastBackupSizeParsedFromName: lastBackupSizeParsed,
+            LastBackupBytes: lastBackupSizeBytes,
+            LastBackupOk: lastBackupSizeParsed,
             Today: today,
-            TodaySalesCount: TodaySalesCount(today),
+            SalesCount: TodaySalesCount(today),
             StartupMs: StartupMs(),
             CrashQueueDepth: CrashQueueDepth(),
             AdImpressionsJson: settings.AdImpressionsJson,
             AnnouncementDismissedJson: settings.AnnouncementDismissedJson,
             Sector: string.IsNullOrWhiteSpace(settings.Sector) ? null : settings.Sector,
-            StoreName: string.IsNullOrWhiteSpace(settings.StoreName) ? "DraleNia" : settings.StoreName,
-            HostName: Environment.MachineName);
+            BusinessName: string.IsNullOrWhiteSpace(settings.StoreName) ? "DraleNia" : settings.StoreName,
+            MachineName: Environment.MachineName);
 
         return FleetHeartbeatBuilder.Build(inputs);
     }
@@ -335,7 +335,7 @@ internal sealed class FleetPulseService
     {
         try
         {
-            if (Services.Data.MobileCredentialStore.TryLoad(DbConfig.AppDataDir, out var sid, out _)
+            if (MobileCredentialStore.TryLoad(DbConfig.AppDataDir, out var sid, out _)
                 && Guid.TryParse(sid, out var gid))
                 return gid;
         }

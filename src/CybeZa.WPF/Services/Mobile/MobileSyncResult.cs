@@ -3,4 +3,6 @@ namespace CybeZa.WPF.Services.Mobile;
 public record MobileSyncResult(
     MobileSyncStatus Status,
     int PushedDays,
-    string? Error);
+    string? Error = null);
+
+public enum MobileSyncStatus { Ok, Failed, NotConfigured, SkippedClientMode }

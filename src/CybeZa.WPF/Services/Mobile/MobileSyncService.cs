@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Data.Entities;
 using CybeZa.WPF.Services.Data;
-using KirtasiyePlus.MobileDtos;
 
 namespace CybeZa.WPF.Services.Mobile;
 

@@ -28,4 +28,6 @@ internal record FleetAdImpressionEntry(
     [property: JsonPropertyName("clk")] int Clk,
     [property: JsonPropertyName("date")] string Date);
 
-internal record FleetPulseResult(FleetPulseStatus Status, string? Error);
+internal record FleetPulseResult(FleetPulseStatus Status, string? Error = null);
+
+internal enum FleetPulseStatus { Ok, Failed, NotConfigured, SkippedClientMode }

@@ -95,13 +95,13 @@ public class MarketSyncService
             return new MarketPushResult(MarketSyncStatus.Ok, 0, skippedService);
 
         var lines = toPush.Select(p => new MarketPushLine(
-            ExternalId: p.Id.ToString(),
+            Sku: p.Id.ToString(),
             Barcode: p.Barcode,
             Name: p.Name,
             Category: p.Category,
             Price: GetCurrentPrice(p),
             Stock: p.Quantity,
-            IsOtc: true)).ToList();
+            Active: true)).ToList();
 
         var (ok, count, error) = await api.PushProductsAsync(lines);
         if (!ok)

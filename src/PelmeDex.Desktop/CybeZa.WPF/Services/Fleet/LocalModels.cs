@@ -4,23 +4,6 @@ using System.Text.Json;
 
 namespace CybeZa.WPF.Services.Fleet;
 
-/// <summary>POST /api/version/heartbeat request body.</summary>
-internal record FleetHeartbeatReq(
-    string AppVersion,
-    string? OsVersion,
-    string? Role,
-    int TerminalsConnected,
-    string? ShopId,
-    string? LastBackupAt,
-    long? LastBackupBytes,
-    bool? LastBackupOk,
-    FleetHeartbeatCounters? Counters,
-    List<FleetAdEvent>? AdEvents,
-    List<long>? DismissedAnnouncementIds,
-    string? Sector,
-    string? BusinessName = null,
-    string? MachineName = null);
-
 /// <summary>POST /api/version/heartbeat response body.</summary>
 internal record FleetHeartbeatResp(
     string LicenseState,
