@@ -6,6 +6,8 @@ namespace System.Windows
     public class Window { public bool IsVisible { get; set; } }
     public class Application
     {
+        public static Application? Current => null; // UpdateCoordinator: testlerde arayüz iş parçacığı yok
+        public Threading.Dispatcher Dispatcher { get; } = new();
         public event Action<object, Threading.DispatcherUnhandledExceptionEventArgs>? DispatcherUnhandledException;
         public System.Collections.Generic.List<Window> Windows { get; } = new();
         public void Shutdown(int exitCode = 0) => DispatcherUnhandledException = null;
@@ -21,6 +23,7 @@ namespace System.Windows
 }
 namespace System.Windows.Threading
 {
+    public class Dispatcher { public bool CheckAccess() => true; public void Invoke(Action a) => a(); }
     public class DispatcherUnhandledExceptionEventArgs : EventArgs
     {
         public Exception Exception { get; init; } = new();
