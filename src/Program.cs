@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using CybeZa.WPF.Services;
 using Velopack;
 
 namespace CybeZa.WPF;

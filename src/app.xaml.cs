@@ -88,7 +88,17 @@ public partial class App : Application
             && !settings.MigrationDismissed
             && File.Exists(dbPath);
 
-        DbInitializer.Initialize(connection, !migrationCandidate, false);
+        // Bağlantı koparsa (ör. terminalde ana kasa kapandı): Tekrar Dene / Ayarlar / Çıkış.
+        while (true)
+        {
+            try { DbInitializer.Initialize(connection, !migrationCandidate, false); break; }
+            catch (Exception ex) when (ex is Npgsql.NpgsqlException or TimeoutException)
+            {
+                var choice = ConnectionErrorWindow.Show("Veritabanına bağlanılamadı:\n" + ex.Message);
+                if (choice == ConnectionErrorWindow.Choice.Exit) { Shutdown(); return; }
+                if (choice == ConnectionErrorWindow.Choice.Settings) Views.Settings.SettingsWindow.Open(null);
+            }
+        }
         StartupClock.Mark("sema");
 
         if (migrationCandidate)

@@ -148,7 +148,7 @@ public sealed class StartupTimer
 			{
 				return;
 			}
-			string text = CrashReporter.BuildPayloadJson(UpdateService.CurrentVersion, CrashReporter.MachineHash(Environment.MachineName, Environment.UserName), CrashReporter.A(), tm.adg.TP(), summary, null, DateTime.Now);
+			string text = CrashReporter.BuildPayloadJson(UpdateService.CurrentVersion, CrashReporter.MachineHash(Environment.MachineName, Environment.UserName), CrashReporter.CurrentWorkMode(), tm.adg.TP(), summary, null, DateTime.Now);
 			if (!await current.TrySendAsync(text).ConfigureAwait(continueOnCapturedContext: false))
 			{
 				current.Enqueue(text);

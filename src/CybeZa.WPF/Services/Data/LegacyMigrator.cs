@@ -14,11 +14,11 @@ public static class LegacyMigrator
     /// <summary>Taşınacak tablolar — yeni PostgreSQL şemasındaki adlarla aynı.</summary>
     private static readonly string[] AllTables =
     [
-        "sub_users", "companies", "persons", "products",
-        "sales", "sale_items",
-        "transactions",
-        "session_events", "stock_counts", "stock_count_items",
-        "purchase_orders"
+        "companies", "categories", "products", "product_prices", "product_barcodes",
+        "customers", "invoices", "invoice_items",
+        "movement_types", "stock_movements", "customer_ledger",
+        "purchase_invoices", "purchase_items", "expenses", "needs_list", "todo_tasks",
+        "school_lists", "school_list_items"
     ];
 
     public static MigrationPreview Analyze(string sqlitePath)
@@ -31,10 +31,10 @@ public static class LegacyMigrator
             tables.Add(new MigrationTableCount(t, CountRows(sqlite, t)));
 
         var saleCount = 0L;
-        if (TableExists(sqlite, "sales"))
+        if (TableExists(sqlite, "invoices"))
         {
             using var cmd = sqlite.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM sales";
+            cmd.CommandText = "SELECT COUNT(*) FROM invoices";
             saleCount = Convert.ToInt64(cmd.ExecuteScalar());
         }
         return new MigrationPreview { Tables = tables, SaleCount = saleCount };
@@ -71,17 +71,29 @@ public static class LegacyMigrator
             refreshFk.ExecuteNonQuery();
 
             var counts = new List<MigrationTableCount>();
+            var failed = new List<string>();
+            // Her tablo kendi kayıt noktasında: biri hata verirse yalnız o geri alınır, diğerleri kalır.
             foreach (var table in AllTables)
-                counts.Add(new MigrationTableCount(table, CopyTable(sqlite, pg, tx, table, "")));
-
-            // Kopyalanan id'lerden sonra sekanslar en büyük id'den devam etsin.
-            foreach (var table in AllTables)
-                ResetIdentity(pg, tx, table);
+            {
+                tx.Save("t");
+                try
+                {
+                    counts.Add(new MigrationTableCount(table, CopyTable(sqlite, pg, tx, table, "")));
+                    // Kopyalanan id'lerden sonra sekanslar en büyük id'den devam etsin.
+                    ResetIdentity(pg, tx, table);
+                    tx.Release("t");
+                }
+                catch (Exception ex) when (ex is PostgresException or FormatException or InvalidCastException or OverflowException)
+                {
+                    tx.Rollback("t");
+                    failed.Add(table + " (" + ex.Message + ")");
+                }
+            }
             CopyTable(sqlite, pg, tx, "warehouses", " ON CONFLICT DO NOTHING");
             ResetIdentity(pg, tx, "warehouses");
 
             tx.Commit();
-            return new MigrationResult { Migrated = counts };
+            return new MigrationResult { Migrated = counts, Failed = failed };
         }
         catch
         {
@@ -131,10 +143,9 @@ public static class LegacyMigrator
 
     private static bool TableExists(NpgsqlConnection conn, NpgsqlTransaction tx, string table)
     {
-        using var cmd = new NpgsqlCommand("SELECT to_regclass(@t)", conn, tx);
+        using var cmd = new NpgsqlCommand("SELECT to_regclass(@t) IS NOT NULL", conn, tx);
         cmd.Parameters.AddWithValue("@t", table);
-        var result = cmd.ExecuteScalar();
-        return result != null && result is not DBNull;
+        return cmd.ExecuteScalar() is true;
     }
 
     /// <summary>Verilen transaction üzerinden tablonun PG kolon tiplerini döndürür.</summary>
@@ -236,16 +247,11 @@ public static class LegacyMigrator
     private static void ResetIdentity(NpgsqlConnection pg, NpgsqlTransaction tx, string table)
     {
         // id sekansını tablodaki en büyük id'nin ardına taşır; sekansı olmayan tablolar yok sayılır.
-        try
-        {
-            using var cmd = new NpgsqlCommand(
-                $"SELECT setval(pg_get_serial_sequence('\"{table}\"', 'id'), COALESCE((SELECT MAX(id) FROM \"{table}\"), 0) + 1, false) WHERE pg_get_serial_sequence('\"{table}\"', 'id') IS NOT NULL",
-                pg, tx);
-            cmd.ExecuteNonQuery();
-        }
-        catch (PostgresException)
-        {
-        }
+        if (!TableExists(pg, tx, table)) return;
+        using var cmd = new NpgsqlCommand(
+            $"SELECT setval(pg_get_serial_sequence('\"{table}\"', 'id'), COALESCE((SELECT MAX(id) FROM \"{table}\"), 0) + 1, false) WHERE pg_get_serial_sequence('\"{table}\"', 'id') IS NOT NULL",
+            pg, tx);
+        cmd.ExecuteNonQuery();
     }
 
 }

@@ -62,6 +62,10 @@ public partial class MigrationWindow : Window
             var result = await System.Threading.Tasks.Task.Run(() =>
                 LegacyMigrator.Migrate(_sqlitePath, _connectionString));
 
+            if (result.Failed.Count > 0)
+                throw new InvalidOperationException(
+                    $"{result.TotalRows} kayıt aktarıldı ama şu tablolar aktarılamadı: " + string.Join(", ", result.Failed));
+
             RenameMigratedFile();
 
             ProgressText.Text = $"✓ Taşındı — {result.TotalRows} kayıt aktarıldı.";

@@ -96,7 +96,7 @@ public static class PgRuntimeDeployer
             Directory.Delete(target, true);
         Directory.CreateDirectory(target);
 
-        string[] subDirs = { "bin", "help", "share" };
+        string[] subDirs = { "bin", "lib", "help", "share" };
         foreach (var sub in subDirs)
         {
             string src = Path.Combine(ownerDir, sub);
@@ -104,7 +104,7 @@ public static class PgRuntimeDeployer
                 CopyDirectory(src, Path.Combine(target, sub));
         }
 
-        string[] rootFiles = { "lib", "postgresql.conf.sample" };
+        string[] rootFiles = { "postgresql.conf.sample" };
         foreach (var rf in rootFiles)
         {
             string src = Path.Combine(ownerDir, rf);

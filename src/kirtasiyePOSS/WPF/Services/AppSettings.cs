@@ -35,7 +35,7 @@ public class AppSettings
     public string EulaAcceptedVersion { get; set; } = "";
     public string LastRunVersion { get; set; } = "";
     public bool MigrationDismissed { get; set; }   // banner dismissed
-    public string WorkMode { get; set; } = "Server";      // Server | Client
+    public string WorkMode { get; set; } = "Standalone";  // Standalone | Host | Client
     public string ClientHostAddress { get; set; } = "";
 
     /// <summary>User declined the PG setup offer — stop asking on every launch.</summary>
