@@ -30,6 +30,11 @@ public partial class ShellViewModel : ObservableObject
     /// ekranını buraya ekler; burada olmayan kimlik <see cref="PlaceholderTabView"/> açar.</summary>
     private static object? CreateScreen(string id) => id switch
     {
+        "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
+        "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
+        "efatura" => new Views.Purchasing.EFaturaImportView(),
+        "market" => new Views.Market.MarketView(),
+        "lists" => new Views.Sales.SchoolListsView(),
         _ => null,
     };
 
