@@ -23,6 +23,7 @@ public class AppSettings
     public string UpdateUrl { get; set; } = "";          // Velopack feed; "" = bundled default
     public string MarketUrl { get; set; } = "";          // External catalog feed; "" = bundled default
     public string MarketApiKey { get; set; } = "";
+    public const string DateFormat = "yyyy-MM-dd HH:mm:ss";   // market_products.pushed_at
     // Mobile cloud sync
     public bool MobileSyncEnabled { get; set; }
     public string MobileSyncUrl { get; set; } = "";
@@ -35,7 +36,7 @@ public class AppSettings
     public string EulaAcceptedVersion { get; set; } = "";
     public string LastRunVersion { get; set; } = "";
     public bool MigrationDismissed { get; set; }   // banner dismissed
-    public string WorkMode { get; set; } = "Server";      // Server | Client
+    public string WorkMode { get; set; } = "Standalone";  // Standalone | Host | Client
     public string ClientHostAddress { get; set; } = "";
 
     /// <summary>User declined the PG setup offer — stop asking on every launch.</summary>
