@@ -179,9 +179,9 @@ public class SalesTests
         Assert.Contains(rows, r => r.StartsWith("Ara Toplam") && r.EndsWith("77,50 TL"));
         Assert.Contains(rows, r => r.StartsWith("İndirim") && r.EndsWith("-7,50 TL"));
         Assert.Contains(rows, r => r.StartsWith("TOPLAM") && r.EndsWith("70,00 TL"));
-        // 37,50 ve 40 brüt, 7,50 indirim oranla paylaşılır: 34,07 (%20) ve 35,93 (%10).
-        Assert.Contains(rows, r => r.StartsWith("KDV %10") && r.EndsWith("3,27 TL"));
-        Assert.Contains(rows, r => r.StartsWith("KDV %20") && r.EndsWith("5,68 TL"));
+        // 37,50 ve 40 brüt; 7,50 indirim oranla paylaşılır: 33,87 (%20) ve 36,13 (%10).
+        Assert.Contains(rows, r => r.StartsWith("KDV %10") && r.EndsWith("3,28 TL"));
+        Assert.Contains(rows, r => r.StartsWith("KDV %20") && r.EndsWith("5,65 TL"));
         Assert.Contains(rows, r => r.StartsWith("Alınan") && r.EndsWith("100,00 TL"));
         Assert.Contains(rows, r => r.StartsWith("Para Üstü") && r.EndsWith("30,00 TL"));
         Assert.Equal("yetmiş TL", MoneyText.Yaziyla(res.Total));
