@@ -30,6 +30,7 @@ public partial class ShellViewModel : ObservableObject
     /// ekranını buraya ekler; burada olmayan kimlik <see cref="PlaceholderTabView"/> açar.</summary>
     private static object? CreateScreen(string id) => id switch
     {
+        "market" => new Views.Market.MarketView(),
         _ => null,
     };
 

@@ -232,6 +232,7 @@ public sealed class CrashReporter
                 client.DefaultRequestHeaders.Add("X-License-Key", k);
                 client.DefaultRequestHeaders.Add("X-Device-Id", m);
             }
+            if (SettingsService.Load().CrashReportUrl.Trim() is { Length: > 0 } configured) targetUrl = configured;
             using var r = await client.PostAsync(targetUrl, content).ConfigureAwait(false);
             return r.IsSuccessStatusCode;
         }

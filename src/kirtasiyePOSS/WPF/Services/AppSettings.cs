@@ -38,6 +38,7 @@ public class AppSettings
     public bool MigrationDismissed { get; set; }   // banner dismissed
     public string WorkMode { get; set; } = "Server";      // Server | Client
     public string ClientHostAddress { get; set; } = "";
+    public string CrashReportUrl { get; set; } = "";   // crash upload; "" = built-in endpoints
 
     /// <summary>User declined the PG setup offer — stop asking on every launch.</summary>
     public bool PgServiceOfferDismissed { get; set; }
