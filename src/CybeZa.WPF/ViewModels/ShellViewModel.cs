@@ -32,6 +32,7 @@ public partial class ShellViewModel : ObservableObject
     {
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "market" => new Views.Market.MarketView(),
         _ => null,
     };
 
