@@ -33,6 +33,7 @@ public partial class ShellViewModel : ObservableObject
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
         "market" => new Views.Market.MarketView(),
+        "lists" => new Views.Sales.SchoolListsView(),
         _ => null,
     };
 
