@@ -1,6 +1,7 @@
 using System.Globalization;
 using ClosedXML.Excel;
 using CybeZa.WPF.Data;
+using CybeZa.WPF.Data.Entities;
 using CybeZa.WPF.Services;
 using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.Help;
@@ -15,6 +16,87 @@ public class ReportsTests
         var cs = TestDb.CreateEmpty();
         DbInitializer.Initialize(cs, seedIfEmpty: false);
         return () => new EczaDbContext(cs);
+    }
+
+    // Bugün: nakit satış (2×A + 1×B = 70), kartlı satış (3×A = 30), nakit satıştan 1×A iadesi,
+    // kartlı satıştan 1×A iadesi ve iptali, 40 TL veresiye tahsilatı, 15 TL gider.
+    // A: Kırtasiye, alış 6, satış 10, KDV %20; B: Oyuncak, alış 20, satış 50, KDV %10.
+    private static Func<EczaDbContext> DayOfTrade()
+    {
+        var db = NewDb();
+        Product a, b;
+        using (var ctx = db())
+        {
+            a = new Product { Name = "Defter", Category = "Kırtasiye", Quantity = 10, VatRate = 20 };
+            b = new Product { Name = "Top", Category = "Oyuncak", Quantity = 10, VatRate = 10 };
+            ctx.Products.AddRange(a, b);
+            ctx.SaveChanges();
+            ctx.Set<ProductPrice>().AddRange(
+                new ProductPrice { ProductId = a.Id, PriceType = PriceTypes.Purchase, Price = 6 },
+                new ProductPrice { ProductId = b.Id, PriceType = PriceTypes.Purchase, Price = 20 });
+            var c = new Customer { Name = "Ayşe" };
+            ctx.Customers.Add(c);
+            ctx.SaveChanges();
+            ctx.CustomerLedger.Add(new CustomerLedgerEntry { CustomerId = c.Id, EntryType = LedgerEntryType.Credit, Amount = 40,
+                CreatedAt = DateTime.Now.ToString(DateFormats.AppDateTime) });
+            ctx.SaveChanges();
+        }
+        var sales = new SalesService(db);
+        SaleLine L(Product p, int q, decimal price) => new(p.Id, p.Name, "", q, price, (decimal)p.VatRate, false);
+        var cash = sales.CompleteSale(new SaleRequest([L(a, 2, 10m), L(b, 1, 50m)], 70m, "Nakit", null, null!));
+        var card = sales.CompleteSale(new SaleRequest([L(a, 3, 10m)], 30m, "Kredi Karti", null, null!));
+        var returns = new ReturnService(db);
+        ReturnResult ReturnOneA(int saleId) => returns.RegisterReturn(new ReturnRequest(saleId,
+            [new ReturnLine(returns.GetReturnableItems(saleId).Single(i => i.ProductId == a.Id).InvoiceItemId, 1)], null));
+        ReturnOneA(cash.InvoiceId);
+        returns.CancelReturn(ReturnOneA(card.InvoiceId).ReturnInvoiceId);
+        new ExpenseService(db).Add(DateTime.Today.ToString("yyyy-MM-dd"), "Yemek", 15m, null);
+        return db;
+    }
+
+    [Fact]
+    public void CancelledReturnIsNettedOutInAccountingAndCategoryReports()
+    {
+        var db = DayOfTrade();
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var acc = new AccountingReportService(db);
+
+        var sum = acc.GetSummary(today, today);
+        Assert.Equal(2, sum.SaleCount);
+        Assert.Equal(90m, sum.Revenue);
+        Assert.Equal(44m, sum.KnownCost);
+        Assert.Equal(46m, sum.GrossProfit);
+        Assert.Equal(15m, sum.ExpenseTotal);
+        Assert.Equal(31m, sum.NetProfit);
+        Assert.Equal(0, sum.ItemsWithUnknownCost);
+
+        var cats = acc.GetCategoryBreakdown(today, today);
+        Assert.Equal([("Oyuncak", 50m, 30m, 1), ("Kırtasiye", 40m, 16m, 5)],
+            cats.Select(c => (c.Category, c.Revenue, c.Profit, c.Quantity)));
+        Assert.Equal((90m, 46m), acc.GetDailySeries(today, today).Select(p => (p.Revenue, p.Profit)).Single());
+    }
+
+    [Fact]
+    public void ExpensesAddPeriodTotalAndDelete()
+    {
+        var svc = new ExpenseService(NewDb());
+        var rent = svc.Add("2026-02-01", "Kira", 1000m, null);
+        svc.Add("2026-02-10", "Yemek", 85.5m, "öğle");
+        svc.Add("2026-02-11", "Yemek", 14.5m, null);
+        svc.Add("2026-03-01", "Kira", 1000m, null);
+        Assert.Throws<InvalidOperationException>(() => svc.Add("2026-02-12", "Yemek", 0m, null));
+
+        Assert.Equal(1100m, svc.GetTotal("2026-02-01", "2026-02-28"));
+        Assert.Equal(["2026-02-11", "2026-02-10", "2026-02-01"], svc.GetForPeriod("2026-02-01", "2026-02-28").Select(e => e.Date));
+        Assert.Equal([("Kira", 1000m), ("Yemek", 100m)], svc.GetCategoryTotals("2026-02-01", "2026-02-28"));
+
+        svc.Delete(rent);
+        Assert.Equal(100m, svc.GetTotal("2026-02-01", "2026-02-28"));
+
+        // Tarihsiz gider bugüne, karşılaştırılan "yyyy-MM-dd" biçiminde yazılır.
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        svc.Add("", "", 5m, null);
+        Assert.Equal("Diğer", svc.GetForPeriod(today, today).Single().Category);
     }
 
     [Fact]
