@@ -127,13 +127,15 @@ internal sealed class FleetPulseService
             {
                 if (s.AdConsent && s.AdsEnabled)
                 {
+                    // Pano kartları da yerel görsel ister: cevaptaki tüm reklamların görseli iner.
+                    var cache = new AdCache(Path.Combine(_appDataDir, "ads"), _adCacheHandler);
+                    await cache.EnsureCachedAsync(resp.Ads ?? new List<FleetAd>());
+                    ViewModels.HomeViewModel.RefreshAdsBridge?.Invoke();
                     var secilen = TazeReklamKarari.Gosterilecek(
                         resp.Ads ?? new List<FleetAd>(), AdWindow.OturumdaGosterilen, s.AdImpressionsJson,
                         DateOnly.FromDateTime(DateTime.Now));
                     if (secilen is not null)
                     {
-                        var cache = new AdCache(Path.Combine(_appDataDir, "ads"), _adCacheHandler);
-                        await cache.EnsureCachedAsync(new[] { secilen });
                         var yol = cache.YerelYol(secilen);
                         if (yol is not null)
                         {
