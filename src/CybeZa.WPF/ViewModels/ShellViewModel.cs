@@ -31,6 +31,8 @@ public partial class ShellViewModel : ObservableObject
     private static object? CreateScreen(string id) => id switch
     {
         "market" => new Views.Market.MarketView(),
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 

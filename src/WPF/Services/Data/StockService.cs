@@ -31,7 +31,7 @@ public class StockService
                      double sell = CurrentPrice(p, PriceTypes.Sales);
                      string status = p.Quantity <= 0 ? "Tukendi"
                                    : p.Quantity <= p.MinStock ? "Az"
-                                   : "Stokta";
+                                   : "Normal";
                      return new StockRow(p.Id, p.Name, p.Barcode, p.Category, p.ShelfLocation,
                                          p.Quantity, p.MinStock, (decimal)buy, (decimal)sell,
                                          (decimal)(buy * p.Quantity), status,
