@@ -5,7 +5,7 @@ using Velopack;
 
 namespace CybeZa.WPF;
 
-public static class Program
+public static partial class Program
 {
     private static Mutex? _singleInstanceMutex;
 

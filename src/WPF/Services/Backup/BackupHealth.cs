@@ -1,5 +1,8 @@
 namespace CybeZa.WPF.Services.Backup;
 
+/// <summary>Yedek durumu; Ok (varsayılan) uyarı yok demektir.</summary>
+public enum BackupHealthLevel { Ok, Never, Stale, Failed }
+
 public record BackupHealthStatus(BackupHealthLevel Level, string? Message);
 
 public static class BackupHealth
@@ -13,7 +16,7 @@ public static class BackupHealth
         if (!string.IsNullOrWhiteSpace(lastBackupError))
             return new(BackupHealthLevel.Failed, Strings.Son_yedekleme_basarisiz + lastBackupError.Trim() + Strings.Ana_Bilgisayar_sekmesindeki_Hesapla_butonuyla_surucu);
 
-        if (!DateTime.TryParseExact(lastBackupDate, "yyyy-MM-dd HH:mm:ss",
+        if (!DateTime.TryParseExact(lastBackupDate, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var last))
             return new(BackupHealthLevel.Never, Strings.Henuz_surucu_yedegi_alinmamis);

@@ -45,6 +45,17 @@ public static class BackupService
             System.Globalization.DateTimeStyles.None, out stamp);
     }
 
+    /// <summary>Ayarlar ekranının yedek listesi için dosya adındaki zaman damgası.</summary>
+    public static bool TryParseStamp(string fileName, out DateTime stamp) => TryParseFileName(fileName, out stamp);
+
+    /// <summary>Dosya adındaki (yerel saat) damganın UTC karşılığı.</summary>
+    public static bool TryTimestampUtcFromZipName(string path, out DateTime utc)
+    {
+        bool ok = TryParseFileName(path, out var stamp);
+        utc = ok ? DateTime.SpecifyKind(stamp, DateTimeKind.Local).ToUniversalTime() : default;
+        return ok;
+    }
+
     /// <summary>
     /// Yedek dosyaları arasından en yeni N tanesini tutar, fazlasını silinecekler listesi olarak döner.
     /// </summary>

@@ -41,6 +41,7 @@ public class AppSettings
 
     /// <summary>User declined the PG setup offer — stop asking on every launch.</summary>
     public bool PgServiceOfferDismissed { get; set; }
+    public const string BackupSubFolder = "Backups";   // %AppData%\PelmeDex\Backups
     public string BackupFolder { get; set; } = "";          // "" = %LocalAppData%\EczaPlus\Backups
     public string SecondaryBackupFolder { get; set; } = ""; // "" = off
     public string LastBackupDate { get; set; } = "";
