@@ -32,6 +32,11 @@ public partial class ShellViewModel : ObservableObject
     {
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
+        "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
+        "efatura" => new Views.Purchasing.EFaturaImportView(),
+        "market" => new Views.Market.MarketView(),
+        "lists" => new Views.Sales.SchoolListsView(),
         _ => null,
     };
 
