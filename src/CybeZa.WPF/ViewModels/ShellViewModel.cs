@@ -37,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         "lists" => new Views.Sales.SchoolListsView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "users" => new Views.Users.UsersView(),
         _ => null,
     };
 
