@@ -35,6 +35,7 @@ public partial class ShellViewModel : ObservableObject
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
+        "dailyreport" => new Views.Reports.DailyReportView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
         _ => null,
