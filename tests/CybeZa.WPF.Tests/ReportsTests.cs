@@ -55,6 +55,25 @@ public class ReportsTests
     }
 
     [Fact]
+    public void DailyClosingOfADayWithSalesReturnsCollectionAndExpense()
+    {
+        var db = DayOfTrade();
+        var r = new DailyReportService(db).Get(DateTime.Today.ToString("yyyy-MM-dd"));
+
+        Assert.Equal(2, r.SaleCount);
+        Assert.Equal(100m, r.Total);
+        Assert.Equal(-10m, r.Returns);
+        Assert.Equal(40m, r.Collections);
+        // Nakit iade nakitten düşer; iptal edilen iade geri eklenir.
+        Assert.Equal([("Nakit", 60m), ("Kredi Karti", 30m)], r.ByPayment.Select(p => (p.PaymentType, p.Amount)));
+        Assert.Equal([(10m, 50m, 4.55m), (20m, 40m, 6.66m)], r.ByVat.Select(v => (v.Rate, v.Gross, v.Vat)));
+        Assert.Equal(11.21m, r.VatTotal);
+        // Ön muhasebe ve kategori raporu aynı günün net cirosunu verir.
+        Assert.Equal(r.Total + r.Returns, new AccountingReportService(db).GetSummary(r.Date, r.Date).Revenue);
+        Assert.Equal(r.Total + r.Returns, new AccountingReportService(db).GetCategoryBreakdown(r.Date, r.Date).Sum(c => c.Revenue));
+    }
+
+    [Fact]
     public void CancelledReturnIsNettedOutInAccountingAndCategoryReports()
     {
         var db = DayOfTrade();
