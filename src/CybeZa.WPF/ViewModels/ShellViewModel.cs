@@ -35,6 +35,8 @@ public partial class ShellViewModel : ObservableObject
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 
