@@ -38,9 +38,11 @@ public class AppSettings
     public bool MigrationDismissed { get; set; }   // banner dismissed
     public string WorkMode { get; set; } = "Standalone";  // Standalone | Host | Client
     public string ClientHostAddress { get; set; } = "";
+    public string CrashReportUrl { get; set; } = "";   // crash upload; "" = built-in endpoints
 
     /// <summary>User declined the PG setup offer — stop asking on every launch.</summary>
     public bool PgServiceOfferDismissed { get; set; }
+    public const string BackupSubFolder = "Backups";   // %AppData%\PelmeDex\Backups
     public string BackupFolder { get; set; } = "";          // "" = %LocalAppData%\EczaPlus\Backups
     public string SecondaryBackupFolder { get; set; } = ""; // "" = off
     public string LastBackupDate { get; set; } = "";
