@@ -37,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
+        "users" => new Views.Users.UsersView(),
         _ => null,
     };
 
