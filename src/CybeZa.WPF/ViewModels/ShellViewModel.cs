@@ -37,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
+        "dailyreport" => new Views.Reports.DailyReportView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
         "users" => new Views.Users.UsersView(),
