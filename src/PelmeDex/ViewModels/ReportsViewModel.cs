@@ -1,7 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using CybeZa.WPF.Services.Data;
-using CybeZa.WPF.Services.Excel;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
 using LiveChartsCore.SkiaSharpView;
