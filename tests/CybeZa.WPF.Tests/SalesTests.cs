@@ -261,4 +261,22 @@ public class SalesTests
         svc.Delete(id);
         Assert.Empty(svc.GetAll());
     }
+    // Ana sayfanın gün kartları: HomeViewModel'in okuduğu servisler.
+    [Fact]
+    public void Dashboard_DayFigures_RevenueSalesAndOpenCredit()
+    {
+        var (a, b) = TwoGoods();
+        var cid = NewCustomer();
+        var cash = Sales.CompleteSale(new SaleRequest([Line(a, 2, 10m)], 20m, "Nakit", null, null!));
+        Sales.CompleteSale(new SaleRequest([Line(b, 1, 25m)], 25m, "Veresiye", cid, "Ayşe Yılmaz"));
+        var returns = new ReturnService(Db);
+        returns.RegisterReturn(new ReturnRequest(cash.InvoiceId,
+            [new ReturnLine(returns.GetReturnableItems(cash.InvoiceId).Single().InvoiceItemId, 1)], null));
+
+        var day = new DailyReportService(Db).Get(DateTime.Today.ToString("yyyy-MM-dd"));
+        Assert.Equal((2, 45m, 0m), (day.SaleCount, day.Total, day.Collections));
+        Assert.Equal(-10m, day.Returns);
+        Assert.Equal(10m, day.ByPayment.Single(p => p.PaymentType == "Nakit").Amount);
+        Assert.Equal(25m, new CustomerService(Db).GetAll().Where(c => c.Balance > 0).Sum(c => c.Balance));
+    }
 }
