@@ -38,8 +38,6 @@ public partial class ShellViewModel : ObservableObject
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
         "dailyreport" => new Views.Reports.DailyReportView(),
-        "todos" => new Views.Office.TodosView(),
-        "manual" => new Views.Help.ManualView(),
         "users" => new Views.Users.UsersView(),
         _ => null,
     };
