@@ -37,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         "lists" => new Views.Sales.SchoolListsView(),
         "users" => new Views.Users.UsersView(),
         "dailyreport" => new Views.Reports.DailyReportView(),
+        "expenses" => new Views.Office.ExpensesView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
         _ => null,
