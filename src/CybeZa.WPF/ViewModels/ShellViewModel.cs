@@ -39,6 +39,9 @@ public partial class ShellViewModel : ObservableObject
         "lists" => new Views.Sales.SchoolListsView(),
         "dailyreport" => new Views.Reports.DailyReportView(),
         "users" => new Views.Users.UsersView(),
+        "expenses" => new Views.Office.ExpensesView(),
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 
