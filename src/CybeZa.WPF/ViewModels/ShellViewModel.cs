@@ -42,6 +42,7 @@ public partial class ShellViewModel : ObservableObject
         "expenses" => new Views.Office.ExpensesView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "users" => new Views.Users.UsersView(),
         _ => null,
     };
 
