@@ -37,6 +37,16 @@ public partial class ShellViewModel : ObservableObject
         "lists" => new Views.Sales.SchoolListsView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "products" => new Views.Products.ProductsView(),
+        "stock" => new Views.Stock.StockView(),
+        "categories" => new Views.Products.CategoryManagementView(),
+        "bulkprice" => new Views.Products.BulkPriceUpdateView(),
+        "bulkfield" => new Views.Products.BulkFieldEditView(),
+        "productmerge" => new Views.Products.ProductMergeView(),
+        "lowstock" => new Views.Stock.LowStockSupplierReportView(),
+        "wastereport" => new Views.Reports.WasteReportView(),
+        "needs" => new Views.Office.NeedsView(),
+        "labels" => new Views.Labels.LabelPrintView(),
         _ => null,
     };
 
