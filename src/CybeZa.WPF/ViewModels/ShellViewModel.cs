@@ -30,16 +30,16 @@ public partial class ShellViewModel : ObservableObject
     /// ekranını buraya ekler; burada olmayan kimlik <see cref="PlaceholderTabView"/> açar.</summary>
     private static object? CreateScreen(string id) => id switch
     {
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
         "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
-        "users" => new Views.Users.UsersView(),
         "dailyreport" => new Views.Reports.DailyReportView(),
+        "users" => new Views.Users.UsersView(),
         "expenses" => new Views.Office.ExpensesView(),
-        "todos" => new Views.Office.TodosView(),
-        "manual" => new Views.Help.ManualView(),
         "products" => new Views.Products.ProductsView(),
         "stock" => new Views.Stock.StockView(),
         "categories" => new Views.Products.CategoryManagementView(),
