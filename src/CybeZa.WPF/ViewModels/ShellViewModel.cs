@@ -35,6 +35,8 @@ public partial class ShellViewModel : ObservableObject
         "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
         "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
         "efatura" => new Views.Purchasing.EFaturaImportView(),
+        "cari" => new Views.Cari.CariView(),
+        "collections" => new Views.Collections.CollectionsView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
         "users" => new Views.Users.UsersView(),
