@@ -27,4 +27,7 @@ public static partial class Program
         app.Run();
         GC.KeepAlive(_singleInstanceMutex);
     }
+
+    /// <summary>Yeniden başlatmada yeni kopya tek örnek kilidine takılıp çıkmasın: kilit önce bırakılır.</summary>
+    internal static void ReleaseSingleInstance() => _singleInstanceMutex?.Dispose();
 }

@@ -530,6 +530,7 @@ public partial class SettingsViewModel : BaseViewModel
     [RelayCommand]
     private void RestartApp()
     {
+        Program.ReleaseSingleInstance();
         Process.Start(Environment.ProcessPath!);
         Application.Current.Shutdown();
     }
