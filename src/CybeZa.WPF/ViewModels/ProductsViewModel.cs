@@ -163,6 +163,18 @@ public partial class ProductsViewModel : BaseViewModel
         if (Selected == null) return;
         if (WasteWindow.Open(Selected.Id, Selected.Name, Selected.Quantity)) Refresh();
     }
+    /// <summary>Seçili ürünü pazaryeri vitrinine gönderir (Pazaryeri ekranının "Ürün Ekle" yolu).</summary>
+    [RelayCommand] private async Task AddToMarketAsync()
+    {
+        if (Selected == null) return;
+        var r = await Services.Market.MarketSyncService.CreateDefault().PushProductsAsync(new List<int> { Selected.Id });
+        Info = r.Status switch
+        {
+            Services.Market.MarketSyncStatus.Ok => r.Pushed > 0 ? "✓ sytato.market'e eklendi" : "Hizmetler pazaryerine eklenmez",
+            Services.Market.MarketSyncStatus.NotConfigured => "Pazaryeri bağlantısı kurulu değil.",
+            _ => "✗ " + r.Error,
+        };
+    }
     [RelayCommand] private void PrintLabel()
     {
         if (Selected == null) return;

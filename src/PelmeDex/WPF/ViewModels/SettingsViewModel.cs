@@ -113,6 +113,10 @@ public partial class SettingsViewModel : BaseViewModel
 
     public ObservableCollection<MobileDeviceDto> MobileDevices { get; } = [];
 
+    // ── Pazaryeri (Pazaryeri ekranı buraya yollar) ─────────────────────
+    [ObservableProperty] private string _marketUrl = "";
+    [ObservableProperty] private string _marketApiKey = "";
+
     // ── Ağ (LAN çok-terminal modu) ──────────────────────────────────────
     [ObservableProperty] private string _clientHostAddress = "";
     [ObservableProperty] private string _clientDbPassword = "";
@@ -317,6 +321,8 @@ public partial class SettingsViewModel : BaseViewModel
         MobileDetailConsent = s.MobileDetailConsent;
         MobileSyncUrl = s.MobileSyncUrl;
         MobileEmail = s.MobileEmail;
+        MarketUrl = s.MarketUrl;
+        MarketApiKey = s.MarketApiKey;
         MobileInfo = MobileSyncService.Current?.LastResultText ?? "";
         WorkMode = s.WorkMode;
         _initialWorkMode = s.WorkMode;
@@ -381,6 +387,8 @@ public partial class SettingsViewModel : BaseViewModel
         }
         s.MobileSyncUrl = MobileSyncUrl;
         s.MobileEmail = MobileEmail;
+        s.MarketUrl = MarketUrl.Trim();
+        s.MarketApiKey = MarketApiKey.Trim();
 
         var previousMode = s.WorkMode;
         var modeError = WorkModeGuard.ValidateModeChange(previousMode, WorkMode, _pgDataInitialized, Session.IsPatron);
