@@ -37,6 +37,8 @@ public partial class ShellViewModel : ObservableObject
         "lists" => new Views.Sales.SchoolListsView(),
         "users" => new Views.Users.UsersView(),
         "dailyreport" => new Views.Reports.DailyReportView(),
+        "accounting" => new Views.Reports.AccountingView(),
+        "categorysales" => new Views.Reports.CategorySalesView(),
         "expenses" => new Views.Office.ExpensesView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
