@@ -55,6 +55,10 @@ public partial class ShellViewModel : ObservableObject
         "wastereport" => new Views.Reports.WasteReportView(),
         "needs" => new Views.Office.NeedsView(),
         "labels" => new Views.Labels.LabelPrintView(),
+        "accounting" => new Views.Reports.AccountingView(),
+        "categorysales" => new Views.Reports.CategorySalesView(),
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 
