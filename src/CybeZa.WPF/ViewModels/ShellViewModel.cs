@@ -30,9 +30,31 @@ public partial class ShellViewModel : ObservableObject
     /// ekranını buraya ekler; burada olmayan kimlik <see cref="PlaceholderTabView"/> açar.</summary>
     private static object? CreateScreen(string id) => id switch
     {
-        "market" => new Views.Market.MarketView(),
         "todos" => new Views.Office.TodosView(),
         "manual" => new Views.Help.ManualView(),
+        "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
+        "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
+        "efatura" => new Views.Purchasing.EFaturaImportView(),
+        "cari" => new Views.Cari.CariView(),
+        "collections" => new Views.Collections.CollectionsView(),
+        "market" => new Views.Market.MarketView(),
+        "lists" => new Views.Sales.SchoolListsView(),
+        "dailyreport" => new Views.Reports.DailyReportView(),
+        "users" => new Views.Users.UsersView(),
+        "expenses" => new Views.Office.ExpensesView(),
+        "todos" => new Views.Office.TodosView(),
+        "manual" => new Views.Help.ManualView(),
+        "users" => new Views.Users.UsersView(),
+        "products" => new Views.Products.ProductsView(),
+        "stock" => new Views.Stock.StockView(),
+        "categories" => new Views.Products.CategoryManagementView(),
+        "bulkprice" => new Views.Products.BulkPriceUpdateView(),
+        "bulkfield" => new Views.Products.BulkFieldEditView(),
+        "productmerge" => new Views.Products.ProductMergeView(),
+        "lowstock" => new Views.Stock.LowStockSupplierReportView(),
+        "wastereport" => new Views.Reports.WasteReportView(),
+        "needs" => new Views.Office.NeedsView(),
+        "labels" => new Views.Labels.LabelPrintView(),
         _ => null,
     };
 
