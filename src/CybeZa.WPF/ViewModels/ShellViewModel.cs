@@ -57,8 +57,6 @@ public partial class ShellViewModel : ObservableObject
         "labels" => new Views.Labels.LabelPrintView(),
         "accounting" => new Views.Reports.AccountingView(),
         "categorysales" => new Views.Reports.CategorySalesView(),
-        "todos" => new Views.Office.TodosView(),
-        "manual" => new Views.Help.ManualView(),
         _ => null,
     };
 
