@@ -60,6 +60,18 @@ public partial class ShellViewModel : ObservableObject
         _ => null,
     };
 
+    /// <summary>Sekme yerine pencere açan ekran kimlikleri.</summary>
+    private static bool OpenWindow(string id)
+    {
+        switch (id)
+        {
+            case SettingsId: SettingsWindow.Open(); return true;
+            case "newproduct": Views.Products.ProductCardWindow.Open(null); return true;
+            case "waste": Views.Products.WasteEntryWindow.Open(); return true;
+            default: return false;
+        }
+    }
+
     /// <summary>Kenar çubuğu öğesi → açtığı ekran kimliği.</summary>
     private static readonly Dictionary<string, string> SidebarScreens = new()
     {
@@ -143,11 +155,8 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Ekranı sekmede açar; aynı ekranın sekmesi açıksa ona geçer.</summary>
     public void OpenTab(string id, string title)
     {
-        if (id == SettingsId)
-        {
-            SettingsWindow.Open();
+        if (OpenWindow(id))
             return;
-        }
         var open = Tabs.FirstOrDefault(t => t.TypeId == id);
         if (open != null)
         {
@@ -155,12 +164,6 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
         var content = CreateScreen(id);
-        if (content is Window window)
-        {
-            window.Owner = Application.Current?.MainWindow;
-            window.ShowDialog();
-            return;
-        }
         var tab = new PageTabViewModel { TypeId = id, Title = title, Closable = id != HomeId, Content = content ?? new PlaceholderTabView() };
         if (content == null) ((PlaceholderTabView)tab.Content).DataContext = tab;
         Tabs.Add(tab);
