@@ -5,7 +5,7 @@ using Velopack;
 
 namespace CybeZa.WPF;
 
-public static class Program
+public static partial class Program
 {
     private static Mutex? _singleInstanceMutex;
 
@@ -27,4 +27,7 @@ public static class Program
         app.Run();
         GC.KeepAlive(_singleInstanceMutex);
     }
+
+    /// <summary>Yeniden başlatmada yeni kopya tek örnek kilidine takılıp çıkmasın: kilit önce bırakılır.</summary>
+    internal static void ReleaseSingleInstance() => _singleInstanceMutex?.Dispose();
 }

@@ -179,9 +179,9 @@ public class SalesTests
         Assert.Contains(rows, r => r.StartsWith("Ara Toplam") && r.EndsWith("77,50 TL"));
         Assert.Contains(rows, r => r.StartsWith("İndirim") && r.EndsWith("-7,50 TL"));
         Assert.Contains(rows, r => r.StartsWith("TOPLAM") && r.EndsWith("70,00 TL"));
-        // 37,50 ve 40 brüt, 7,50 indirim oranla paylaşılır: 34,07 (%20) ve 35,93 (%10).
-        Assert.Contains(rows, r => r.StartsWith("KDV %10") && r.EndsWith("3,27 TL"));
-        Assert.Contains(rows, r => r.StartsWith("KDV %20") && r.EndsWith("5,68 TL"));
+        // 37,50 ve 40 brüt; 7,50 indirim oranla paylaşılır: 33,87 (%20) ve 36,13 (%10).
+        Assert.Contains(rows, r => r.StartsWith("KDV %10") && r.EndsWith("3,28 TL"));
+        Assert.Contains(rows, r => r.StartsWith("KDV %20") && r.EndsWith("5,65 TL"));
         Assert.Contains(rows, r => r.StartsWith("Alınan") && r.EndsWith("100,00 TL"));
         Assert.Contains(rows, r => r.StartsWith("Para Üstü") && r.EndsWith("30,00 TL"));
         Assert.Equal("yetmiş TL", MoneyText.Yaziyla(res.Total));
@@ -260,5 +260,23 @@ public class SalesTests
 
         svc.Delete(id);
         Assert.Empty(svc.GetAll());
+    }
+    // Ana sayfanın gün kartları: HomeViewModel'in okuduğu servisler.
+    [Fact]
+    public void Dashboard_DayFigures_RevenueSalesAndOpenCredit()
+    {
+        var (a, b) = TwoGoods();
+        var cid = NewCustomer();
+        var cash = Sales.CompleteSale(new SaleRequest([Line(a, 2, 10m)], 20m, "Nakit", null, null!));
+        Sales.CompleteSale(new SaleRequest([Line(b, 1, 25m)], 25m, "Veresiye", cid, "Ayşe Yılmaz"));
+        var returns = new ReturnService(Db);
+        returns.RegisterReturn(new ReturnRequest(cash.InvoiceId,
+            [new ReturnLine(returns.GetReturnableItems(cash.InvoiceId).Single().InvoiceItemId, 1)], null));
+
+        var day = new DailyReportService(Db).Get(DateTime.Today.ToString("yyyy-MM-dd"));
+        Assert.Equal((2, 45m, 0m), (day.SaleCount, day.Total, day.Collections));
+        Assert.Equal(-10m, day.Returns);
+        Assert.Equal(10m, day.ByPayment.Single(p => p.PaymentType == "Nakit").Amount);
+        Assert.Equal(25m, new CustomerService(Db).GetAll().Where(c => c.Balance > 0).Sum(c => c.Balance));
     }
 }

@@ -35,11 +35,42 @@ public partial class ShellViewModel : ObservableObject
         "goodsreceipt" => new Views.Purchasing.GoodsReceiptView(),
         "purchasereturn" => new Views.Purchasing.PurchaseReturnView(),
         "efatura" => new Views.Purchasing.EFaturaImportView(),
+        "cari" => new Views.Cari.CariView(),
+        "collections" => new Views.Collections.CollectionsView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
+        "sales" => new Views.Sales.SalesView(),
+        "saleshistory" => new Views.Sales.SalesHistoryView(),
+        "home" => new Views.Home.HomeView(),
         "users" => new Views.Users.UsersView(),
+        "dailyreport" => new Views.Reports.DailyReportView(),
+        "expenses" => new Views.Office.ExpensesView(),
+        "products" => new Views.Products.ProductsView(),
+        "stock" => new Views.Stock.StockView(),
+        "categories" => new Views.Products.CategoryManagementView(),
+        "bulkprice" => new Views.Products.BulkPriceUpdateView(),
+        "bulkfield" => new Views.Products.BulkFieldEditView(),
+        "productmerge" => new Views.Products.ProductMergeView(),
+        "lowstock" => new Views.Stock.LowStockSupplierReportView(),
+        "wastereport" => new Views.Reports.WasteReportView(),
+        "needs" => new Views.Office.NeedsView(),
+        "labels" => new Views.Labels.LabelPrintView(),
+        "accounting" => new Views.Reports.AccountingView(),
+        "categorysales" => new Views.Reports.CategorySalesView(),
         _ => null,
     };
+
+    /// <summary>Sekme yerine pencere açan ekran kimlikleri.</summary>
+    private static bool OpenWindow(string id)
+    {
+        switch (id)
+        {
+            case SettingsId: SettingsWindow.Open(); return true;
+            case "newproduct": Views.Products.ProductCardWindow.Open(null); return true;
+            case "waste": Views.Products.WasteEntryWindow.Open(); return true;
+            default: return false;
+        }
+    }
 
     /// <summary>Kenar çubuğu öğesi → açtığı ekran kimliği.</summary>
     private static readonly Dictionary<string, string> SidebarScreens = new()
@@ -124,11 +155,8 @@ public partial class ShellViewModel : ObservableObject
     /// <summary>Ekranı sekmede açar; aynı ekranın sekmesi açıksa ona geçer.</summary>
     public void OpenTab(string id, string title)
     {
-        if (id == SettingsId)
-        {
-            SettingsWindow.Open();
+        if (OpenWindow(id))
             return;
-        }
         var open = Tabs.FirstOrDefault(t => t.TypeId == id);
         if (open != null)
         {
@@ -136,12 +164,6 @@ public partial class ShellViewModel : ObservableObject
             return;
         }
         var content = CreateScreen(id);
-        if (content is Window window)
-        {
-            window.Owner = Application.Current?.MainWindow;
-            window.ShowDialog();
-            return;
-        }
         var tab = new PageTabViewModel { TypeId = id, Title = title, Closable = id != HomeId, Content = content ?? new PlaceholderTabView() };
         if (content == null) ((PlaceholderTabView)tab.Content).DataContext = tab;
         Tabs.Add(tab);
