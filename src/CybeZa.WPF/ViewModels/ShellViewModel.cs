@@ -52,6 +52,7 @@ public partial class ShellViewModel : ObservableObject
         "wastereport" => new Views.Reports.WasteReportView(),
         "needs" => new Views.Office.NeedsView(),
         "labels" => new Views.Labels.LabelPrintView(),
+        "productanalysis" => new Views.Reports.ProductAnalysisView(),
         _ => null,
     };
 
