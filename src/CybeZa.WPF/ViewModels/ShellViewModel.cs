@@ -57,6 +57,7 @@ public partial class ShellViewModel : ObservableObject
         "labels" => new Views.Labels.LabelPrintView(),
         "accounting" => new Views.Reports.AccountingView(),
         "categorysales" => new Views.Reports.CategorySalesView(),
+        "productanalysis" => new Views.Reports.ProductAnalysisView(),
         _ => null,
     };
 
