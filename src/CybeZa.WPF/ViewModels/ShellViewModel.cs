@@ -37,6 +37,7 @@ public partial class ShellViewModel : ObservableObject
         "efatura" => new Views.Purchasing.EFaturaImportView(),
         "cari" => new Views.Cari.CariView(),
         "collections" => new Views.Collections.CollectionsView(),
+        "customers" => new Views.Customers.CustomersView(),
         "market" => new Views.Market.MarketView(),
         "lists" => new Views.Sales.SchoolListsView(),
         "sales" => new Views.Sales.SalesView(),
