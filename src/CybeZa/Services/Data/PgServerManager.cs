@@ -28,7 +28,7 @@ public static class PgServerManager
             return PgRuntimeDeployer.EnsureDeployed(bundled,
                 PgServiceManager.QueryState() == ServiceState.Running).BinDir;
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-            if (dir.Length > 0 && File.Exists(Path.Combine(dir, Exe("pg_ctl"))))
+            if (dir.Length > 0 && File.Exists(Path.Combine(dir, Exe("pg_ctl"))) && File.Exists(Path.Combine(dir, Exe("pg_dump"))))
                 return dir;
         throw new FileNotFoundException("PostgreSQL programları bulunamadı (pgsql\\bin).");
     }
