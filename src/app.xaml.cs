@@ -64,7 +64,7 @@ public partial class App : Application
                 Shutdown();
                 return;
             }
-            startupSettings.EulaAcceptedVersion = "1.3";
+            startupSettings.EulaAcceptedVersion = LegalText.CurrentVersion;
             SettingsService.Save(startupSettings);
         }
 

@@ -10,4 +10,6 @@ public partial class ManualView : UserControl
         InitializeComponent();
         DataContext = new ManualViewModel();
     }
+
+    private void CheckUpdates_Click(object sender, System.Windows.RoutedEventArgs e) => UpdateCheckWindow.Open();
 }
