@@ -11,4 +11,5 @@ public record DailyReport(
     IReadOnlyList<PaymentBreakdown> ByPayment,
     decimal Collections,
     decimal Deposits,
-    decimal Returns);
+    decimal Returns,
+    decimal Expenses = 0);
