@@ -1,8 +1,8 @@
-// Stand-in for the program's remote services (shared/gaps/70-remote.md §4), written from the client code alone:
-// the maker's fleet and ad service and the mobile API (one server: MobileSyncUrl), the market bridge (MarketUrl,
-// MarketApiKey), the Velopack update feed (UpdateUrl) and the crash upload (CrashReportUrl). 127.0.0.1 only.
-//   dotnet RemoteServer.dll --port 5080 [--data DIR] [--orders FILE] [--updates DIR] [--market-key KEY]
-// DIR keeps state.json, crash/*.json and the fleet's answers (fleet.json: announcements, ads, update; ads/ images).
+// Yerine geçen: programın uzak servisleri (shared/gaps/70-remote.md §4), yalnız istemci kodundan yazıldı:
+// üreticinin filo ve reklam servisi ile mobil API (tek sunucu: MobileSyncUrl), pazaryeri köprüsü (MarketUrl,
+// MarketApiKey), Velopack güncelleme beslemesi (UpdateUrl) ve çökme raporu ucu (CrashReportUrl). Yalnız 127.0.0.1.
+//   dotnet RemoteServer.dll --port 5080 [--data KLASÖR] [--orders DOSYA] [--updates KLASÖR] [--market-key ANAHTAR]
+// KLASÖR: state.json, crash/*.json ve filonun cevapları (fleet.json: duyurular, reklamlar, güncelleme; ads/ görselleri).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.FileProviders;
