@@ -67,6 +67,15 @@ public class StartupTests
         Assert.Contains("port = 5433", File.ReadAllLines(Path.Combine(pgData, "postgresql.conf")));
     }
 
+    [Fact]
+    public void ServerCommandReturnsWhenItExitsThoughTheServerItStartedHoldsTheOutput()
+    {
+        // pg_ctl start gibi: başlattığı süreç çıkış borusunu açık tutar
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Equal(0, PgServerManager.Run("sh", "-c \"sleep 30 & echo hazir\"", 20_000).Code);
+        Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10));
+    }
+
     /// <summary>Ana bilgisayar girişi, LoginViewModel.TryConnectHost'un çağırdığı sırayla (sunucu başlatma hariç).</summary>
     [Fact]
     public void HostLoginCreatesTheDatabaseSchemaAndDefaultAdmin()

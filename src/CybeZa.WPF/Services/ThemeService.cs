@@ -73,7 +73,15 @@ public static class ThemeService
     {
         _s.AccentColor = hex;
         ApplyColors();
-        SettingsService.Save(_s);
+        Save(s => s.AccentColor = hex);
+    }
+
+    /// <summary>Yalnız seçilen renk yazılır: taze okunan ayara uygulanır, açılıştan beri kaydedilenler korunur.</summary>
+    private static void Save(Action<AppSettings> change)
+    {
+        var s = SettingsService.Load();
+        change(s);
+        SettingsService.Save(s);
     }
 
     public static string GetZoneColor(string zoneId) => zoneId switch
@@ -86,15 +94,17 @@ public static class ThemeService
 
     public static void SetZoneColor(string zoneId, string hex)
     {
-        switch (zoneId)
+        Action<AppSettings>? set = zoneId switch
         {
-            case ZoneIds.Toolbar:    _s.ToolbarColor = hex; break;
-            case ZoneIds.LeftRail:   _s.LeftRailColor = hex; break;
-            case ZoneIds.RightRail:  _s.RightRailColor = hex; break;
-            default: return;
-        }
+            ZoneIds.Toolbar    => s => s.ToolbarColor = hex,
+            ZoneIds.LeftRail   => s => s.LeftRailColor = hex,
+            ZoneIds.RightRail  => s => s.RightRailColor = hex,
+            _ => null,
+        };
+        if (set is null) return;
+        set(_s);
         ApplyColors();
-        SettingsService.Save(_s);
+        Save(set);
     }
 
     private static void Apply(bool persist)
@@ -112,7 +122,7 @@ public static class ThemeService
         ApplyColors();
 
         if (persist)
-            SettingsService.Save(_s);
+            Save(s => s.ThemeMode = _s.ThemeMode);
     }
 
     private static void ApplyColors()

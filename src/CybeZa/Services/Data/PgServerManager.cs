@@ -43,10 +43,16 @@ public static class PgServerManager
         };
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
+        var output = p.StandardOutput.ReadToEndAsync();
         if (!p.WaitForExit(timeoutMs)) { try { p.Kill(true); } catch { } return (-1, "zaman aşımı"); }
-        return (p.ExitCode, output + err.Result);
+        // pg_ctl start/restart'ın başlattığı sunucu çıkış borusunu açık tutar: komut bitince çıktı en çok 2 sn beklenir
+        Task.WaitAll([output, err], 2000);
+        return (p.ExitCode, (output.IsCompleted ? output.Result : "") + (err.IsCompleted ? err.Result : ""));
     }
+
+    /// <summary>Sunucuyu süreç kipinde başlatır; iletileri server.log'a yazılır.</summary>
+    private static (int Code, string Output) StartProcessMode(string pgCtl, string pgData, int port)
+        => Run(pgCtl, $"start -D \"{pgData}\" -w -t 60 -l \"{Path.Combine(pgData, "server.log")}\" -o \"-p {port}\"");
 
     /// <summary>Yönetici yetkisiyle (UAC) komut; kullanıcı reddederse false.</summary>
     private static bool RunElevated(string file, string args)
@@ -97,8 +103,7 @@ public static class PgServerManager
                 if (File.Exists(pid)) File.Delete(pid); // kalmış kilit dosyası
                 progress?.Invoke("Veritabanı başlatılıyor…");
                 sw.Restart();
-                var r = Run(Path.Combine(bin, Exe("pg_ctl")),
-                    $"start -D \"{pgData}\" -w -t 60 -l \"{Path.Combine(pgData, "server.log")}\" -o \"-p {port}\"");
+                var r = StartProcessMode(Path.Combine(bin, Exe("pg_ctl")), pgData, port);
                 phaseTiming?.Invoke("start", sw.Elapsed.TotalSeconds);
                 if (r.Code != 0)
                 {
@@ -185,17 +190,30 @@ public static class PgServerManager
     /// </summary>
     public static bool TryAdoptService(string dataDir, int port)
     {
+        string? pgCtl = null;
         try
         {
-            var pgCtl = Path.Combine(ResolveBinDir(), Exe("pg_ctl"));
+            pgCtl = Path.Combine(ResolveBinDir(), Exe("pg_ctl"));
             Run(pgCtl, $"stop -D \"{dataDir}\" -m fast -w -t 30");
             var script = $"/c icacls \"{dataDir}\" /grant \"NT AUTHORITY\\NETWORK SERVICE\":(OI)(CI)F /T /Q"
                 + $" && \"{pgCtl}\" register -N {ServiceName} -D \"{dataDir}\" -S auto -o \"-p {port}\""
                 + $" && sc start {ServiceName}";
-            if (!RunElevated("cmd.exe", script)) return false;
-            return PgServiceManager.IsRegistered();
+            if (RunElevated("cmd.exe", script) && PgServiceManager.IsRegistered()) return true;
         }
-        catch (Exception ex) { CrashReporter.LogNote("Servis kurulamadı: " + ex.Message); return false; }
+        catch (Exception ex) { CrashReporter.LogNote("Servis kurulamadı: " + ex.Message); }
+        // kurulamadı: sunucu eskisi gibi süreç kipinde çalışır
+        if (pgCtl != null && !PgServiceManager.IsRegistered()) StartAgain(pgCtl, dataDir, port);
+        return false;
+    }
+
+    private static void StartAgain(string pgCtl, string dataDir, int port)
+    {
+        try
+        {
+            var r = StartProcessMode(pgCtl, dataDir, port);
+            if (r.Code != 0) CrashReporter.LogNote("pg_ctl start başarısız: " + r.Output);
+        }
+        catch (Exception ex) { CrashReporter.LogNote("PostgreSQL başlatılamadı: " + ex.Message); }
     }
 
     /// <summary>Servisi durdurup kaydını siler (UAC); sunucu yeniden süreç kipinde çalışır.</summary>
@@ -204,9 +222,12 @@ public static class PgServerManager
         try
         {
             var pgCtl = Path.Combine(ResolveBinDir(), Exe("pg_ctl"));
-            if (!RunElevated("cmd.exe", $"/c sc stop {ServiceName} & \"{pgCtl}\" unregister -N {ServiceName}"))
+            // net stop servis durana dek bekler; sonra sunucu süreç kipinde aynı portta başlar
+            if (!RunElevated("cmd.exe", $"/c net stop {ServiceName} & \"{pgCtl}\" unregister -N {ServiceName}"))
                 return false;
-            return !PgServiceManager.IsRegistered();
+            if (PgServiceManager.IsRegistered()) return false;
+            StartAgain(pgCtl, dataDir, port);
+            return true;
         }
         catch (Exception ex) { CrashReporter.LogNote("Servis kaldırılamadı: " + ex.Message); return false; }
     }
