@@ -65,7 +65,7 @@ public static class StandIn
                 i.Heartbeats.Add(body);
                 var f = data != null && File.Exists(Path.Combine(data, "fleet.json"))
                     ? JsonNode.Parse(File.ReadAllText(Path.Combine(data, "fleet.json")))! : new JsonObject();
-                return Save(Results.Json(new { licenseState = "ok", announcements = f["announcements"] ?? new JsonArray(), update = f["update"], ads = f["ads"] ?? new JsonArray() }));
+                return Save(Results.Json(new { announcements = f["announcements"] ?? new JsonArray(), update = f["update"], ads = f["ads"] ?? new JsonArray() }));
             }
         });
 

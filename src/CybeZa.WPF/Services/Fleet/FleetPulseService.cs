@@ -121,6 +121,19 @@ internal sealed class FleetPulseService
 
             // Taze ayar — hem reklam kararı hem pulse alanları bu kopyadan.
             var s = _settings();
+            var gosterimler = s.AdImpressionsJson; // reklam kararı bildirilen gösterimlerle
+
+            // AppSettings pulse alanları — reklamlardan önce yazılır: panonun kaydettiği gösterim silinmez.
+            s.AdImpressionsJson = FleetHeartbeatBuilder.ClearTodaysAdImpressions(
+                s.AdImpressionsJson, DateOnly.FromDateTime(DateTime.Now));
+            s.LastPulseAt = DateTimeOffset.Now.ToString("O");
+            if (resp.Update is not null)
+            {
+                s.FleetChannel = resp.Update.Channel;
+                s.FleetRolloutPct = resp.Update.RolloutPct;
+                s.FleetHold = resp.Update.Hold;
+            }
+            _saveSettings(s);
 
             // Reklam (AdConsent + AdsEnabled) — hata yutulur, çekirdek etkilenmez.
             try
@@ -132,7 +145,7 @@ internal sealed class FleetPulseService
                     await cache.EnsureCachedAsync(resp.Ads ?? new List<FleetAd>());
                     ViewModels.HomeViewModel.RefreshAdsBridge?.Invoke();
                     var secilen = TazeReklamKarari.Gosterilecek(
-                        resp.Ads ?? new List<FleetAd>(), AdWindow.OturumdaGosterilen, s.AdImpressionsJson,
+                        resp.Ads ?? new List<FleetAd>(), AdWindow.OturumdaGosterilen, gosterimler,
                         DateOnly.FromDateTime(DateTime.Now));
                     if (secilen is not null)
                     {
@@ -149,18 +162,6 @@ internal sealed class FleetPulseService
                 }
             }
             catch { /* reklam patlamasın — çekirdek etkilenmez */ }
-
-            // AppSettings pulse alanları.
-            s.AdImpressionsJson = FleetHeartbeatBuilder.ClearTodaysAdImpressions(
-                s.AdImpressionsJson, DateOnly.FromDateTime(DateTime.Now));
-            s.LastPulseAt = DateTimeOffset.Now.ToString("O");
-            if (resp.Update is not null)
-            {
-                s.FleetChannel = resp.Update.Channel;
-                s.FleetRolloutPct = resp.Update.RolloutPct;
-                s.FleetHold = resp.Update.Hold;
-            }
-            _saveSettings(s);
 
             return new FleetPulseResult(FleetPulseStatus.Ok);
         }

@@ -59,7 +59,7 @@ public class MarketSyncService
     {
         using var db = _dbFactory();
         return db.MarketProducts
-            .Join(db.Products,
+            .Join(db.Products.Include(p => p.Prices),
                   mp => mp.ProductId,
                   p => p.Id,
                   (mp, p) => new { mp, p })
