@@ -64,7 +64,6 @@ public class ReportsTests
         Assert.Equal(100m, r.Total);
         Assert.Equal(-10m, r.Returns);
         Assert.Equal(40m, r.Collections);
-        Assert.Equal(15m, r.Expenses);
         // Nakit iade nakitten düşer; iptal edilen iade geri eklenir.
         Assert.Equal([("Nakit", 60m), ("Kredi Karti", 30m)], r.ByPayment.Select(p => (p.PaymentType, p.Amount)));
         Assert.Equal([(10m, 50m, 4.55m), (20m, 40m, 6.66m)], r.ByVat.Select(v => (v.Rate, v.Gross, v.Vat)));

@@ -73,7 +73,6 @@ public partial class DailyReportViewModel : BaseViewModel
         rows.Add(new object?[] { "Kasa", "Veresiye Tahsilatı", null, Report.Collections });
         rows.Add(new object?[] { "Kasa", "Alınan Kaporalar", null, Report.Deposits });
         rows.Add(new object?[] { "Kasa", "İadeler", null, Report.Returns });
-        rows.Add(new object?[] { "Kasa", "Giderler", null, Report.Expenses });
         b.WriteTable(r, 4, "GÜN SONU",
             new[] { "Bölüm", "Kalem", "Adet/Matrah", "Tutar" },
             rows, new[] { 3 });

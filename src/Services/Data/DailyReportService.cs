@@ -68,9 +68,8 @@ namespace CybeZa.WPF.Services.Data
             }
             var collections = new CustomerLedgerService(_factory).CollectionsOn(dateYmd);
             var deposits = (decimal)db.CustomOrders.Where(c => c.CreatedAt != null && c.CreatedAt.StartsWith(dateYmd) && c.Status != "İptal").Sum(c => c.DepositAmount);
-            var expenses = R((decimal)db.Expenses.Where(e => e.ExpenseDate.StartsWith(dateYmd)).Sum(e => e.Amount));
             var netTax = R((decimal)sales.Sum(f => f.TaxAmount) - (decimal)purchases.Sum(f => f.TaxAmount) + (decimal)returns.Sum(f => f.TaxAmount));
-            return new DailyReport(dateYmd, sales.Count, R((decimal)sales.Sum(f => f.Total)), netTax, vatLines, cash, collections, deposits, -refundTotal, expenses);
+            return new DailyReport(dateYmd, sales.Count, R((decimal)sales.Sum(f => f.Total)), netTax, vatLines, cash, collections, deposits, -refundTotal);
         }
     }
 }

@@ -11,5 +11,4 @@ public record DailyReport(
     IReadOnlyList<PaymentBreakdown> ByPayment,
     decimal Collections,
     decimal Deposits,
-    decimal Returns,
-    decimal Expenses = 0);
+    decimal Returns);
