@@ -55,7 +55,7 @@ public class ReportsTests
     }
 
     [Fact]
-    public void DailyClosingOfADayWithSalesReturnsCollectionAndExpense()
+    public void DailyClosingOfADayWithSalesReturnsAndCollection()
     {
         var db = DayOfTrade();
         var r = new DailyReportService(db).Get(DateTime.Today.ToString("yyyy-MM-dd"));
