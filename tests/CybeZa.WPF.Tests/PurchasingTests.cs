@@ -1,6 +1,7 @@
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.EFatura;
+using CybeZa.WPF.ViewModels;
 using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Tests;
@@ -19,6 +20,7 @@ public class PurchasingTests
         var cs = TestDb.CreateEmpty();
         DbInitializer.Initialize(cs, seedIfEmpty: false);
         _db = () => new EczaDbContext(cs);
+        DbConfig.ConnectionString = cs; // ekranların kendi bağlantısı
         _purchases = new PurchaseService(_db);
         _cari = new CariService(_db);
         _products = new ProductService(_db);
@@ -66,14 +68,33 @@ public class PurchasingTests
     }
 
     [Fact]
-    public void TheSameSupplierInvoiceNumberTwiceIsRefused()
+    public void GoodsReceiptScreenTakesACostWithADotAndRefusesAnInvoiceAlreadyReceived()
     {
         var sup = _cari.AddSupplier("Ege Toptan", null);
         var pen = _products.Add("Silgi", null, null, 0, 3m, 20m, false, null);
-        _purchases.RegisterPurchase(Request(sup, "A-7", new PurchaseLine(pen, 1, 1m)));
+        var vm = new GoodsReceiptViewModel();
+        void Line(string cost)
+        {
+            vm.SearchText = "Silgi";
+            vm.ListPick = vm.Results.Single();
+            (vm.LineQuantityText, vm.LineUnitCostText) = ("1", cost);
+            vm.AddLineCommand.Execute(null);
+        }
+        void Save()
+        {
+            (vm.SelectedSupplier, vm.InvoiceNo) = (vm.Suppliers.Single(s => s.Id == sup), "A-7");
+            vm.SaveCommand.Execute(null);
+        }
 
-        Assert.Throws<DbUpdateException>(() => _purchases.RegisterPurchase(Request(sup, "A-7", new PurchaseLine(pen, 1, 1m))));
+        Line("12.50");
+        Save();
+        Assert.Equal(12.50m, Assert.Single(vm.Recent).Total);
+        Line("12,50");
+        Save();
+        Assert.Equal("Bu fatura bu tedarikçiden daha önce alınmış. Fatura no: A-7", vm.Info);
         Assert.Equal(1, Stock(pen));
+        Line("on iki");
+        Assert.StartsWith("Birim fiyat sayı olmalı", vm.Info);
     }
 
     private const string Ubl = """

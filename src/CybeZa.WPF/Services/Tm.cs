@@ -122,8 +122,8 @@ public static class Tm
     public static string QK_OfferDecrease() => "e-fatura ubl xml içe aktar alış";
     public static string QA_OfferAlways() => "cari";
     public static string QN_OfferAlways() => "Tedarikçiler";
-    public static string QD_OfferAlways() => "Tedarikçi kartları ve bakiyeleri";
-    public static string QK_OfferAlways() => "tedarikçi firma cari bakiye";
+    public static string QD_OfferAlways() => "Tedarikçi kartları: ekle, düzenle, pasifleştir";
+    public static string QK_OfferAlways() => "tedarikçi firma cari";
     public static string QA_PeriodicReturnRate() => "sales";
     public static string QN_PeriodicReturnRate() => "Satış";
     public static string QD_PeriodicReturnRate() => "Kasa satış ekranı";

@@ -42,9 +42,5 @@ public partial class PurchaseReturnViewModel : PurchaseEntryViewModelBase
         {
             Info = ex.Message;
         }
-        catch (Microsoft.EntityFrameworkCore.DbUpdateException ex)
-        {
-            Info = ex.InnerException?.Message ?? ex.Message;
-        }
     }
 }

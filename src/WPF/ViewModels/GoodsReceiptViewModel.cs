@@ -43,8 +43,9 @@ public partial class GoodsReceiptViewModel : PurchaseEntryViewModelBase
             Info = ex.Message;
         }
         catch (Microsoft.EntityFrameworkCore.DbUpdateException ex)
+            when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
         {
-            Info = ex.InnerException?.Message ?? ex.Message;
+            Info = "Bu fatura bu tedarikçiden daha önce alınmış. Fatura no: " + request.InvoiceNo;
         }
     }
 }

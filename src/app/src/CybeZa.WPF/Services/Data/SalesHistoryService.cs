@@ -21,9 +21,6 @@ public class SalesHistoryService
                           System.Globalization.DateTimeStyles.None,
                           out var d) ? d.ToString(Ui.Day_StampClock) : s ?? Ui.Fn;
 
-    // Cari makbuz tarihi: DateStamp ile aynı biçim.
-    public static string Klas(string? s) => DateStamp(s);
-
     // Yalnız tarih (fiş başlığı için).
     public static string ToDateOnlyString(string? s) =>
         DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
