@@ -43,7 +43,9 @@ public class UsersTests
         Assert.True(users.VerifyPin(id, "1234"));
         Assert.False(users.VerifyPin(id, "4321"));
 
-        Assert.Throws<InvalidOperationException>(() => users.Add("Ayşe", "5678", UserService.Tezgahtar));
+        // Giriş adı büyük/küçük harf ayırmaz: "AYŞE" de aynı kullanıcıdır.
+        Assert.Equal("Bu isimde bir kullanıcı zaten var.",
+            Assert.Throws<InvalidOperationException>(() => users.Add("AYŞE", "5678", UserService.Tezgahtar)).Message);
         Assert.Throws<InvalidOperationException>(() => users.Add("Can", "123", UserService.Tezgahtar));
         Assert.Throws<InvalidOperationException>(() => users.Add("Can", "1234", "patron"));
         Assert.Single(users.GetAll(true));

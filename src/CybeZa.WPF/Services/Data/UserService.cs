@@ -33,7 +33,8 @@ public class UserService
 
         var salt = NewSalt();
         using var d = _factory();
-        if (d.AppUsers.Any(x => x.Name == name.Trim()))
+        // giriş adları büyük/küçük harf ayırmadan eşler: onun ayıramadığı ad da aynı kullanıcıdır
+        if (d.AppUsers.Select(x => x.Name).AsEnumerable().Any(n => string.Equals(n, name.Trim(), StringComparison.OrdinalIgnoreCase)))
             throw new InvalidOperationException("Bu isimde bir kullanıcı zaten var.");
         using var tx = d.Database.BeginTransaction();
         var u = new AppUser
