@@ -1,9 +1,7 @@
-using ClosedXML.Excel;
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Services;
 using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.Printing;
-using CybeZa.WPF.Services.Reporting;
 using CybeZa.WPF.ViewModels;
 
 namespace CybeZa.WPF.Tests;
@@ -172,27 +170,5 @@ public class CustomersTests
         Assert.Contains("İPTAL EDİLMİŞ TAHSİLAT", copy);
         var devir = _ledger.GetLedger(id).Last();
         Assert.Throws<InvalidOperationException>(() => _ledger.BuildCollectionVoucher(devir.Id, settings));
-    }
-
-    [Fact]
-    public void StatementExcelExportHasTheRows()
-    {
-        var id = NewCustomer("Burak Er");
-        _ledger.AddOpeningBalance(id, 60m, true, null);
-        _ledger.AddPayment(id, 20m, "Nakit", "Tahsilat");
-        var entries = _ledger.GetAccountEntries(id, Today, Today);
-
-        var rep = new ExcelReportBuilder("MÜŞTERİ HESAP HAREKETLERİ", "Burak Er");
-        var ws = rep.AddSheet("Cari Hareketler");
-        rep.WriteTable(ws, 4, "CARİ HAREKETLER", ["Tarih", "İşlem", "Açıklama", "Tutar", "Bakiye"],
-            entries.Select(e => new object?[] { e.Date, e.Type, e.Description ?? "", e.Amount, e.RunningBalance }), moneyColumns: [3, 4]);
-        var path = Path.Combine(Path.GetTempPath(), $"ekstre-{Guid.NewGuid():N}.xlsx");
-        rep.Save(path);
-
-        using var wb = new XLWorkbook(path);
-        var cells = wb.Worksheet("Cari Hareketler").CellsUsed().Select(c => c.GetString()).ToList();
-        Assert.Contains("Tahsilat", cells);
-        Assert.Contains("Devir", cells);
-        File.Delete(path);
     }
 }

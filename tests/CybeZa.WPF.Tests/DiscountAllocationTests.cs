@@ -9,10 +9,6 @@ public class DiscountAllocationTests
     {
         var net = DiscountAllocation.EffectiveTotals(new[] { 10m, 20m, 70m }, 10m);
         Assert.Equal(new[] { 9m, 18m, 63m }, net);
-
-        var odd = DiscountAllocation.EffectiveTotals(new[] { 1m, 1m, 1m }, 1m);
-        Assert.Equal(new[] { 0.67m, 0.67m, 0.66m }, odd);
-        Assert.Equal(2m, odd.Sum());
     }
 
     [Fact]

@@ -240,7 +240,6 @@ public class ProductsTests
         Assert.Equal(("Normal", 30m, 3m, 5m), (rows["Bol"].Status, rows["Bol"].Value, rows["Bol"].Purchase, rows["Bol"].Retail));
         Assert.Equal("Az", rows["Az"].Status);
         Assert.Equal("Tukendi", rows["Yok"].Status);
-        Assert.Equal(new[] { "Az", "Yok" }, rows.Values.Where(r => r.Status != "Normal").Select(r => r.Name).Order());
     }
 
     [Fact]

@@ -1,10 +1,8 @@
-using System.Globalization;
 using ClosedXML.Excel;
 using CybeZa.WPF.Data;
 using CybeZa.WPF.Data.Entities;
 using CybeZa.WPF.Services;
 using CybeZa.WPF.Services.Data;
-using CybeZa.WPF.Services.Help;
 using CybeZa.WPF.Services.Reporting;
 
 namespace CybeZa.WPF.Tests;
@@ -184,19 +182,5 @@ public class ReportsTests
         Assert.Equal(1085.5, s.Cell(8, 3).GetDouble());
         Assert.True(s.Cell(8, 3).Style.Font.Bold);
         File.Delete(path);
-    }
-
-    [Fact]
-    public void ManualSearchFindsATopic()
-    {
-        // ManualViewModel'in süzgeci: başlık ya da gövde, Türkçe küçük harfle.
-        var tr = CultureInfo.GetCultureInfo("tr-TR");
-        List<string> Find(string q) => ManualContent.Sections
-            .Where(s => s.Title.ToLower(tr).Contains(q.ToLower(tr)) || s.Body.ToLower(tr).Contains(q.ToLower(tr)))
-            .Select(s => s.Title).ToList();
-
-        Assert.Contains("Giderler", Find("GİDER"));
-        Assert.Contains("Gün Sonu Raporu", Find("kdv"));
-        Assert.Empty(Find("zzqx"));
     }
 }

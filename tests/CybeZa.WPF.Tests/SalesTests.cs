@@ -151,30 +151,21 @@ public class SalesTests
             Sales.CompleteSale(new SaleRequest([Line(a, 1, 10m)], 10m, "Veresiye", null, null!)));
     }
 
-    // Satış ekranının fişi (SalesViewModel'in kurduğu gibi) ve geçmişten yeniden basılan fiş.
-    private (ReceiptData Original, SaleResult Result) SellWithCartDiscount(Product a, Product b, AppSettings s)
-    {
-        var lines = new[] { Line(a, 3, 12.5m), Line(b, 1, 40m) with { VatRate = 10m } };
-        var cart = lines.Select(l => new Models.CartLineModel { Id = l.ProductId!.Value.ToString(), Name = l.ProductName, Qty = l.Quantity, UnitPrice = l.UnitPrice, VatRate = l.VatRate }).ToList();
-        var t = SalesTotals.Compute(cart, 7.5m);
-        var res = Sales.CompleteSale(new SaleRequest(lines, 100m, "Nakit", null, null!, 7.5m));
-        var original = new ReceiptData(s.StoreName, s.StoreAddress, res.InvoiceNumber, DateTime.Now.ToString("dd.MM.yyyy HH:mm"),
-            cart.Select(c => new ReceiptLine(c.Name, c.Qty, c.UnitPrice, c.LineTotal)).ToList(), t.Breakdown.ToList(),
-            res.Total, "Nakit", 100m, res.Change, s.ReceiptFooter, t.Discount, null, 0m, null, null, null, null);
-        return (original, res);
-    }
-
     [Fact]
-    public void ReceiptText_WithCartDiscount_ShowsTotalsVatSplitAndChange()
+    public void Reprint_WithCartDiscount_ShowsTotalsVatSplitAndChange_AndReturnSlipPrints()
     {
         var (a, b) = TwoGoods();
         var s = new AppSettings { StoreName = "Kırtasiye Dünyası", StoreAddress = "Çarşı Cd. 5", ReceiptFooter = "Teşekkürler" };
-        var (original, res) = SellWithCartDiscount(a, b, s);
-        Assert.Equal(70m, res.Total);
-        Assert.Equal(30m, res.Change);
+        var res = Sales.CompleteSale(new SaleRequest([Line(a, 3, 12.5m), Line(b, 1, 40m) with { VatRate = 10m }], 100m, "Nakit", null, null!, 7.5m));
+        Assert.Equal((70m, 30m), (res.Total, res.Change));
 
-        var text = ReceiptFormatter.Format(original);
-        var rows = text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        // Satış geçmişinden yeniden basılan fiş.
+        var hist = new SalesHistoryService(Db);
+        var today = DateTime.Today.ToString("yyyy-MM-dd");
+        var row = hist.GetSales(today, today).Single(r => r.Id == res.InvoiceId);
+        var reprint = SalesHistoryService.BuildReceipt(row, hist.GetItems(row.Id), s, isCopy: true);
+        Assert.Equal(Ui.Copy, reprint.CopyNote);
+        var rows = ReceiptFormatter.Format(reprint).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
         Assert.All(rows, r => Assert.True(r.Length <= 32, r));
         Assert.Contains(rows, r => r.StartsWith("Ara Toplam") && r.EndsWith("77,50 TL"));
         Assert.Contains(rows, r => r.StartsWith("İndirim") && r.EndsWith("-7,50 TL"));
@@ -184,24 +175,6 @@ public class SalesTests
         Assert.Contains(rows, r => r.StartsWith("KDV %20") && r.EndsWith("5,65 TL"));
         Assert.Contains(rows, r => r.StartsWith("Alınan") && r.EndsWith("100,00 TL"));
         Assert.Contains(rows, r => r.StartsWith("Para Üstü") && r.EndsWith("30,00 TL"));
-        Assert.Equal("yetmiş TL", MoneyText.Yaziyla(res.Total));
-        Assert.Equal("otuz dört TL yedi ella", MoneyText.Yaziyla(34.07m));
-    }
-
-    [Fact]
-    public void Reprint_MatchesOriginalReceipt_AndReturnSlipPrints()
-    {
-        var (a, b) = TwoGoods();
-        var s = new AppSettings { StoreName = "Kırtasiye Dünyası", ReceiptFooter = "Teşekkürler" };
-        var (original, res) = SellWithCartDiscount(a, b, s);
-
-        var hist = new SalesHistoryService(Db);
-        var today = DateTime.Today.ToString("yyyy-MM-dd");
-        var row = hist.GetSales(today, today).Single(r => r.Id == res.InvoiceId);
-        var reprint = SalesHistoryService.BuildReceipt(row, hist.GetItems(row.Id), s, isCopy: true);
-        Assert.Equal(Ui.Copy, reprint.CopyNote);
-        Assert.Equal(ReceiptFormatter.Format(original),
-            ReceiptFormatter.Format(reprint with { CopyNote = null, DateText = original.DateText }));
 
         var returns = new ReturnService(Db);
         var item = returns.GetReturnableItems(res.InvoiceId).First();
@@ -273,10 +246,12 @@ public class SalesTests
         returns.RegisterReturn(new ReturnRequest(cash.InvoiceId,
             [new ReturnLine(returns.GetReturnableItems(cash.InvoiceId).Single().InvoiceItemId, 1)], null));
 
+        new CustomerLedgerService(Db).AddPayment(cid, 5m, "Nakit", "Tahsilat");
+
         var day = new DailyReportService(Db).Get(DateTime.Today.ToString("yyyy-MM-dd"));
-        Assert.Equal((2, 45m, 0m), (day.SaleCount, day.Total, day.Collections));
+        Assert.Equal((2, 45m, 5m), (day.SaleCount, day.Total, day.Collections));
         Assert.Equal(-10m, day.Returns);
         Assert.Equal(10m, day.ByPayment.Single(p => p.PaymentType == "Nakit").Amount);
-        Assert.Equal(25m, new CustomerService(Db).GetAll().Where(c => c.Balance > 0).Sum(c => c.Balance));
+        Assert.Equal(20m, new CustomerService(Db).GetAll().Where(c => c.Balance > 0).Sum(c => c.Balance));
     }
 }

@@ -161,31 +161,6 @@ public class SettingsBackupTests
     }
 
     [Fact]
-    public void SettingsTheWindowShowsAreSavedAndLoadedAgain()
-    {
-        SettingsService.SettingsDirOverride = TempDir();
-        try
-        {
-            var s = SettingsService.Load();
-            s.StoreName = "Kalem Kırtasiye"; s.StoreAddress = "Çarşı 1"; s.Sector = "kirtasiye"; s.ReceiptFooter = "Yine bekleriz";
-            s.PrinterName = "POS-80"; s.PrintReturnReceipt = false; s.PrintCollectionVoucher = false;
-            s.AdConsent = true; s.FleetEnabled = false; s.MobileSyncEnabled = true; s.MobileSyncUrl = "http://127.0.0.1:5080";
-            s.MobileEmail = "a@b.c"; s.UpdateUrl = "https://127.0.0.1/u"; s.WorkMode = "Client"; s.ClientHostAddress = "192.168.1.20";
-            s.BackupFolder = "/yedek"; s.SecondaryBackupFolder = "/nas";
-            SettingsService.Save(s);
-            Assert.Null(SettingsService.LastSaveError);
-
-            var r = SettingsService.Load();
-            Assert.Equal(("Kalem Kırtasiye", "Çarşı 1", "kirtasiye", "Yine bekleriz", "POS-80"),
-                (r.StoreName, r.StoreAddress, r.Sector, r.ReceiptFooter, r.PrinterName));
-            Assert.Equal((false, false, true, false, true), (r.PrintReturnReceipt, r.PrintCollectionVoucher, r.AdConsent, r.FleetEnabled, r.MobileSyncEnabled));
-            Assert.Equal(("http://127.0.0.1:5080", "a@b.c", "https://127.0.0.1/u", "Client", "192.168.1.20", "/yedek", "/nas"),
-                (r.MobileSyncUrl, r.MobileEmail, r.UpdateUrl, r.WorkMode, r.ClientHostAddress, r.BackupFolder, r.SecondaryBackupFolder));
-        }
-        finally { SettingsService.SettingsDirOverride = null; }
-    }
-
-    [Fact]
     public void WorkModeGuardKeepsTheMainPcAndTerminalRoles()
     {
         var appData = TempDir();

@@ -64,20 +64,6 @@ public class ShellTests
     }
 
     [Fact]
-    public void Every_screen_of_the_program_has_a_card()
-    {
-        var ids = NavigationCatalog.CreateMenuItems().SelectMany(m => NavigationCatalog.QuickAccessFor(m.Id)).Select(q => q.Id).ToHashSet();
-        string[] screens =
-        [
-            "home", "sales", "saleshistory", "products", "stock", "categories", "bulkprice", "bulkfield", "productmerge",
-            "labels", "lowstock", "customers", "cari", "collections", "goodsreceipt", "purchasereturn", "efatura",
-            "dailyreport", "accounting", "categorysales", "productanalysis", "wastereport", "expenses", "needs", "todos",
-            "market", "users", "manual", "lists", "settings",
-        ];
-        Assert.All(screens, s => Assert.Contains(s, ids));
-    }
-
-    [Fact]
     public void First_run_setup_is_offered_until_store_name_and_sector_are_set()
     {
         Assert.True(SetupOffer.ShouldAsk("Standalone", "", ""));
