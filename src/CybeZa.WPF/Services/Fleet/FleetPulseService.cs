@@ -18,8 +18,8 @@ namespace CybeZa.WPF.Services.Fleet;
 ///      <see cref="FleetApiClient.RegisterAsync"/> — gelen install_key kaydedilir.
 ///      Sunucu register'ı reddederse tur başarısız — sonraki turda yeniden dener.
 ///   3. Payload: FleetHeartbeatBuilder, arka thread'de hazırlanır.
-///   4. Post: başarılı → ResponseCache + AdConsent'li reklam gösterimi + AppSettings
-///      pulse alanları (LastPulseAt/FleetChannel/FleetRolloutPct/FleetHold).
+///   4. Post: başarılı → ResponseCache + AppSettings pulse alanları
+///      (LastPulseAt/FleetChannel/FleetRolloutPct/FleetHold) + AdConsent'li reklam gösterimi.
 /// Hatalar hiçbir zaman dışarı sızmaz.
 /// </summary>
 internal sealed class FleetPulseService
@@ -119,7 +119,7 @@ internal sealed class FleetPulseService
 
             FleetResponseCache.Current?.Store(resp);
 
-            // Taze ayar — hem reklam kararı hem pulse alanları bu kopyadan.
+            // Taze ayar — pulse alanları ve reklam kararı bu kopyadan.
             var s = _settings();
             var gosterimler = s.AdImpressionsJson; // reklam kararı bildirilen gösterimlerle
 
