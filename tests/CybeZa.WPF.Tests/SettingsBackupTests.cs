@@ -12,12 +12,7 @@ namespace CybeZa.WPF.Tests;
 // PATH=/usr/lib/postgresql/15/bin:$PATH ile çalışır.
 public class SettingsBackupTests
 {
-    private static string TempDir()
-    {
-        var d = Path.Combine(Path.GetTempPath(), "cybeza-yedek-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(d);
-        return d;
-    }
+    private static string TempDir() => Directory.CreateTempSubdirectory("cybeza-yedek-").FullName;
 
     /// <summary>Geri yükleme yalnız programın kendi veritabanının ("pelmedex") yedeğini kabul eder: test sunucusunda o adla açılır.</summary>
     private static string CreatePelmedex()

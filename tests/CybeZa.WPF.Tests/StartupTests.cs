@@ -10,12 +10,7 @@ namespace CybeZa.WPF.Tests;
 
 public class StartupTests
 {
-    private static string TempDir()
-    {
-        var d = Path.Combine(Path.GetTempPath(), "cybeza-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(d);
-        return d;
-    }
+    private static string TempDir() => Directory.CreateTempSubdirectory("cybeza-").FullName;
 
     [Fact]
     public void CorruptSettingsFileIsParkedAndNoted()
