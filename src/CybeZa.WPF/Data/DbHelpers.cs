@@ -28,10 +28,10 @@ public static class SalesSavePipeline
     public static void EnableForeignKeysIfSupported(EczaDbContext db) { }
 }
 
+/// <summary>idx_product_barcodes_barcode schema.postgres.sql'de tabloyla birlikte kurulur; burada yapılacak iş yok.</summary>
 public static class ProductIndexEnsurer
 {
-    public static void Ensure(EczaDbContext db) =>
-        db.Database.ExecuteSqlRaw("CREATE INDEX IF NOT EXISTS idx_product_barcodes_barcode ON product_barcodes(barcode)");
+    public static void Ensure(EczaDbContext db) { }
 }
 
 /// <summary>Şema DbInitializer'da güncellenir; burada yapılacak iş yok.</summary>
