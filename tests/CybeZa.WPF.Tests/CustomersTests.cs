@@ -6,7 +6,6 @@ using CybeZa.WPF.ViewModels;
 
 namespace CybeZa.WPF.Tests;
 
-[Collection("purchcust")]
 public class CustomersTests
 {
     private readonly Func<EczaDbContext> _db;

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CybeZa.WPF.Tests;
 
-[Collection("purchcust")]
 public class PurchasingTests
 {
     private readonly Func<EczaDbContext> _db;
@@ -20,7 +19,6 @@ public class PurchasingTests
         var cs = TestDb.CreateEmpty();
         DbInitializer.Initialize(cs, seedIfEmpty: false);
         _db = () => new EczaDbContext(cs);
-        DbConfig.ConnectionString = cs; // ekranların kendi bağlantısı
         _purchases = new PurchaseService(_db);
         _cari = new CariService(_db);
         _products = new ProductService(_db);

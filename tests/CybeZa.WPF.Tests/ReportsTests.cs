@@ -9,19 +9,12 @@ namespace CybeZa.WPF.Tests;
 
 public class ReportsTests
 {
-    private static Func<EczaDbContext> NewDb()
-    {
-        var cs = TestDb.CreateEmpty();
-        DbInitializer.Initialize(cs, seedIfEmpty: false);
-        return () => new EczaDbContext(cs);
-    }
-
     // Bugün: nakit satış (2×A + 1×B = 70), kartlı satış (3×A = 30), nakit satıştan 1×A iadesi,
     // kartlı satıştan 1×A iadesi ve iptali, 40 TL veresiye tahsilatı, 15 TL gider.
     // A: Kırtasiye, alış 6, satış 10, KDV %20; B: Oyuncak, alış 20, satış 50, KDV %10.
     private static Func<EczaDbContext> DayOfTrade()
     {
-        var db = NewDb();
+        var db = TestDb.NewDb();
         Product a, b;
         using (var ctx = db())
         {
@@ -96,7 +89,7 @@ public class ReportsTests
     [Fact]
     public void ExpensesAddPeriodTotalAndDelete()
     {
-        var svc = new ExpenseService(NewDb());
+        var svc = new ExpenseService(TestDb.NewDb());
         var rent = svc.Add("2026-02-01", "Kira", 1000m, null);
         svc.Add("2026-02-10", "Yemek", 85.5m, "öğle");
         svc.Add("2026-02-11", "Yemek", 14.5m, null);
@@ -119,7 +112,7 @@ public class ReportsTests
     [Fact]
     public void TodosAddDoneDeleteAndTheDaysList()
     {
-        var svc = new TodoService(NewDb());
+        var svc = new TodoService(TestDb.NewDb());
         var id = svc.Add("Kargo gönder", "iki koli", "2026-03-05");
         svc.Add("Vitrin", null, "2026-03-20");
         svc.Add("Tarihsiz", null, null);

@@ -226,8 +226,7 @@ public class SalesTests
         var list = Assert.Single(svc.GetAll());
         Assert.Equal((id, "5-A Listesi", 2), (list.Id, list.Name, list.ItemCount));
         var items = svc.GetItems(id);
-        decimal Retail(int pid) { using var db = Db(); return (decimal)db.Set<ProductPrice>().Single(p => p.ProductId == pid && p.PriceType == PriceTypes.Sales && p.IsCurrent == 1).Price; }
-        Assert.Equal(Retail(a.Id), items.Single(i => i.ProductId == a.Id).Price);
+        Assert.Equal(new ProductService(Db).GetDetail(a.Id)!.Price, items.Single(i => i.ProductId == a.Id).Price);
         Assert.True(items.Single(i => i.ProductId == a.Id).IsAvailable);
         Assert.False(items.Single(i => i.ProductId == b.Id).IsAvailable);   // 20 istenir, 10 var
 

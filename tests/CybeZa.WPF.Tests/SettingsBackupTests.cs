@@ -23,9 +23,8 @@ public class SettingsBackupTests
             // Önceki çalışmanın veritabanı silinmez (DROP denetim noktası bekler), TestDb'nin adlarıyla kenara alınır.
             var old = "t_" + Guid.NewGuid().ToString("N")[..16];
             new NpgsqlCommand($"DO $$BEGIN IF EXISTS (SELECT 1 FROM pg_database WHERE datname='pelmedex') THEN ALTER DATABASE pelmedex RENAME TO {old}; END IF; END$$", c).ExecuteNonQuery();
-            new NpgsqlCommand("CREATE DATABASE pelmedex", c).ExecuteNonQuery();
         }
-        return new NpgsqlConnectionStringBuilder(TestDb.Server) { Database = "pelmedex", Pooling = false }.ConnectionString;
+        return TestDb.CreateEmpty("pelmedex");
     }
 
     private static Task<BackupResult> Backup(NpgsqlConnectionStringBuilder b, string folder, string images, DateTime now,

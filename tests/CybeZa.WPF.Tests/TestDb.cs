@@ -1,3 +1,4 @@
+using CybeZa.WPF.Data;
 using Npgsql;
 
 // Program kodu statik durum (DbConfig, SettingsService, Session) taşır: testler sırayla çalışır.
@@ -12,10 +13,10 @@ public static class TestDb
         Environment.GetEnvironmentVariable("CYBEZA_TEST_PG")
         ?? throw new InvalidOperationException("CYBEZA_TEST_PG tanımlı değil (.ci/run ayarlar).");
 
-    /// <summary>Yeni, boş bir veritabanı yaratır ve bağlantı cümlesini döndürür.</summary>
-    public static string CreateEmpty()
+    /// <summary>Yeni, boş bir veritabanı yaratır (adı verilmezse rastgele) ve bağlantı cümlesini döndürür.</summary>
+    public static string CreateEmpty(string? name = null)
     {
-        var name = "t_" + Guid.NewGuid().ToString("N")[..16];
+        name ??= "t_" + Guid.NewGuid().ToString("N")[..16];
         using (var c = new NpgsqlConnection(Server))
         {
             c.Open();
@@ -23,5 +24,13 @@ public static class TestDb
             cmd.ExecuteNonQuery();
         }
         return new NpgsqlConnectionStringBuilder(Server) { Database = name, Pooling = false }.ConnectionString;
+    }
+
+    /// <summary>Şeması kurulmuş, tohumsuz yeni bir veritabanının bağlamı.</summary>
+    public static Func<EczaDbContext> NewDb()
+    {
+        var cs = CreateEmpty();
+        DbInitializer.Initialize(cs, seedIfEmpty: false);
+        return () => new EczaDbContext(cs);
     }
 }
