@@ -25,16 +25,14 @@ public class SalesService
         if (vadeli && req.CustomerId is null)
             throw new InvalidOperationException("Cari seçilmeden veresiye satış yapılamaz!");
 
-        var cart = req.Lines.Select(b => new CartLineModel
+        var t = SalesTotals.Compute(
+            req.Lines.Select(b => new CartLineModel
             {
                 Id = b.ProductId?.ToString() ?? "0", Name = b.ProductName,
                 UnitPrice = b.UnitPrice, Qty = b.Quantity, VatRate = b.VatRate,
                 DiscountAmount = b.Discount
-            }).ToList();
-        var t = SalesTotals.Compute(cart, req.Discount);
-        // Satır KDV'si, fatura KDV'si gibi genel indirimin payı düşülmüş tutardan.
-        var eff = DiscountAllocation.EffectiveForItems(
-            cart.Select(c => (decimal.Round(c.LineTotal, 2, MidpointRounding.AwayFromZero), c.LineDiscount)).ToList(), req.Discount);
+            }).ToList(),
+            req.Discount);
         var li = 0;
 
         // 2. ödeme: iki basamağa yuvarlanır; 0'dan büyük, toplamdan küçük ve farklı tipte olmalı.
@@ -104,7 +102,8 @@ public class SalesService
             // 198: satır indirimi brütü geçemez; satır KDV'si indirim sonrası matrahtan,
             // Total ise brütten (bkz. DiscountAllocation).
             var disc = Math.Clamp(decimal.Round(line.Discount, 2, MidpointRounding.AwayFromZero), 0, lineGross);
-            var lineTax = DiscountAllocation.VatOf(eff[li++], line.VatRate);
+            // Satır KDV'si, fatura KDV'si gibi genel indirimin payı düşülmüş tutardan.
+            var lineTax = DiscountAllocation.VatOf(t.LineNet[li++], line.VatRate);
             var item = new InvoiceItem
             {
                 InvoiceId = invoice.Id,

@@ -28,7 +28,9 @@ public readonly record struct SalesTotalsResult(
 
     decimal Discount,
 
-    decimal GrossTotal);
+    decimal GrossTotal,
+
+    IReadOnlyList<decimal> LineNet);        // satır başına indirim sonrası tutar (KDV matrahı)
 
 
 
@@ -102,7 +104,7 @@ public static class SalesTotals
 
         decimal totalDiscount = manual ? lineDiscounts.Sum() : discount;
 
-        return new SalesTotalsResult(rawTotal - totalDiscount, vatTotal, breakdown, totalDiscount, rawTotal);
+        return new SalesTotalsResult(rawTotal - totalDiscount, vatTotal, breakdown, totalDiscount, rawTotal, eff);
 
     }
 
