@@ -71,7 +71,12 @@ namespace CybeZa.WPF.Services.Data
                 CreatedBy   = Session.StampName
             };
             ctx.PurchaseInvoices.Add(purchase);
-            ctx.SaveChanges();
+            try { ctx.SaveChanges(); }
+            catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
+            {
+                // tedarikçi + fatura no tekil dizini: aynı fatura ikinci kez alınmaz
+                throw new InvalidOperationException("Bu fatura bu tedarikçiden daha önce alınmış. Fatura no: " + req.InvoiceNo);
+            }
 
             var productIds = req.Lines.Select(l => l.ProductId).Distinct().ToList();
             var products = ctx.Products

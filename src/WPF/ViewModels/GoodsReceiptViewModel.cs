@@ -42,10 +42,5 @@ public partial class GoodsReceiptViewModel : PurchaseEntryViewModelBase
         {
             Info = ex.Message;
         }
-        catch (Microsoft.EntityFrameworkCore.DbUpdateException ex)
-            when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
-        {
-            Info = "Bu fatura bu tedarikçiden daha önce alınmış. Fatura no: " + request.InvoiceNo;
-        }
     }
 }
