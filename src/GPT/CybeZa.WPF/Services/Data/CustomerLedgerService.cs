@@ -84,18 +84,8 @@ public class CustomerLedgerService
         return e.CancelledAt == null ? "Tahsilat" : "Tahsilat (İptal)";
     }
 
-    private static string ReceiptKindShort(CustomerLedgerEntry e)
-    {
-        if (e.EntryKind == LedgerEntryKind.ReceivableOffset) return "İadeden mahsup";
-        if (e.EntryKind == LedgerEntryKind.ReceivableOffsetReversal) return "Mahsup iptali";
-        if (e.EntryKind == LedgerEntryKind.Reversal) return "Tahsilat iptali";
-        if (e.EntryKind == LedgerEntryKind.OpeningBalance)
-            return e.CancelledAt == null ? "Devir" : "Devir (İptal)";
-        if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Devir İptali";
-        if (IsOpeningBalance(e)) return "İade";
-        if (e.EntryType == LedgerEntryType.Debit) return "Satış";
-        return e.CancelledAt == null ? "Tahsilat" : "Tahsilat (İptal)";
-    }
+    // Kısa ad uzun adla aynı: tek yerde tutulur.
+    private static string ReceiptKindShort(CustomerLedgerEntry e) => ReceiptKind(e);
 
     public List<AccountEntry> GetAccountEntries(int customerId)
     {
