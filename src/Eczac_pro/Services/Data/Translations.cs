@@ -4,10 +4,10 @@ namespace CybeZa.WPF.Services.Data;
 public static class Translations
 {
     // Ödeme adları — satış ekranının etiketleriyle aynı olmalı.
-    public const string PaymentAccount = "Veresiye";
-    public const string PaymentField = "Nakit";
+    public const string PaymentAccount = CybeZa.WPF.Data.InvoicePayment.Vadeli;
+    public const string PaymentField = CybeZa.WPF.Data.InvoicePayment.Nakit;
 
-    public const string FormatIsoDateTime = "yyyy-MM-dd HH:mm:ss";
+    public const string FormatIsoDateTime = CybeZa.WPF.Data.DateFormats.AppDateTime;
     public const string FormatDatePrefixYmd = "yyyyMMdd";
 
     public const string ReturnInvoiceNumberPrefix = "IA-";

@@ -26,7 +26,7 @@ public class StockMovementService
     public List<MovementRow> GetForProduct(int productId, string fromYmd, string toYmd, int take)
     {
         using var db = _factory();
-        var to = toYmd + " 23:59:59";
+        var to = toYmd + DateFormats.EndOfDaySuffix;
         return (from m in db.StockMovements
                 join t in db.MovementTypes on m.MovementTypeId equals t.Id
                 join i in db.Invoices on m.InvoiceId equals i.Id into inv

@@ -23,7 +23,7 @@ public class AppSettings
     public string UpdateUrl { get; set; } = "";          // Velopack feed; "" = bundled default
     public string MarketUrl { get; set; } = "";          // External catalog feed; "" = bundled default
     public string MarketApiKey { get; set; } = "";
-    public const string DateFormat = "yyyy-MM-dd HH:mm:ss";   // market_products.pushed_at
+    public const string DateFormat = CybeZa.WPF.Data.DateFormats.AppDateTime;   // market_products.pushed_at
     // Mobile cloud sync
     public bool MobileSyncEnabled { get; set; }
     public string MobileSyncUrl { get; set; } = "";

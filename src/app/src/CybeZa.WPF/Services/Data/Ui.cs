@@ -5,7 +5,7 @@ public static class Ui
 {
     public const string Day_StampClock = "dd.MM.yyyy HH:mm";
     public const string Day_DateOnly = "dd.MM.yyyy";
-    public const string Day_EndOfDayStamp = " 23:59:59";
+    public const string Day_EndOfDayStamp = CybeZa.WPF.Data.DateFormats.EndOfDaySuffix;
     public const string Day_PaymentJoiner = " + ";
     public const string Fn = "-";                       // boş hücre
     public const string InvoiceReceipt = "Satış";       // satış fişi
