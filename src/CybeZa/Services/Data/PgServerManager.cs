@@ -78,9 +78,10 @@ public static class PgServerManager
         var bin = ResolveBinDir();
         phaseTiming?.Invoke("bin", sw.Elapsed.TotalSeconds);
 
-        if (PgServiceManager.IsRegistered())
+        var state = PgServiceManager.QueryState();
+        if (state != ServiceState.NotRegistered)
         {
-            if (PgServiceManager.QueryState() != ServiceState.Running)
+            if (state != ServiceState.Running)
             {
                 progress?.Invoke("Veritabanı servisi başlatılıyor…");
                 using var sc = new System.ServiceProcess.ServiceController(ServiceName);
