@@ -15,9 +15,7 @@ public class CustomersTests
 
     public CustomersTests()
     {
-        var cs = TestDb.CreateEmpty();
-        DbInitializer.Initialize(cs, seedIfEmpty: false);
-        _db = () => new EczaDbContext(cs);
+        _db = TestDb.NewDb();
         _customers = new CustomerService(_db);
         _ledger = new CustomerLedgerService(_db);
     }

@@ -14,9 +14,7 @@ public class ProductsTests
 
     public ProductsTests()
     {
-        var cs = TestDb.CreateEmpty();
-        DbInitializer.Initialize(cs, seedIfEmpty: false);
-        _db = () => new EczaDbContext(cs);
+        _db = TestDb.NewDb();
         _products = new ProductService(_db);
     }
 

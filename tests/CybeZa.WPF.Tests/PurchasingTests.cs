@@ -16,9 +16,7 @@ public class PurchasingTests
 
     public PurchasingTests()
     {
-        var cs = TestDb.CreateEmpty();
-        DbInitializer.Initialize(cs, seedIfEmpty: false);
-        _db = () => new EczaDbContext(cs);
+        _db = TestDb.NewDb();
         _purchases = new PurchaseService(_db);
         _cari = new CariService(_db);
         _products = new ProductService(_db);
