@@ -96,7 +96,14 @@ public partial class App : Application
             {
                 var choice = ConnectionErrorWindow.Show("Veritabanına bağlanılamadı:\n" + ex.Message);
                 if (choice == ConnectionErrorWindow.Choice.Exit) { Shutdown(); return; }
-                if (choice == ConnectionErrorWindow.Choice.Settings) Views.Settings.SettingsWindow.Open(null);
+                if (choice == ConnectionErrorWindow.Choice.Settings)
+                {
+                    Views.Settings.SettingsWindow.Open(null);
+                    // Ayarlarda düzeltilen ana kasa adresi ve parolası yeni denemede kullanılır.
+                    var s = SettingsService.Load();
+                    if (s.WorkMode == "Client" && PgCredentialStore.TryLoadClientPassword(appDataDir, out var pwd))
+                        connection = PgServerManager.BuildConnectionString(s.ClientHostAddress, 5433, "sytato", pwd, "pelmedex");
+                }
             }
         }
         StartupClock.Mark("sema");
