@@ -280,8 +280,12 @@ public static class PgServerManager
         try
         {
             var pgCtl = Path.Combine(ResolveBinDir(), Exe("pg_ctl"));
+            // net stop servis durana, net start çalışana dek bekler
             if (PgServiceManager.IsRegistered())
-                RunElevated("cmd.exe", $"/c sc stop {ServiceName} & timeout /t 3 & sc start {ServiceName}");
+            {
+                if (!RunElevated("cmd.exe", $"/c net stop {ServiceName} & net start {ServiceName}"))
+                    CrashReporter.LogNote("PostgreSQL servisi yeniden başlatılamadı.");
+            }
             else
                 Run(pgCtl, $"restart -D \"{pgData}\" -m fast -w -t 60 -l \"{Path.Combine(pgData, "server.log")}\"");
         }
