@@ -184,11 +184,12 @@ public partial class CustomerCardViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>Kaydet: kaydet + kapat (kullanıcı listeye geri döner, başarı görünür).</summary>
+    /// <summary>Kaydet: kaydet + kapat (kullanıcı listeye geri döner, başarı görünür);
+    /// kısmi uyarı (Info) varsa kart açık kalır ki uyarı görülsün.</summary>
     [RelayCommand]
     private void Save()
     {
-        if (SaveCore()) RequestClose?.Invoke(true);
+        if (SaveCore() && Info == null) RequestClose?.Invoke(true);
     }
 
     /// <summary>Uygula: kaydet + AÇIK kal — başarı mesajı görünür, kullanıcı kartta devam eder.</summary>
