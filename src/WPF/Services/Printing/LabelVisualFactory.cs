@@ -71,7 +71,7 @@ public static class LabelVisualFactory
         // Fiyat - ayrı satırda
         panel.Children.Add(new TextBlock
         {
-            Text = string.Format(CultureInfo.GetCultureInfo("tr-TR"), "%{0:F2}", price),
+            Text = string.Format(CultureInfo.GetCultureInfo("tr-TR"), "₺{0:F2}", price),
             FontSize = Math.Max(14, heightDip * 0.16),
             FontWeight = FontWeights.Bold,
             Foreground = Brushes.Black,
