@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace CybeZa.Core.Services;
+namespace CybeZa.WPF.Services.Printing;
 
 /// <summary>Windows biriktiricisine (winspool) RAW modda bayt gönderir — ESC/POS termal yazıcılar için.</summary>
 public static class RawPrinterHelper

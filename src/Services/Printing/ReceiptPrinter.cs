@@ -1,5 +1,4 @@
 using System.Text;
-using CybeZa.Core.Services;
 
 namespace CybeZa.WPF.Services.Printing;
 
