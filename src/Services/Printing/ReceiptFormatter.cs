@@ -22,17 +22,17 @@ public static class ReceiptFormatter
 
         if (d.DocTitle is not null)
         {
-            CenterLine(sb, LocalizationSource.Rcpt1() + d.DocTitle + LocalizationSource.Rcpt2(), width);
+            CenterLine(sb, LocalizationSource.TitlePrefix() + d.DocTitle + LocalizationSource.TitleSuffix(), width);
             Rule(sb, width);
         }
 
         if (!string.IsNullOrWhiteSpace(d.CopyNote))
             CenterLine(sb, d.CopyNote!, width);
 
-        LR(sb, LocalizationSource.Rcpt3(), d.InvoiceNumber, width);
+        LR(sb, LocalizationSource.ReceiptNo(), d.InvoiceNumber, width);
         if (d.RefText is not null)
-            LR(sb, LocalizationSource.Rcpt4(), d.RefText, width);
-        LR(sb, LocalizationSource.Rcpt5(), d.DateText, width);
+            LR(sb, LocalizationSource.RelatedReceipt(), d.RefText, width);
+        LR(sb, LocalizationSource.Date(), d.DateText, width);
         Rule(sb, width);
 
         foreach (var line in d.Lines)
@@ -41,7 +41,7 @@ public static class ReceiptFormatter
                 sb.AppendLine(part);
             LR(sb,
                $"  {line.Qty} x {line.UnitPrice.ToString("#,##0.00", Tr)}",
-               line.LineTotal.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(),
+               line.LineTotal.ToString("#,##0.00", Tr) + LocalizationSource.Currency(),
                width);
         }
 
@@ -49,27 +49,27 @@ public static class ReceiptFormatter
         foreach (var v in d.VatBreakdown)
         {
             LR(sb,
-               $"{LocalizationSource.Rcpt7()}{v.Rate:0.#}{LocalizationSource.Rcpt8()}",
-               v.Vat.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(),
+               $"{LocalizationSource.VatRatePrefix()}{v.Rate:0.#}{LocalizationSource.VatRateSuffix()}",
+               v.Vat.ToString("#,##0.00", Tr) + LocalizationSource.Currency(),
                width);
         }
         if (d.Discount > 0m)
         {
-            LR(sb, LocalizationSource.Rcpt9(),
-               (d.Total + d.Discount).ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
-            LR(sb, LocalizationSource.Rcpt10(),
-               LocalizationSource.Rcpt11() + d.Discount.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
+            LR(sb, LocalizationSource.Subtotal(),
+               (d.Total + d.Discount).ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
+            LR(sb, LocalizationSource.Discount(),
+               LocalizationSource.Minus() + d.Discount.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
         }
-        LR(sb, LocalizationSource.Rcpt12(), d.Total.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
+        LR(sb, LocalizationSource.Total(), d.Total.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
 
-        var label = d.PaymentLabel ?? LocalizationSource.Rcpt13();
+        var label = d.PaymentLabel ?? LocalizationSource.Payment();
         if (d.Payment2Type is not null && d.Payment2Amount > 0m)
         {
-            LR(sb, label + LocalizationSource.Rcpt14() + d.PaymentType,
-                (d.Total - d.Payment2Amount).ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(),
+            LR(sb, label + LocalizationSource.Separator() + d.PaymentType,
+                (d.Total - d.Payment2Amount).ToString("#,##0.00", Tr) + LocalizationSource.Currency(),
                 width);
-            LR(sb, label + LocalizationSource.Rcpt14() + d.Payment2Type,
-                d.Payment2Amount.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(),
+            LR(sb, label + LocalizationSource.Separator() + d.Payment2Type,
+                d.Payment2Amount.ToString("#,##0.00", Tr) + LocalizationSource.Currency(),
                 width);
         }
         else
@@ -78,8 +78,8 @@ public static class ReceiptFormatter
         }
         if (d.Change > 0m)
         {
-            LR(sb, LocalizationSource.Rcpt15(), d.Paid.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
-            LR(sb, LocalizationSource.Rcpt16(), d.Change.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
+            LR(sb, LocalizationSource.Received(), d.Paid.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
+            LR(sb, LocalizationSource.Change(), d.Change.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
         }
         Rule(sb, width);
         if (d.Footer.Length > 0)
@@ -99,29 +99,29 @@ public static class ReceiptFormatter
         if (d.StoreAddress.Length > 0)
             CenterLine(sb, d.StoreAddress, width);
         Rule(sb, width);
-        CenterLine(sb, LocalizationSource.Rcpt1() + d.DocTitle + LocalizationSource.Rcpt2(), width);
+        CenterLine(sb, LocalizationSource.TitlePrefix() + d.DocTitle + LocalizationSource.TitleSuffix(), width);
         Rule(sb, width);
         if (!string.IsNullOrWhiteSpace(d.CancelNote))
             CenterLine(sb, d.CancelNote!, width);
         if (!string.IsNullOrWhiteSpace(d.CopyNote))
             CenterLine(sb, d.CopyNote!, width);
-        LR(sb, LocalizationSource.Rcpt17(), d.ReceiptNo, width);
-        LR(sb, LocalizationSource.Rcpt5(), d.DateText, width);
-        foreach (var line in WrapText(LocalizationSource.Rcpt18() + d.CustomerName, width))
+        LR(sb, LocalizationSource.VoucherNo(), d.ReceiptNo, width);
+        LR(sb, LocalizationSource.Date(), d.DateText, width);
+        foreach (var line in WrapText(LocalizationSource.CustomerPrefix() + d.CustomerName, width))
             sb.AppendLine(line);
         Rule(sb, width);
-        LR(sb, LocalizationSource.Rcpt19(), d.Amount.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
+        LR(sb, LocalizationSource.Amount(), d.Amount.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
         foreach (var line in WrapText(MoneyText.Yaziyla(d.Amount), width))
             sb.AppendLine(line);
-        LR(sb, LocalizationSource.Rcpt13(), d.PaymentMethod, width);
+        LR(sb, LocalizationSource.Payment(), d.PaymentMethod, width);
         Rule(sb, width);
-        LR(sb, LocalizationSource.Rcpt20(), d.PreviousBalance.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
-        LR(sb, LocalizationSource.Rcpt21(), d.Amount.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
-        LR(sb, LocalizationSource.Rcpt22(), d.NewBalance.ToString("#,##0.00", Tr) + LocalizationSource.Rcpt6(), width);
+        LR(sb, LocalizationSource.PreviousBalance(), d.PreviousBalance.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
+        LR(sb, LocalizationSource.AmountPaid(), d.Amount.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
+        LR(sb, LocalizationSource.NewBalance(), d.NewBalance.ToString("#,##0.00", Tr) + LocalizationSource.Currency(), width);
         Rule(sb, width);
         if (d.CollectedBy.Length > 0)
-            LR(sb, LocalizationSource.Rcpt23(), d.CollectedBy, width);
-        sb.AppendLine(LocalizationSource.Rcpt24());
+            LR(sb, LocalizationSource.CollectedBy(), d.CollectedBy, width);
+        sb.AppendLine(LocalizationSource.SignatureLine());
         sb.AppendLine();
         Rule(sb, width);
         if (d.Footer.Length > 0)
@@ -144,7 +144,7 @@ public static class ReceiptFormatter
         if (gap >= 1)
             sb.AppendLine(left + new string(' ', gap) + right);
         else
-            sb.AppendLine((left + LocalizationSource.Rcpt14() + right)[..Math.Min(width, left.Length + right.Length + 1)]);
+            sb.AppendLine((left + LocalizationSource.Separator() + right)[..Math.Min(width, left.Length + right.Length + 1)]);
     }
 
     private static string Center(string text, int width)
