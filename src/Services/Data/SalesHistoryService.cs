@@ -19,20 +19,20 @@ public class SalesHistoryService
     internal static string DateStamp(string? s) =>
         DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
                           System.Globalization.DateTimeStyles.None,
-                          out var d) ? d.ToString(Ui.Day_StampClock) : s ?? Ui.Fn;
+                          out var d) ? d.ToString(Ui.DateTimeFormat) : s ?? Ui.EmptyCell;
 
     // Yalnız tarih (fiş başlığı için).
     public static string ToDateOnlyString(string? s) =>
         DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
                           System.Globalization.DateTimeStyles.None,
-                          out var d) ? d.ToString(Ui.Day_DateOnly) : s ?? Ui.Fn;
+                          out var d) ? d.ToString(Ui.DateOnlyFormat) : s ?? Ui.EmptyCell;
 
     private static string InvDoc(Invoice d) => d.InvoiceType switch
     {
-        AppConfigKeys.InvoiceTypes_i0 => Ui.InvoiceReceipt,
-        AppConfigKeys.InvoiceTypes_i1 => d.CancelledAt != null ? Ui.InvoiceReturned : Ui.InvoiceSale,
-        AppConfigKeys.InvoiceTypes_i2 => Ui.Invoice,
-        AppConfigKeys.InvoiceTypes_i3 => Ui.InvoiceReturn,
+        AppConfigKeys.InvoiceTypes_i0 => Ui.TypeSale,
+        AppConfigKeys.InvoiceTypes_i1 => d.CancelledAt != null ? Ui.TypeReturnCancelled : Ui.TypeReturn,
+        AppConfigKeys.InvoiceTypes_i2 => Ui.TypeReturnCancel,
+        AppConfigKeys.InvoiceTypes_i3 => Ui.TypeInvoice,
         _ => d.InvoiceType
     };
 
@@ -67,7 +67,7 @@ public class SalesHistoryService
                       || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
                       || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
                      && string.Compare(d.InvoiceDate, fromYmd) >= 0
-                     && string.Compare(d.InvoiceDate, toYmd + Ui.Day_EndOfDayStamp) <= 0)
+                     && string.Compare(d.InvoiceDate, toYmd + Ui.EndOfDaySuffix) <= 0)
             .OrderByDescending(d => d.InvoiceDate)
             .ToList();
         return Wrap(db, rows);
@@ -98,7 +98,7 @@ public class SalesHistoryService
                      && d.CustomerId == customerId
                      && d.InvoiceDate != null
                      && String.Compare(d.InvoiceDate, fromYmd) >= 0
-                     && String.Compare(d.InvoiceDate, toYmd + Ui.Day_EndOfDayStamp) <= 0)
+                     && String.Compare(d.InvoiceDate, toYmd + Ui.EndOfDaySuffix) <= 0)
             .OrderByDescending(d => d.InvoiceDate)
             .ToList();
         return Wrap(db, rows);
@@ -131,15 +131,15 @@ public class SalesHistoryService
                 d.InvoiceNumber ?? d.Id.ToString(),
                 DateStamp(d.InvoiceDate),
                 InvDoc(d),
-                d.Payment2Type == null ? (d.PaymentType ?? Ui.Fn) : $"{d.PaymentType}{Ui.Day_PaymentJoiner}{d.Payment2Type}",
-                d.Customer ?? Ui.Fn,
-                d.UserName ?? Ui.Fn,
+                d.Payment2Type == null ? (d.PaymentType ?? Ui.EmptyCell) : $"{d.PaymentType}{Ui.PaymentJoiner}{d.Payment2Type}",
+                d.Customer ?? Ui.EmptyCell,
+                d.UserName ?? Ui.EmptyCell,
                 (decimal)d.Total,
                 (decimal)d.TaxAmount,
                 (decimal)d.Discount,
                 (decimal?)tracedTotal,
                 (decimal?)(tracedTotal == null ? (double?)null : (d.Total - tracedTotal)),
-                d.CreatedBy ?? Ui.Fn,
+                d.CreatedBy ?? Ui.EmptyCell,
                 d.Payment2Type,
                 (decimal)(d.Payment2Amount ?? 0),
                 d.CancelledAt != null,
@@ -161,7 +161,7 @@ public class SalesHistoryService
             var uOrig = (double?)null;
             if (d.ProductId.HasValue && _priceLookup.TryGetValue(d.ProductId.Value, out unitOrig)) uOrig = unitOrig * d.Quantity;
             return new SaleItemRow(
-                d.Barcode ?? Ui.Fn,
+                d.Barcode ?? Ui.EmptyCell,
                 d.ProductName,
                 d.Quantity,
                 (decimal)d.UnitPrice,
@@ -190,7 +190,7 @@ public class SalesHistoryService
             .ToList();
 
         var payment = sale.Payment2Type != null
-            ? sale.Payment.Substring(0, sale.Payment.IndexOf(Ui.Day_PaymentJoiner, StringComparison.Ordinal))
+            ? sale.Payment.Substring(0, sale.Payment.IndexOf(Ui.PaymentJoiner, StringComparison.Ordinal))
             : sale.Payment;
 
         return new CybeZa.WPF.Services.Printing.ReceiptData(
