@@ -29,17 +29,17 @@ public class SalesHistoryService
 
     private static string InvDoc(Invoice d) => d.InvoiceType switch
     {
-        AppConfigKeys.InvoiceTypes_i0 => Ui.TypeSale,
-        AppConfigKeys.InvoiceTypes_i1 => d.CancelledAt != null ? Ui.TypeReturnCancelled : Ui.TypeReturn,
-        AppConfigKeys.InvoiceTypes_i2 => Ui.TypeReturnCancel,
-        AppConfigKeys.InvoiceTypes_i3 => Ui.TypeInvoice,
+        InvoiceTypes.Satis => Ui.TypeSale,
+        InvoiceTypes.Iade => d.CancelledAt != null ? Ui.TypeReturnCancelled : Ui.TypeReturn,
+        InvoiceTypes.IadeIptal => Ui.TypeReturnCancel,
+        AppConstants.InvoiceTypes.Service => Ui.TypeInvoice,
         _ => d.InvoiceType
     };
 
     // Highest current retail price per product.
     private static Dictionary<int, double> LoadPriceLookup(EczaDbContext db) =>
         db.Set<CybeZa.WPF.Data.Entities.ProductPrice>()
-            .Where(p => p.PriceType == AppConfigKeys.PriceType_i0 && p.IsCurrent == 1)
+            .Where(p => p.PriceType == PriceTypes.Purchase && p.IsCurrent == 1)
             .GroupBy(p => p.ProductId)
             .Select(g => new { Key = g.Key, Price = g.Max(p => p.Price) })
             .ToDictionary(x => x.Key, x => x.Price);
@@ -49,9 +49,9 @@ public class SalesHistoryService
     {
         using var db = _dbFactory();
         var rows = db.Set<Invoice>()
-            .Where(d => d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
-                     || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
-                     || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+            .Where(d => d.InvoiceType == InvoiceTypes.Satis
+                     || d.InvoiceType == InvoiceTypes.Iade
+                     || d.InvoiceType == InvoiceTypes.IadeIptal)
             .OrderByDescending(d => d.InvoiceDate)
             .Take(take)
             .ToList();
@@ -63,9 +63,9 @@ public class SalesHistoryService
     {
         using var db = _dbFactory();
         var rows = db.Set<Invoice>()
-            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+            .Where(d => (d.InvoiceType == InvoiceTypes.Satis
+                      || d.InvoiceType == InvoiceTypes.Iade
+                      || d.InvoiceType == InvoiceTypes.IadeIptal)
                      && string.Compare(d.InvoiceDate, fromYmd) >= 0
                      && string.Compare(d.InvoiceDate, toYmd + Ui.EndOfDaySuffix) <= 0)
             .OrderByDescending(d => d.InvoiceDate)
@@ -78,9 +78,9 @@ public class SalesHistoryService
     {
         using var db = _dbFactory();
         var rows = db.Set<Invoice>()
-            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+            .Where(d => (d.InvoiceType == InvoiceTypes.Satis
+                      || d.InvoiceType == InvoiceTypes.Iade
+                      || d.InvoiceType == InvoiceTypes.IadeIptal)
                      && d.CustomerId == customerId)
             .OrderByDescending(d => d.InvoiceDate)
             .ToList();
@@ -92,9 +92,9 @@ public class SalesHistoryService
     {
         using var db = _dbFactory();
         var rows = db.Set<Invoice>()
-            .Where(d => (d.InvoiceType == AppConfigKeys.InvoiceTypes_i0
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i1
-                      || d.InvoiceType == AppConfigKeys.InvoiceTypes_i2)
+            .Where(d => (d.InvoiceType == InvoiceTypes.Satis
+                      || d.InvoiceType == InvoiceTypes.Iade
+                      || d.InvoiceType == InvoiceTypes.IadeIptal)
                      && d.CustomerId == customerId
                      && d.InvoiceDate != null
                      && String.Compare(d.InvoiceDate, fromYmd) >= 0
