@@ -27,7 +27,7 @@ public class SalesHistoryService
                           System.Globalization.DateTimeStyles.None,
                           out var d) ? d.ToString(Ui.DateOnlyFormat) : s ?? Ui.EmptyCell;
 
-    private static string InvDoc(Invoice d) => d.InvoiceType switch
+    private static string TypeText(Invoice d) => d.InvoiceType switch
     {
         InvoiceTypes.Satis => Ui.TypeSale,
         InvoiceTypes.Iade => d.CancelledAt != null ? Ui.TypeReturnCancelled : Ui.TypeReturn,
@@ -112,7 +112,7 @@ public class SalesHistoryService
         var items = db.Set<InvoiceItem>().Where(i => ids.Contains(i.InvoiceId)).ToList();
         // Cost per invoice is null as soon as one line has no known price.
         _priceLookup = LoadPriceLookup(db);
-        var totalByInvoice = items
+        var costByInvoice = items
             .GroupBy(i => i.InvoiceId)
             .ToDictionary(
                 g => g.Key,
@@ -125,20 +125,20 @@ public class SalesHistoryService
             );
         return rows.Select(d =>
         {
-            var tracedTotal = totalByInvoice.TryGetValue(d.Id, out var found) ? found : 0.0;
+            var cost = costByInvoice.TryGetValue(d.Id, out var found) ? found : 0.0;
             return new SaleRow(
                 d.Id,
                 d.InvoiceNumber ?? d.Id.ToString(),
                 DateStamp(d.InvoiceDate),
-                InvDoc(d),
+                TypeText(d),
                 d.Payment2Type == null ? (d.PaymentType ?? Ui.EmptyCell) : $"{d.PaymentType}{Ui.PaymentJoiner}{d.Payment2Type}",
                 d.Customer ?? Ui.EmptyCell,
                 d.UserName ?? Ui.EmptyCell,
                 (decimal)d.Total,
                 (decimal)d.TaxAmount,
                 (decimal)d.Discount,
-                (decimal?)tracedTotal,
-                (decimal?)(tracedTotal == null ? (double?)null : (d.Total - tracedTotal)),
+                (decimal?)cost,
+                (decimal?)(cost == null ? (double?)null : (d.Total - cost)),
                 d.CreatedBy ?? Ui.EmptyCell,
                 d.Payment2Type,
                 (decimal)(d.Payment2Amount ?? 0),
@@ -157,17 +157,17 @@ public class SalesHistoryService
         _priceLookup = _priceLookup ?? LoadPriceLookup(db);
         return items.Select(d =>
         {
-            double unitOrig;
-            var uOrig = (double?)null;
-            if (d.ProductId.HasValue && _priceLookup.TryGetValue(d.ProductId.Value, out unitOrig)) uOrig = unitOrig * d.Quantity;
+            double unitCost;
+            var lineCost = (double?)null;
+            if (d.ProductId.HasValue && _priceLookup.TryGetValue(d.ProductId.Value, out unitCost)) lineCost = unitCost * d.Quantity;
             return new SaleItemRow(
                 d.Barcode ?? Ui.EmptyCell,
                 d.ProductName,
                 d.Quantity,
                 (decimal)d.UnitPrice,
                 (decimal)d.Total,
-                (decimal?)uOrig,
-                (decimal?)(uOrig == null ? (double?)null : (d.Total - uOrig)),
+                (decimal?)lineCost,
+                (decimal?)(lineCost == null ? (double?)null : (d.Total - lineCost)),
                 (decimal)d.TaxRate,
                 (decimal)d.TaxAmount,
                 d.ProductId);
