@@ -216,7 +216,7 @@ public class ReturnService
         var (prevReturnedQty, prevReturnedDiscount, prevLedgerBase) = GetReturnBreakdown(db, req.InvoiceId);
 
         var returnPaymentType = GetOrCreateReturnMovementType(
-            db, Translations.MovementReturnCode, Translations.MovementReturnSupplier, 1);
+            db, Translations.MovementReturnCode, Translations.MovementReturnName, 1);
 
         db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
@@ -249,7 +249,7 @@ public class ReturnService
             int availableQty = parentItem.Quantity - alreadyReturned - earlierThisCall;
             if (rl.Quantity > availableQty)
                 throw new InvalidOperationException(
-                    $"{Translations.ReturnedProduct}{parentItem.ProductName}{Translations.ReturnLineQtyOverLimit}{availableQty}");
+                    $"{Translations.ReturnLineQtyOverPrefix}{parentItem.ProductName}{Translations.ReturnLineQtyOverLimit}{availableQty}");
 
             decimal itemAllocated = allocated[parentItem.Id];
 
@@ -335,13 +335,13 @@ public class ReturnService
         if (ledgerThisCall > 0m && cashToRefund > 0m)
         {
             returnInvoice.PaymentType = Translations.PaymentAccount;
-            returnInvoice.Payment2Type = Translations.PaymentField;
+            returnInvoice.Payment2Type = Translations.PaymentCash;
             returnInvoice.Payment2Amount = (double)cashToRefund;
         }
         else if (ledgerThisCall > 0m)
             returnInvoice.PaymentType = Translations.PaymentAccount;
         else
-            returnInvoice.PaymentType = Translations.PaymentField;
+            returnInvoice.PaymentType = Translations.PaymentCash;
 
         string ledgerEffect;
         if (ledgerThisCall > 0m)
@@ -411,18 +411,18 @@ public class ReturnService
         if (ledgerPortion > 0 && cashPortion > 0)
         {
             paymentType = Translations.PaymentAccount;
-            payment2Type = Translations.PaymentField;
+            payment2Type = Translations.PaymentCash;
             payment2Amount = cashPortion;
         }
         else if (ledgerPortion > 0)
             paymentType = Translations.PaymentAccount;
         else
-            paymentType = Translations.PaymentField;
+            paymentType = Translations.PaymentCash;
 
         return new ReceiptData(
             StoreName: settings.StoreName,
             StoreAddress: settings.StoreAddress,
-            InvoiceNumber: ret.InvoiceNumber ?? Translations.Invoice,
+            InvoiceNumber: ret.InvoiceNumber ?? Translations.InvoiceNumberFallback,
             DateText: SalesHistoryService.ToDateOnlyString(ret.InvoiceDate),
             Lines: receiptItems, VatBreakdown: vatLines,
             Total: Round2((decimal)ret.Total),
@@ -482,7 +482,7 @@ public class ReturnService
         db.SaveChanges();
 
         var salesMt = GetOrCreateReturnMovementType(
-            db, Translations.MovementReturnCancelCode, Translations.MovementReturnCancelSupplier, -1);
+            db, Translations.MovementReturnCancelCode, Translations.MovementReturnCancelName, -1);
 
         foreach (var returnItem in returnItems)
         {

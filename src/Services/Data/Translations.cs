@@ -5,7 +5,7 @@ public static class Translations
 {
     // Ödeme adları — satış ekranının etiketleriyle aynı olmalı.
     public const string PaymentAccount = CybeZa.WPF.Data.InvoicePayment.Vadeli;
-    public const string PaymentField = CybeZa.WPF.Data.InvoicePayment.Nakit;
+    public const string PaymentCash = CybeZa.WPF.Data.InvoicePayment.Nakit;
 
     public const string FormatIsoDateTime = CybeZa.WPF.Data.DateFormats.AppDateTime;
     public const string FormatDatePrefixYmd = "yyyyMMdd";
@@ -15,16 +15,16 @@ public static class Translations
     public const string ReturnCancelPrefix = "IP-";
 
     public const string MovementReturnCode = "RETURN";
-    public const string MovementReturnSupplier = "Müşteri İadesi";
+    public const string MovementReturnName = "Müşteri İadesi";
     public const string MovementReturnCancelCode = "RETURN_CANCEL";
-    public const string MovementReturnCancelSupplier = "İade İptali";
+    public const string MovementReturnCancelName = "İade İptali";
 
     public const string ReturnEmpty = "İade edilecek kalem seçilmedi.";
     public const string ReturnLineQtyInvalid = "İade adedi 0'dan büyük olmalı.";
     public const string ReturnParentNotFound = "İade edilecek satış bulunamadı.";
     public const string ReturnParentNotSale = "Yalnızca satış fişi iade edilebilir.";
     public const string ReturnLineUnknownItem = "Kalem bu satışa ait değil.";
-    public const string ReturnedProduct = "İade adedi fazla: ";
+    public const string ReturnLineQtyOverPrefix = "İade adedi fazla: ";
     public const string ReturnLineQtyOverLimit = " — en fazla ";
 
     public const string ReturnSlipPrefix = "İade ";
@@ -38,7 +38,7 @@ public static class Translations
 
     public const string ReturnNotFound = "İade fişi bulunamadı.";
     public const string ReturnNotAReturn = "Bu belge bir iade fişi değil.";
-    public const string Invoice = "Fiş";
+    public const string InvoiceNumberFallback = "Fiş";
     public const string ReturnDisplayNormal = "";
     public const string ReturnDisplayCancelled = " — İPTAL";
     public const string CopyLabel = "— KOPYA —";
