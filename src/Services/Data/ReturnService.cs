@@ -63,7 +63,7 @@ public class ReturnService
     /// <see cref="GetReturnableItems"/> and <see cref="RegisterReturn"/> so every consumer reads
     /// the exact same "already returned" numbers.
     /// </summary>
-    private static (Dictionary<int, int> ReturnedQty, Dictionary<int, decimal> ReturnedDiscount, decimal LedgerBase)
+    private static (Dictionary<int, int> ReturnedQty, Dictionary<int, decimal> ReturnedTotal, decimal LedgerBase)
         GetReturnBreakdown(EczaDbContext db, int invoiceId)
     {
         var priorReturns = db.Invoices
@@ -78,13 +78,13 @@ public class ReturnService
         var returnedQty = priorItems
             .GroupBy(i => i.RefItemId!.Value)
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
-        var returnedDiscount = priorItems
+        var returnedTotal = priorItems
             .GroupBy(i => i.RefItemId!.Value)
             .ToDictionary(g => g.Key, g => g.Sum(x => (decimal)x.Total));
         var ledgerBase = Round2(priorReturns.Sum(i =>
             LedgerPortion(i.PaymentType, i.Payment2Type, i.Payment2Amount, i.Total, i.CustomerId)));
 
-        return (returnedQty, returnedDiscount, ledgerBase);
+        return (returnedQty, returnedTotal, ledgerBase);
     }
 
     /// <summary>
@@ -156,22 +156,22 @@ public class ReturnService
             return new List<ReturnableItem>();
 
         var items = db.InvoiceItems.Where(i => i.InvoiceId == invoiceId).OrderBy(i => i.Id).ToList();
-        var effectiveDiscountById = AllocateDiscount(items, (decimal)parent.Discount);
+        var effectiveTotalById = AllocateDiscount(items, (decimal)parent.Discount);
 
         var (returnedQtyById, _, _) = GetReturnBreakdown(db, invoiceId);
 
         return items.Select(i =>
         {
             int returnedQty = returnedQtyById.TryGetValue(i.Id, out var v) ? v : 0;
-            decimal effDiscount = effectiveDiscountById[i.Id];
-            decimal unitEffDiscount = i.Quantity > 0 ? Round2(effDiscount / i.Quantity) : 0m;
+            decimal effTotal = effectiveTotalById[i.Id];
+            decimal unitEffPrice = i.Quantity > 0 ? Round2(effTotal / i.Quantity) : 0m;
             return new ReturnableItem(
                 i.Id, i.ProductId, i.ProductName,
                 SoldQty: i.Quantity,
                 AlreadyReturnedQty: returnedQty,
                 ReturnableQty: i.Quantity - returnedQty,
-                EffectiveUnitPrice: unitEffDiscount,
-                EffectiveLineTotal: effDiscount,
+                EffectiveUnitPrice: unitEffPrice,
+                EffectiveLineTotal: effTotal,
                 VatRate: (decimal)i.TaxRate);
         }).ToList();
     }
@@ -213,20 +213,20 @@ public class ReturnService
         // What earlier returns already credited per parent item is subtracted below, so repeat
         // returns never credit the same discount share twice.
         var allocated = AllocateDiscount(parentItemsById.Values.ToList(), (decimal)parent.Discount);
-        var (prevReturnedQty, prevReturnedDiscount, prevLedgerBase) = GetReturnBreakdown(db, req.InvoiceId);
+        var (prevReturnedQty, prevReturnedTotal, prevLedgerBase) = GetReturnBreakdown(db, req.InvoiceId);
 
-        var returnPaymentType = GetOrCreateReturnMovementType(
+        var returnMovementType = GetOrCreateReturnMovementType(
             db, Translations.MovementReturnCode, Translations.MovementReturnName, 1);
 
         db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
         var invDate = nowDt.ToString(Translations.FormatIsoDateTime);
         var returnPrefix = Translations.ReturnInvoiceNumberPrefix + nowDt.ToString(Translations.FormatDatePrefixYmd) + Translations.ReturnInvoiceNumberSeparator;
-        var parentNumber = $"{returnPrefix}{db.Invoices.Count(i => i.InvoiceNumber != null && i.InvoiceNumber.StartsWith(returnPrefix)) + 1:D4}";
+        var returnNumber = $"{returnPrefix}{db.Invoices.Count(i => i.InvoiceNumber != null && i.InvoiceNumber.StartsWith(returnPrefix)) + 1:D4}";
 
         var returnInvoice = new Invoice
         {
-            InvoiceNumber = parentNumber,
+            InvoiceNumber = returnNumber,
             InvoiceType = InvoiceTypes.Iade, RefInvoiceId = parent.Id,
             InvoiceDate = invDate, PaymentType = parent.PaymentType,
             CustomerId = parent.CustomerId, Customer = parent.Customer, Discount = 0, Status = 1,
@@ -236,7 +236,7 @@ public class ReturnService
         db.SaveChanges();
 
         var returnedPerItem = new Dictionary<int, int>();
-        var returnedDiscountThisCall = new Dictionary<int, decimal>();
+        var refundedThisCall = new Dictionary<int, decimal>();
         decimal totalReturned = 0m, totalReturnedTax = 0m;
 
         foreach (var rl in req.Lines)
@@ -256,27 +256,27 @@ public class ReturnService
             // ── line amount ─
             // Full line remainder only when this line returns its LAST unreturned unit, so rounding
             // never leaves a stray cent behind. A partial line is plain pro-rata.
-            decimal linePriorDiscount;
+            decimal lineRefund;
             if (rl.Quantity == availableQty)
             {
-                decimal priorDiscountSoFar = prevReturnedDiscount.TryGetValue(parentItem.Id, out var pd)
+                decimal priorRefundedSoFar = prevReturnedTotal.TryGetValue(parentItem.Id, out var pd)
                     ? pd : 0m;
-                decimal returnedDiscountReservedSoFar = returnedDiscountThisCall.TryGetValue(parentItem.Id, out var rd)
+                decimal refundedSoFarThisCall = refundedThisCall.TryGetValue(parentItem.Id, out var rd)
                     ? rd : 0m;
-                linePriorDiscount = Round2(itemAllocated - priorDiscountSoFar - returnedDiscountReservedSoFar);
+                lineRefund = Round2(itemAllocated - priorRefundedSoFar - refundedSoFarThisCall);
             }
             else
             {
-                linePriorDiscount = parentItem.Quantity == 0 ? 0m
+                lineRefund = parentItem.Quantity == 0 ? 0m
                     : Round2(itemAllocated * rl.Quantity / parentItem.Quantity);
             }
-            decimal lineTax = (decimal)parentItem.TaxRate;
-            decimal returnTax = Round2(linePriorDiscount * lineTax / (100 + lineTax));
+            decimal lineTaxRate = (decimal)parentItem.TaxRate;
+            decimal returnTax = Round2(lineRefund * lineTaxRate / (100 + lineTaxRate));
 
             returnedPerItem[parentItem.Id] = earlierThisCall + rl.Quantity;
-            returnedDiscountThisCall[parentItem.Id] =
-                (returnedDiscountThisCall.TryGetValue(parentItem.Id, out var existingReserved) ? existingReserved : 0m)
-                + linePriorDiscount;
+            refundedThisCall[parentItem.Id] =
+                (refundedThisCall.TryGetValue(parentItem.Id, out var existingReserved) ? existingReserved : 0m)
+                + lineRefund;
 
             decimal unitPrice = parentItem.Quantity > 0 ? Round2(itemAllocated / parentItem.Quantity) : 0m;
 
@@ -286,7 +286,7 @@ public class ReturnService
                 Barcode = parentItem.Barcode, ProductName = parentItem.ProductName,
                 Quantity = rl.Quantity,
                 UnitPrice = (double)unitPrice,
-                Total = (double)linePriorDiscount,
+                Total = (double)lineRefund,
                 TaxRate = parentItem.TaxRate,
                 TaxAmount = (double)returnTax,
                 RefItemId = parentItem.Id
@@ -294,7 +294,7 @@ public class ReturnService
             db.InvoiceItems.Add(lineItem);
             db.SaveChanges();
 
-            totalReturned += linePriorDiscount;
+            totalReturned += lineRefund;
             totalReturnedTax += returnTax;
 
             var product = parentItem.ProductId.HasValue
@@ -305,7 +305,7 @@ public class ReturnService
                 int ns = ps + rl.Quantity;
                 db.StockMovements.Add(new StockMovement
                 {
-                    ProductId = product.Id, MovementTypeId = returnPaymentType.Id,
+                    ProductId = product.Id, MovementTypeId = returnMovementType.Id,
                     InvoiceId = returnInvoice.Id, InvoiceItemId = lineItem.Id,
                     Quantity = rl.Quantity, PreviousStock = ps, NewStock = ns,
                     UnitPrice = (double)unitPrice,
@@ -355,7 +355,7 @@ public class ReturnService
                 CustomerId = customer.Id, InvoiceId = returnInvoice.Id,
                 EntryType = LedgerEntryTypes.Payment, EntryKind = InvoiceTypes.Iade,
                 Amount = (double)ledgerThisCall,
-                Description = $"{Translations.ReturnSlipPrefix}{parentNumber}{Translations.ReturnParentOf}{parent.InvoiceNumber}{Translations.ReturnRefSuffix}",
+                Description = $"{Translations.ReturnSlipPrefix}{returnNumber}{Translations.ReturnParentOf}{parent.InvoiceNumber}{Translations.ReturnRefSuffix}",
                 BalanceAfter = bal,
                 CreatedAt = invDate, CreatedBy = Session.StampName
             });
@@ -370,7 +370,7 @@ public class ReturnService
         db.SaveChanges();
         tx.Commit();
 
-        return new ReturnResult(returnInvoice.Id, parentNumber, totalReturned, ledgerEffect);
+        return new ReturnResult(returnInvoice.Id, returnNumber, totalReturned, ledgerEffect);
     }
 
     // ── print ─────────────────────────────────────────────────────────────────
@@ -481,7 +481,7 @@ public class ReturnService
         db.Invoices.Add(cancelInvoice);
         db.SaveChanges();
 
-        var salesMt = GetOrCreateReturnMovementType(
+        var cancelMovementType = GetOrCreateReturnMovementType(
             db, Translations.MovementReturnCancelCode, Translations.MovementReturnCancelName, -1);
 
         foreach (var returnItem in returnItems)
@@ -505,7 +505,7 @@ public class ReturnService
                 int ns = ps - returnItem.Quantity;
                 db.StockMovements.Add(new StockMovement
                 {
-                    ProductId = prod.Id, MovementTypeId = salesMt.Id,
+                    ProductId = prod.Id, MovementTypeId = cancelMovementType.Id,
                     InvoiceId = cancelInvoice.Id, InvoiceItemId = reversalItem.Id,
                     Quantity = returnItem.Quantity, PreviousStock = ps, NewStock = ns,
                     UnitPrice = returnItem.UnitPrice, Notes = ret.InvoiceNumber,
