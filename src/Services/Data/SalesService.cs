@@ -54,7 +54,7 @@ public class SalesService
             && req.Paid > 0 && req.Paid < t.Total)
             throw new InvalidOperationException("Nakit ile kısmi tahsilat için 'Kısmi' ödeme tipini kullanın!");
 
-        // #86: para üstü yalnız gerçekten nakit alındığında (tek ödeme + Nakit).
+        // Para üstü yalnız gerçekten nakit alındığında (tek ödeme + Nakit).
         decimal change = (req.PaymentType == InvoicePayment.Nakit && req.Payment2Type is null)
             ? Math.Max(0m, req.Paid - t.Total) : 0;
 
@@ -99,7 +99,7 @@ public class SalesService
         foreach (var line in req.Lines)
         {
             var lineGross = decimal.Round(line.UnitPrice * line.Quantity, 2, MidpointRounding.AwayFromZero);
-            // 198: satır indirimi brütü geçemez; satır KDV'si indirim sonrası matrahtan,
+            // Satır indirimi brütü geçemez; satır KDV'si indirim sonrası matrahtan,
             // Total ise brütten (bkz. DiscountAllocation).
             var disc = Math.Clamp(decimal.Round(line.Discount, 2, MidpointRounding.AwayFromZero), 0, lineGross);
             // Satır KDV'si, fatura KDV'si gibi genel indirimin payı düşülmüş tutardan.
