@@ -36,18 +36,18 @@ public class SalesService
         var li = 0;
 
         // 2. ödeme: iki basamağa yuvarlanır; 0'dan büyük, toplamdan küçük ve farklı tipte olmalı.
-        decimal p2displayRoot = 0;
+        decimal payment2Amount = 0;
         if (req.Payment2Type is not null)
         {
-            p2displayRoot = Math.Round(req.Payment2Amount, 2, MidpointRounding.AwayFromZero);
-            if (p2displayRoot <= 0 || p2displayRoot >= t.Total)
+            payment2Amount = Math.Round(req.Payment2Amount, 2, MidpointRounding.AwayFromZero);
+            if (payment2Amount <= 0 || payment2Amount >= t.Total)
                 throw new InvalidOperationException("2. ödeme 0'dan büyük ve toplamdan küçük olmalı!");
             if (req.Payment2Type == req.PaymentType)
                 throw new InvalidOperationException("Aynı ödeme tipi için 2. ödeme açılamaz!");
         }
         // Cariye borç yazılacak tutar
-        decimal tip1 = !vadeli ? 0
-            : req.PaymentType == InvoicePayment.Vadeli ? t.Total - p2displayRoot : p2displayRoot;
+        decimal debtAmount = !vadeli ? 0
+            : req.PaymentType == InvoicePayment.Vadeli ? t.Total - payment2Amount : payment2Amount;
 
         // Tek ödeme Nakit iken alınan tutar toplamdan az olamaz.
         if (req.Payment2Type is null && req.PaymentType == InvoicePayment.Nakit
@@ -85,11 +85,11 @@ public class SalesService
             Subtotal = (double)(t.Total - t.VatTotal),
             TaxAmount = (double)t.VatTotal, Discount = (double)t.Discount,
             Total = (double)t.Total,
-            Paid = req.Payment2Type is not null ? (double)(t.Total - tip1)
+            Paid = req.Payment2Type is not null ? (double)(t.Total - debtAmount)
                  : req.PaymentType == InvoicePayment.Vadeli ? 0 : (double)req.Paid,
             ChangeAmount = (double)change, PaymentType = req.PaymentType,
             Payment2Type = req.Payment2Type,
-            Payment2Amount = req.Payment2Type is not null ? (double)p2displayRoot : null,
+            Payment2Amount = req.Payment2Type is not null ? (double)payment2Amount : null,
             Status = 1,
             CustomerId = req.CustomerId, Customer = req.CustomerName,
             CreatedBy = Session.StampName
@@ -141,11 +141,11 @@ public class SalesService
         if (vadeli)
         {
             var c = db.Customers.First(x => x.Id == req.CustomerId);
-            var newBalance = Math.Round((decimal)c.CurrentBalance + tip1, 2, MidpointRounding.AwayFromZero);
+            var newBalance = Math.Round((decimal)c.CurrentBalance + debtAmount, 2, MidpointRounding.AwayFromZero);
             db.CustomerLedger.Add(new CustomerLedgerEntry
             {
                 CustomerId = c.Id, InvoiceId = invoice.Id, EntryType = LedgerEntryType.Debit,
-                Amount = (double)tip1, BalanceAfter = (double)newBalance,
+                Amount = (double)debtAmount, BalanceAfter = (double)newBalance,
                 Description = req.Payment2Type is not null
                     ? $"Veresiye Satış {invoiceNo} (kalan)" : $"Veresiye Satış {invoiceNo}",
                 CreatedAt = created.ToString("yyyy-MM-dd HH:mm:ss"),
