@@ -56,16 +56,16 @@ public static class DiscountAllocation
     /// kendi iskontosu düşülür; yoksa fatura iskontosu satırlara paylaştırılır.
     /// </summary>
     public static IReadOnlyList<decimal> EffectiveForItems(
-        IReadOnlyList<(decimal LineNet, decimal LineTax)> lines,
+        IReadOnlyList<(decimal Gross, decimal Discount)> lines,
         decimal invoiceDiscount)
     {
-        if (lines.Any(l => R(l.LineTax) > 0m))
+        if (lines.Any(l => R(l.Discount) > 0m))
         {
             var effective = new decimal[lines.Count];
             for (int i = 0; i < lines.Count; i++)
-                effective[i] = R(lines[i].LineNet) - R(lines[i].LineTax);
+                effective[i] = R(lines[i].Gross) - R(lines[i].Discount);
             return effective;
         }
-        return EffectiveTotals(lines.Select(l => l.LineNet).ToList(), invoiceDiscount);
+        return EffectiveTotals(lines.Select(l => l.Gross).ToList(), invoiceDiscount);
     }
 }
