@@ -56,9 +56,9 @@ public static class SalesTotals
 
 
 
-        List<decimal> lt = items.Select(l => decimal.Round(l.LineTotal, 2, MidpointRounding.AwayFromZero)).ToList();
+        List<decimal> lineTotals = items.Select(l => decimal.Round(l.LineTotal, 2, MidpointRounding.AwayFromZero)).ToList();
 
-        decimal rawTotal = lt.Sum();
+        decimal rawTotal = lineTotals.Sum();
 
         var lineDiscounts = items.Select(l => l.LineDiscount).ToList();
 
@@ -76,7 +76,7 @@ public static class SalesTotals
 
         }
 
-        var eff = DiscountAllocation.EffectiveForItems(lt.Zip(lineDiscounts, (t, d) => (t, d)).ToArray(), discount);
+        var eff = DiscountAllocation.EffectiveForItems(lineTotals.Zip(lineDiscounts, (t, d) => (t, d)).ToArray(), discount);
 
 
 
