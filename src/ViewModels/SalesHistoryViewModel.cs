@@ -121,9 +121,9 @@ public partial class SalesHistoryViewModel : BaseViewModel
     {
         var vis = VisibleSales().ToList();
         SalesCount = vis.Count;
-        TotalSum = vis.Sum(r => SigneSel(r, x => x.Total));
-        ProfitSum = vis.Sum(r => SigneSel(r, x => x.Profit ?? 0));
-        CostSum = vis.Sum(r => SigneSel(r, x => x.Cost ?? 0));
+        TotalSum = vis.Sum(r => Signed(r, x => x.Total));
+        ProfitSum = vis.Sum(r => Signed(r, x => x.Profit ?? 0));
+        CostSum = vis.Sum(r => Signed(r, x => x.Cost ?? 0));
         // İlk görünür satış seçilir.
         SelectedSale = vis.Count > 0 ? vis[0] : null;
     }
@@ -154,7 +154,7 @@ public partial class SalesHistoryViewModel : BaseViewModel
     private static bool Has(string? hay, string needle) =>
         needle.Length == 0 || (hay?.Contains(needle, StringComparison.OrdinalIgnoreCase) ?? false);
 
-    private static decimal SigneSel(SaleRow r, Func<SaleRow, decimal> sel)
+    private static decimal Signed(SaleRow r, Func<SaleRow, decimal> sel)
         => r.InvoiceType == "return" ? -sel(r) : sel(r);
 
     // Yalnızca satış belgesi iade edilebilir.
@@ -169,16 +169,16 @@ public partial class SalesHistoryViewModel : BaseViewModel
         // Tabloda görünen satırlar: sütun filtreleri, arama, tarih aralığı.
         var rep = new ExcelReportBuilder("TÜM SATIŞLAR", null);
         var ws = rep.AddSheet("Satışlar");
-        var blr = new List<string> { "Satış No", "Tarih", "Tip", "Tahsilat", "Müşteri", "Kullanıcı", "Tutar", "KDV", "Maliyet" };
+        var headers = new List<string> { "Satış No", "Tarih", "Tip", "Tahsilat", "Müşteri", "Kullanıcı", "Tutar", "KDV", "Maliyet" };
         var money = new List<int> { 6, 7, 8 };
-        if (ShowProfit) { blr.Add("Kâr"); money.Add(blr.Count - 1); }
+        if (ShowProfit) { headers.Add("Kâr"); money.Add(headers.Count - 1); }
         var rows = VisibleSales().Select(r =>
         {
             var c = new List<object?> { r.SaleNo, r.Date, r.Type, r.Payment, r.Customer, r.CreatedBy, r.Total, r.Tax, r.Cost };
             if (ShowProfit) c.Add(r.Profit);
             return c.ToArray();
         });
-        rep.WriteTable(ws, 4, "TÜM SATIŞLAR", blr.ToArray(), rows, money.ToArray());
+        rep.WriteTable(ws, 4, "TÜM SATIŞLAR", headers.ToArray(), rows, money.ToArray());
         var saved = ExcelExportHelper.SaveWithDialog(rep, $"PelmeDex_Satislar_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
         if (saved != null) ReprintInfo = saved;
     }
