@@ -19,7 +19,7 @@ public partial class SalesHistoryView : UserControl
         {
             colKar.Visibility = Visibility.Collapsed;
             colKarDetail.Visibility = Visibility.Collapsed;
-            karColumnPicker.Visibility = Visibility.Collapsed;
+            masterKarLabel.Visibility = Visibility.Collapsed;
             masterKarPanel.Visibility = Visibility.Collapsed;
             detailKarPanel.Visibility = Visibility.Collapsed;
         }
