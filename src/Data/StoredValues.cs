@@ -126,13 +126,3 @@ public static class AppConstants
         public const string Unknown = "Bilinmiyor";
     }
 }
-
-public static class AppConfigKeys
-{
-    public const string InvoiceTypes_i0 = InvoiceTypes.Satis;
-    public const string InvoiceTypes_i1 = InvoiceTypes.Iade;
-    public const string InvoiceTypes_i2 = InvoiceTypes.IadeIptal;
-    public const string InvoiceTypes_i3 = AppConstants.InvoiceTypes.Service;
-    /// <summary>Maliyet hesabında kullanılan fiyat türü (alış).</summary>
-    public const string PriceType_i0 = PriceTypes.Purchase;
-}
