@@ -122,15 +122,15 @@ public class UserService
     public UserPermissions GetPermissions(int userId)
     {
         var map = Perms.Load(userId);
-        bool B(string k) => map.TryGetValue(k, out var v) && v;
+        bool Has(string k) => map.TryGetValue(k, out var v) && v;
         return new UserPermissions(
-            B(PermissionCatalog.ViewReports),
-            B(PermissionCatalog.ChangePrice),
-            B(PermissionCatalog.Discount),
-            B(PermissionCatalog.DeleteRecords),
-            B(PermissionCatalog.Refund),
-            B(PermissionCatalog.ManageSettings),
-            B(PermissionCatalog.ManageUsers));
+            Has(PermissionCatalog.ViewReports),
+            Has(PermissionCatalog.ChangePrice),
+            Has(PermissionCatalog.Discount),
+            Has(PermissionCatalog.DeleteRecords),
+            Has(PermissionCatalog.Refund),
+            Has(PermissionCatalog.ManageSettings),
+            Has(PermissionCatalog.ManageUsers));
     }
 
     public void SetPermissions(int userId, UserPermissions permissions)
@@ -181,11 +181,11 @@ public class UserService
         return list.Select(u =>
         {
             var map = perms.Load(u.Id);
-            bool B(string k) => map.TryGetValue(k, out var v) && v;
+            bool Has(string k) => map.TryGetValue(k, out var v) && v;
             return new UserRow(u.Id, u.Name, u.Role, u.IsActive == 1,
-                B(PermissionCatalog.ViewReports), B(PermissionCatalog.ChangePrice), B(PermissionCatalog.Discount),
-                B(PermissionCatalog.DeleteRecords), B(PermissionCatalog.Refund), B(PermissionCatalog.ManageSettings),
-                B(PermissionCatalog.ManageUsers),
+                Has(PermissionCatalog.ViewReports), Has(PermissionCatalog.ChangePrice), Has(PermissionCatalog.Discount),
+                Has(PermissionCatalog.DeleteRecords), Has(PermissionCatalog.Refund), Has(PermissionCatalog.ManageSettings),
+                Has(PermissionCatalog.ManageUsers),
                 u.MaxDiscountPct, u.MaxDiscountAmount);
         }).ToList();
     }
