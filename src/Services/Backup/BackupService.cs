@@ -7,7 +7,7 @@ using Npgsql;
 namespace CybeZa.WPF.Services.Backup;
 
 /// <summary>
-/// F.12 — Tek tıkla ZIP yedek oluşturma ve yedekten geri yükleme.
+/// Tek tıkla ZIP yedek oluşturma ve yedekten geri yükleme.
 ///
 /// <para>ZIP içeriği: manifest, veritabanı dökümü (SQL) ve ürün görselleri.</para>
 ///
@@ -81,12 +81,12 @@ public static class BackupService
     private static readonly List<Process> activeTools = [];
 
     /// <summary>
-    /// F.17 — Harici araç (pg_dump/psql) için azami bekleme süresi; aşılırsa süreç öldürülür.
+    /// Harici araç (pg_dump/psql) için azami bekleme süresi; aşılırsa süreç öldürülür.
     /// </summary>
     internal static readonly TimeSpan ToolScanTimeout = TimeSpan.FromMinutes(15);
 
     /// <summary>
-    /// F.17 — Çalışmakta olan tüm harici araç süreçlerini (süreç ağacıyla birlikte) öldürür.
+    /// Çalışmakta olan tüm harici araç süreçlerini (süreç ağacıyla birlikte) öldürür.
     /// </summary>
     public static void KillActiveTools()
     {
@@ -167,7 +167,7 @@ public static class BackupService
 
             if (cleanupAfter) RetentionCleanup(destFolder, retention);
 
-            // F.17 — ağ yedeği: ağ sorunu yedeği düşürmez, sonucu BackupResult'ın
+            // Ağ yedeği: ağ sorunu yedeği düşürmez, sonucu BackupResult'ın
             // dördüncü alanına aktarılır.
             string secondaryError = SecondarySync(zipPath, secondaryFolder, destFolder, retention, cleanupAfter);
             return new BackupResult(true, zipPath, null, secondaryError);
@@ -322,7 +322,7 @@ public static class BackupService
     /// pg_dump / psql süreçlerini çalıştırır; stderr okunur ve çıkış kodu 0 değilse hata
     /// <see cref="BackupResult"/> döner. Başarılıysa null döner.
     ///
-    /// F.17 — asla sınırsız beklenmez: <see cref="ToolScanTimeout"/> içinde bitmezse süreç öldürülür
+    /// Asla sınırsız beklenmez: <see cref="ToolScanTimeout"/> içinde bitmezse süreç öldürülür
     /// (tüm ağaç); çalışırken aktif araçlar listesinde tutulur ki iptal/kapatma da öldürebilsin.
     /// </summary>
     private static async Task<BackupResult?> RunToolAsync(
@@ -381,7 +381,7 @@ public static class BackupService
     }
 
     /// <summary>
-    /// F.12 — retention. Yeni yedekten sonra en yeni <paramref name="keep"/> yedek dışındakiler
+    /// Retention. Yeni yedekten sonra en yeni <paramref name="keep"/> yedek dışındakiler
     /// silinir (atomik değil — yarım silme kabul).
     /// </summary>
     private static void RetentionCleanup(string folder, int keep)
@@ -393,7 +393,7 @@ public static class BackupService
     }
 
     /// <summary>
-    /// F.17 – ağ yedeği: <paramref name="zipPath"/> <paramref name="secondaryFolder"/>'a da kopyalanır.
+    /// Ağ yedeği: <paramref name="zipPath"/> <paramref name="secondaryFolder"/>'a da kopyalanır.
     /// <list type="bullet">
     /// <item><description><paramref name="secondaryFolder"/> boşsa atlanır.</description></item>
     /// <item><description><paramref name="secondaryFolder"/> birincil yedek klasörüyle aynıysa atlanır.</description></item>
