@@ -291,7 +291,7 @@ public partial class SettingsViewModel : BaseViewModel
     {
         get
         {
-            var status = BackupHealth.Evaluate(_lastBackupDateRaw, _lastBackupErrorRaw, DateTime.Now, 3);
+            var status = BackupHealth.Evaluate(_lastBackupDateRaw, _lastBackupErrorRaw, DateTime.Now, BackupHealth.StaleAfterDays);
             if (status is null || status.Level == default) return null;
             return status.Message;
         }
