@@ -83,7 +83,7 @@ public static class BackupService
     /// <summary>
     /// Harici araç (pg_dump/psql) için azami bekleme süresi; aşılırsa süreç öldürülür.
     /// </summary>
-    internal static readonly TimeSpan ToolScanTimeout = TimeSpan.FromMinutes(15);
+    internal static readonly TimeSpan ToolTimeout = TimeSpan.FromMinutes(15);
 
     /// <summary>
     /// Çalışmakta olan tüm harici araç süreçlerini (süreç ağacıyla birlikte) öldürür.
@@ -322,7 +322,7 @@ public static class BackupService
     /// pg_dump / psql süreçlerini çalıştırır; stderr okunur ve çıkış kodu 0 değilse hata
     /// <see cref="BackupResult"/> döner. Başarılıysa null döner.
     ///
-    /// Asla sınırsız beklenmez: <see cref="ToolScanTimeout"/> içinde bitmezse süreç öldürülür
+    /// Asla sınırsız beklenmez: <see cref="ToolTimeout"/> içinde bitmezse süreç öldürülür
     /// (tüm ağaç); çalışırken aktif araçlar listesinde tutulur ki iptal/kapatma da öldürebilsin.
     /// </summary>
     private static async Task<BackupResult?> RunToolAsync(
@@ -342,7 +342,7 @@ public static class BackupService
         {
             var stderrTask = proc.StandardError.ReadToEndAsync();
 
-            using var cts = new CancellationTokenSource(toolTimeout ?? ToolScanTimeout);
+            using var cts = new CancellationTokenSource(toolTimeout ?? ToolTimeout);
             try
             {
                 await proc.WaitForExitAsync(cts.Token);
@@ -423,8 +423,8 @@ public static class BackupService
     }
 
     /// <summary>İki yolu normalize edip büyük/küçük harf duyarsız karşılaştırır.</summary>
-    private static bool PathsEqual(string aPath, string b)
-        => string.Equals(Normalize(aPath), Normalize(b), StringComparison.OrdinalIgnoreCase);
+    private static bool PathsEqual(string a, string b)
+        => string.Equals(Normalize(a), Normalize(b), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Yolu mutlak yola çevirir ve sondaki ayracı atar — karşılaştırma netliği.</summary>
     internal static string Normalize(string path)
