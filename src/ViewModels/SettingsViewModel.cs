@@ -718,7 +718,7 @@ public partial class SettingsViewModel : BaseViewModel
         try
         {
             var url = MobileSyncUrl;
-            var uyg = new MobileSyncService(
+            var syncService = new MobileSyncService(
                 () => new EczaDbContext(),
                 () =>
                 {
@@ -726,7 +726,7 @@ public partial class SettingsViewModel : BaseViewModel
                     return new MobileApiClient(url, e, p);
                 },
                 SettingsService.Load, DbConfig.AppDataDir);
-            var sonuc = await uyg.PushAsync();
+            var sonuc = await syncService.PushAsync();
             MobileInfo = sonuc.Status switch
             {
                 MobileSyncStatus.Ok => $"✓ {sonuc.PushedDays} günün özeti gönderildi",
