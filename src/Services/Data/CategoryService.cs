@@ -14,11 +14,11 @@ namespace CybeZa.WPF.Services.Data;
 /// </summary>
 public class CategoryService
 {
-    private readonly Func<EczaDbContext> cne;
+    private readonly Func<EczaDbContext> _factory;
 
     public CategoryService(Func<EczaDbContext> factory)
     {
-        cne = factory;
+        _factory = factory;
     }
 
     /// <summary>
@@ -27,7 +27,7 @@ public class CategoryService
     /// </summary>
     public List<CategoryRow> GetAll()
     {
-        using var context = cne();
+        using var context = _factory();
 
         // Ürünlerdeki kategorileri (Categories tablosunda olmayanlar dahil)
         // say; eksik olanları otomatik olarak ekle.
@@ -93,7 +93,7 @@ public class CategoryService
             throw new InvalidOperationException(BC.Localization.L.T("category.err_empty"));
         }
 
-        using var context = cne();
+        using var context = _factory();
         bool exists = context.Categories
             .AsEnumerable()
             .Any(c => string.Equals(c.Name, trimmed, StringComparison.OrdinalIgnoreCase));
@@ -127,7 +127,7 @@ public class CategoryService
             throw new InvalidOperationException(BC.Localization.L.T("category.err_empty"));
         }
 
-        using var context = cne();
+        using var context = _factory();
         using IDbContextTransaction transaction = context.Database.BeginTransaction();
         DbTransactionHelper.Prepare(context);
 
@@ -167,7 +167,7 @@ public class CategoryService
             throw new InvalidOperationException(BC.Localization.L.T("category.err_same"));
         }
 
-        using var context = cne();
+        using var context = _factory();
         using IDbContextTransaction transaction = context.Database.BeginTransaction();
         DbTransactionHelper.Prepare(context);
 
@@ -191,7 +191,7 @@ public class CategoryService
     /// </summary>
     public void Delete(int id)
     {
-        using var context = cne();
+        using var context = _factory();
         using IDbContextTransaction transaction = context.Database.BeginTransaction();
         DbTransactionHelper.Prepare(context);
 
@@ -214,7 +214,7 @@ public class CategoryService
     /// </summary>
     public void SetPosVisible(int id, bool visible)
     {
-        using var context = cne();
+        using var context = _factory();
         Category category = context.Categories.First(c => c.Id == id);
         category.PosVisible = visible ? 1 : 0;
         context.SaveChanges();
@@ -225,7 +225,7 @@ public class CategoryService
     /// </summary>
     public void SetPosOrder(int id, int? order)
     {
-        using var context = cne();
+        using var context = _factory();
         Category category = context.Categories.First(c => c.Id == id);
         category.PosOrder = order;
         context.SaveChanges();
