@@ -1,7 +1,7 @@
 namespace CybeZa.WPF.Services.Data;
 
 /// <summary>
-/// P17.3 — Toplu fiyat değiştirme yeni fiyat hesabı (saf fonksiyon).
+/// Toplu fiyat değiştirme yeni fiyat hesabı (saf fonksiyon).
 /// final = yuvarla(hesapla(eski)) → tam fiyatın 2 ondalığı sözleşmesi korunur.
 /// Hata durumunda NewPrice null + Error dolu (sessiz 0 YOK).
 /// </summary>
@@ -37,8 +37,8 @@ public static class BulkPriceCalc
     }
 }
 
-/// <summary>P17.3 — Filtre sorgusu sonuç satırı (ürün listesi).</summary>
+/// <summary>Filtre sorgusu sonuç satırı (ürün listesi).</summary>
 public record BulkPriceCandidate(int ProductId, string Name, string? Barcode, string? Category, decimal RetailPrice);
 
-/// <summary>P17.3 — Uygulanacak hesaplanan fiyat satırı.</summary>
+/// <summary>Uygulanacak hesaplanan fiyat satırı.</summary>
 public record BulkPriceApplyLine(int ProductId, decimal NewPrice);
