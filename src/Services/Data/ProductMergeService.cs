@@ -74,7 +74,7 @@ public class ProductMergeService
         bool hadMarketListing = db.MarketProducts.Any(m => m.ProductId == sourceId);
 
         // 1) Fatura, alım, ihtiyaç ve liste kalemlerindeki referansları hedefe aktar.
-        int invoiceLines = RetargetRefs(db, sourceId, targetId);
+        int invoiceLines = RetargetInvoiceItems(db, sourceId, targetId);
         int purchaseLines = 0;
         foreach (var pi in db.PurchaseItems.Where(i => i.ProductId == sourceId))
         { pi.ProductId = targetId; purchaseLines++; }
@@ -140,7 +140,7 @@ public class ProductMergeService
     }
 
     /// <summary>Fatura kalemlerindeki ürün referanslarını aktarır; aktarılan satır sayısını döner.</summary>
-    private static int RetargetRefs(EczaDbContext db, int sourceId, int targetId)
+    private static int RetargetInvoiceItems(EczaDbContext db, int sourceId, int targetId)
     {
         int lines = 0;
         foreach (var item in db.InvoiceItems.Where(i => i.ProductId == sourceId))

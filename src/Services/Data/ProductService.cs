@@ -341,10 +341,10 @@ public class ProductService
         barcode = (barcode ?? "").Trim();
         if (barcode.Length == 0) return false;
         using var db = _factory();
-        var barcodeTakenAsync = db.Products.Where(p => p.IsActive == 1 && p.Barcode == barcode)
+        var primaryTaken = db.Products.Where(p => p.IsActive == 1 && p.Barcode == barcode)
                            .Select(p => (int?)p.Id)
                            .FirstOrDefault();
-        if (barcodeTakenAsync.HasValue && barcodeTakenAsync.Value != excludeProductId) return true;
+        if (primaryTaken.HasValue && primaryTaken.Value != excludeProductId) return true;
 
         var pbTaken = db.ProductBarcodes.Where(pb => pb.Barcode == barcode)
                         .Select(pb => (int?)pb.ProductId)
