@@ -82,12 +82,12 @@ public partial class ProductMergeViewModel : ObservableObject
     [RelayCommand]
     private async Task MergeAsync()
     {
-        if (Preview is not { BlockReason: null } on) return;
+        if (Preview is not { BlockReason: null } preview) return;
 
         var onay = System.Windows.MessageBox.Show(
-            $"\"{on.SourceName}\" kartı \"{on.TargetName}\" kartına birleştirilecek.\n\n" +
-            $"Taşınacak: {on.SalesLines} satış satırı, {on.PurchaseLines} alış satırı, {on.SchoolListLines} okul listesi kalemi, {on.BarcodesToCarry.Count} barkod.\n" +
-            $"Yeni stok: {on.TargetStock} + {on.SourceStock} = {on.NewStock}\n\n" +
+            $"\"{preview.SourceName}\" kartı \"{preview.TargetName}\" kartına birleştirilecek.\n\n" +
+            $"Taşınacak: {preview.SalesLines} satış satırı, {preview.PurchaseLines} alış satırı, {preview.SchoolListLines} okul listesi kalemi, {preview.BarcodesToCarry.Count} barkod.\n" +
+            $"Yeni stok: {preview.TargetStock} + {preview.SourceStock} = {preview.NewStock}\n\n" +
             "BU İŞLEM GERİ ALINAMAZ. Devam edilsin mi?",
             "Ürün Birleştir — Geri Alınamaz",
             System.Windows.MessageBoxButton.YesNo,
@@ -104,7 +104,7 @@ public partial class ProductMergeViewModel : ObservableObject
         MergeResult sonuc;
         try
         {
-            sonuc = _merge.Execute(on.SourceId, on.TargetId);
+            sonuc = _merge.Execute(preview.SourceId, preview.TargetId);
         }
         catch (Exception ex)
         {
@@ -115,7 +115,7 @@ public partial class ProductMergeViewModel : ObservableObject
 
         if (sonuc.SourceWasListedOnMarket)
         {
-            await _market.RemoveFromMarketAsync(on.SourceId);
+            await _market.RemoveFromMarketAsync(preview.SourceId);
         }
 
         SelectedSource = null;
@@ -124,7 +124,7 @@ public partial class ProductMergeViewModel : ObservableObject
         TargetSearchText = "";
         SourceResults.Clear();
         TargetResults.Clear();
-        Info = $"✓ \"{on.SourceName}\" → \"{on.TargetName}\" birleştirildi — {sonuc.SalesLines} satış, {sonuc.PurchaseLines} alış, {sonuc.SchoolListLines} okul listesi kalemi taşındı; " +
-               $"stok {on.NewStock} oldu, {on.BarcodesToCarry.Count} barkod ek barkod olarak eklendi.";
+        Info = $"✓ \"{preview.SourceName}\" → \"{preview.TargetName}\" birleştirildi — {sonuc.SalesLines} satış, {sonuc.PurchaseLines} alış, {sonuc.SchoolListLines} okul listesi kalemi taşındı; " +
+               $"stok {preview.NewStock} oldu, {preview.BarcodesToCarry.Count} barkod ek barkod olarak eklendi.";
     }
 }
