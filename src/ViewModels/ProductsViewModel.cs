@@ -78,10 +78,9 @@ public partial class ProductsViewModel : BaseViewModel
         SelectedProductBarcodes.Clear();
         if (value != null && value.SecondaryBarcodeCount > 0)
         {
-            var productRow = value;
-            if (!string.IsNullOrWhiteSpace(productRow.Barcode))
-                SelectedProductBarcodes.Add(productRow.Barcode!);
-            foreach (var bc in _svc.GetSecondaryBarcodes(productRow.Id))
+            if (!string.IsNullOrWhiteSpace(value.Barcode))
+                SelectedProductBarcodes.Add(value.Barcode!);
+            foreach (var bc in _svc.GetSecondaryBarcodes(value.Id))
                 SelectedProductBarcodes.Add(bc);
         }
     }
