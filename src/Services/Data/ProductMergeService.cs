@@ -101,7 +101,7 @@ public class ProductMergeService
         int stockMoved = source.Quantity;
         if (stockMoved != 0)
         {
-            var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var now = DateTime.Now.ToString(DateFormats.AppDateTime);
             var notes = $"Ürün birleştirme: {source.Name} → {target.Name}";
             var outTypeId = EnsureMovementType(db, "MERGE-OUT", "Birleştirme Çıkışı", -1);
             var inTypeId = EnsureMovementType(db, "MERGE-IN", "Birleştirme Girişi", 1);
