@@ -33,7 +33,7 @@ public class LowStockReportService
             .Where(c => companyIds.Contains(c.Id))
             .ToDictionary(c => c.Id);
 
-        var groups = products
+        return products
             .GroupBy(p => p.CompanyId)
             .Select(g =>
             {
@@ -61,7 +61,5 @@ public class LowStockReportService
             .OrderBy(g => g.SupplierName == UnassignedLabel ? 1 : 0)
             .ThenBy(g => g.SupplierName)
             .ToList();
-
-        return groups;
     }
 }
