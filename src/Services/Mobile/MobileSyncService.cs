@@ -51,8 +51,8 @@ public class MobileSyncService
             if (!settings.MobileSyncEnabled || string.IsNullOrWhiteSpace(settings.MobileSyncUrl))
                 return null;
             MobileCredentialStore.TryLoad(DbConfig.AppDataDir,
-                out var apiKey, out var pairCode);
-            return new MobileApiClient(settings.MobileSyncUrl, apiKey, pairCode, null);
+                out var shopId, out var apiKey);
+            return new MobileApiClient(settings.MobileSyncUrl, shopId, apiKey, null);
         },
         SettingsService.Load,
         DbConfig.AppDataDir);
@@ -249,8 +249,8 @@ public class MobileSyncService
         try
         {
             var registered = false;
-            if (!MobileCredentialStore.TryLoad(_appDataDir, out _, out var pairCode) ||
-                pairCode.Length == 0)
+            if (!MobileCredentialStore.TryLoad(_appDataDir, out _, out var apiKey) ||
+                apiKey.Length == 0)
             {
                 var storeName = string.IsNullOrWhiteSpace(settings.StoreName)
                     ? "Örnek Mağaza" : settings.StoreName;
