@@ -122,9 +122,9 @@ public partial class UpdateCoordinator : ObservableObject
     {
         string dir = DbConfig.AppDataDir;
         if (!string.IsNullOrEmpty(dir)
-            && FleetCredentialStore.TryLoad(dir, out string hash, out string _)
-            && hash.Length > 0)
-            return hash;
+            && FleetCredentialStore.TryLoad(dir, out string installId, out string _)
+            && installId.Length > 0)
+            return installId;
 
         return CrashReporter.MachineHash(Environment.MachineName, Environment.UserName);
     }
