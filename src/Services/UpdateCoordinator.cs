@@ -35,10 +35,10 @@ public partial class UpdateCoordinator : ObservableObject
     private VelopackAsset? _pendingUpdate;
 
     /// <summary>Filo politikası kaynağı (testler için değiştirilebilir).</summary>
-    internal Func<FleetUpdateInstruction>? PolicyTarget { get; set; }
+    internal Func<FleetUpdateInstruction>? PolicySource { get; set; }
 
     /// <summary>Kurulum anahtarı kaynağı (testler için değiştirilebilir).</summary>
-    internal Func<string>? HashTarget { get; set; }
+    internal Func<string>? InstallationHashSource { get; set; }
 
     internal Func<string, UpdateManager> ManagerFactory { get; set; } =
         url => new UpdateManager(url);
@@ -64,10 +64,10 @@ public partial class UpdateCoordinator : ObservableObject
     internal Action<UpdateManager, VelopackAsset> ApplyAndRestart { get; set; } =
         (manager, update) => manager.ApplyUpdatesAndRestart(update);
 
-    internal Func<string, Task<(bool ok, string? version, string? error)>> ProbeForFleet
+    internal Func<string, Task<(bool ok, string? version, string? error)>> ProbeSource
         { get; set; } = url => new UpdateSourceTester(null).ProbeAsync(url);
 
-    internal Func<string> CurrentVersionTarget { get; set; } = () => UpdateService.CurrentVersion;
+    internal Func<string> CurrentVersionSource { get; set; } = () => UpdateService.CurrentVersion;
 
     private void SetProgress(int percent)
     {
@@ -91,14 +91,14 @@ public partial class UpdateCoordinator : ObservableObject
         try
         {
             FleetUpdateInstruction policy =
-                (PolicyTarget ?? ReadPolicy)();
+                (PolicySource ?? ReadPolicy)();
 
             if (policy is null)
                 return true;
 
             _ = policy.Channel; // okunur kalması için
             return RolloutGate.IzinVar(
-                HashTarget?.Invoke() ?? InstallationHash(),
+                InstallationHashSource?.Invoke() ?? InstallationHash(),
                 policy.RolloutPct,
                 policy.Hold);
         }
@@ -148,7 +148,7 @@ public partial class UpdateCoordinator : ObservableObject
 
     private async Task ProbeSourceAsync()
     {
-        (bool ok, string? version, string? error) = await ProbeForFleet(_updateUrl).ConfigureAwait(true);
+        (bool ok, string? version, string? error) = await ProbeSource(_updateUrl).ConfigureAwait(true);
 
         if (!ok)
         {
@@ -157,7 +157,7 @@ public partial class UpdateCoordinator : ObservableObject
             return;
         }
 
-        string current = CurrentVersionTarget();
+        string current = CurrentVersionSource();
 
         if (Version.TryParse((version ?? "0.0.0").Split('-', '+')[0], out Version? server)
             && Version.TryParse(current.Split('-', '+')[0], out Version? installed)
