@@ -24,11 +24,11 @@ public partial class UpdateCoordinator : ObservableObject
     }
 
     public void SetUpdateUrl(string updateUrl) => _updateUrl = updateUrl;
-    [ObservablePropertyAttribute] private UpdatePhase _phase;
-    [ObservablePropertyAttribute] private int _progressPercent;
-    [ObservablePropertyAttribute] private string? _newVersion;
-    [ObservablePropertyAttribute] private string? _error;
-    [ObservablePropertyAttribute] private bool _startupCheckFailed;
+    [ObservableProperty] private UpdatePhase _phase;
+    [ObservableProperty] private int _progressPercent;
+    [ObservableProperty] private string? _newVersion;
+    [ObservableProperty] private string? _error;
+    [ObservableProperty] private bool _startupCheckFailed;
 
     private string _updateUrl;
     private UpdateManager? _manager;
