@@ -53,7 +53,7 @@ public partial class UpdateCoordinator : ObservableObject
     {
         get;
         set;
-    } = (manager, updateInfo, o, t) => manager.DownloadUpdatesAsync(updateInfo, o, t);
+    } = (manager, updateInfo, progress, token) => manager.DownloadUpdatesAsync(updateInfo, progress, token);
 
     /// <summary>Bu süre boyunca ilerleme gelmezse indirme iptal edilir.</summary>
     internal int DownloadMaxWaitMilliseconds { get; set; } = 90000;
@@ -224,13 +224,13 @@ public partial class UpdateCoordinator : ObservableObject
                     Environment.TickCount64;
 
                 Task download =
-                    DownloadUpdates(_manager, updateInfo, o =>
+                    DownloadUpdates(_manager, updateInfo, percent =>
                     {
                         Volatile.Write(
                             ref lastCallback,
                             Environment.TickCount64);
 
-                        SetProgress(o);
+                        SetProgress(percent);
                     }, watchdogCts.Token);
 
                 int step =
