@@ -98,10 +98,10 @@ internal sealed class FleetPulseService
                     OsVersion: OsDescription(),
                     Sector: string.IsNullOrWhiteSpace(settings.Sector) ? null : settings.Sector);
 
-                var (regOk, regResp, regInfo) = await FleetApiClient
+                var (regOk, regResp, regError) = await FleetApiClient
                     .RegisterAsync(settings.MobileSyncUrl, regReq, _registerHandler);
                 if (!regOk || regResp is null)
-                    return new FleetPulseResult(FleetPulseStatus.Failed, regInfo);
+                    return new FleetPulseResult(FleetPulseStatus.Failed, regError);
 
                 FleetCredentialStore.Save(_appDataDir, regResp.InstallId.ToString(), regResp.InstallKey);
 
@@ -113,9 +113,9 @@ internal sealed class FleetPulseService
             // Payload ayrı thread'de — UI DONMASIN.
             var payload = await Task.Run(_payloadFactory);
 
-            var (ok, resp, info) = await client.HeartbeatAsync(payload);
+            var (ok, resp, error) = await client.HeartbeatAsync(payload);
             if (!ok || resp is null)
-                return new FleetPulseResult(FleetPulseStatus.Failed, info);
+                return new FleetPulseResult(FleetPulseStatus.Failed, error);
 
             FleetResponseCache.Current?.Store(resp);
 
