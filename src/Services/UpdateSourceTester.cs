@@ -29,16 +29,16 @@ public class UpdateSourceTester
     /// </summary>
     public async Task<(bool Ok, string? Version, string? Error)> ProbeAsync(string rawUrl)
     {
-        string trimmed;
+        string sanitized;
         string? sanitizeError;
-        if (!UpdateUrlSanitizer.TrySanitize(rawUrl, out trimmed, out sanitizeError))
+        if (!UpdateUrlSanitizer.TrySanitize(rawUrl, out sanitized, out sanitizeError))
             return (false, null, sanitizeError);
-        if (trimmed.Length == 0)
+        if (sanitized.Length == 0)
             return (false, null, "Adres boş.");
 
         try
         {
-            using HttpResponseMessage response = await _http.GetAsync(trimmed + "/" + ManifestFileName);
+            using HttpResponseMessage response = await _http.GetAsync(sanitized + "/" + ManifestFileName);
             if (response.StatusCode == HttpStatusCode.NotFound)
                 return (false, null, "Adreste güncelleme dosyaları bulunamadı.");
             if (!response.IsSuccessStatusCode)
