@@ -8,7 +8,7 @@ namespace CybeZa.WPF.Services.Data
     {
         public List<PurchaseRow> GetForPeriod(string from, string to)
         {
-            using var ctx = _ctx();
+            using var ctx = _factory();
 
             var companies = ctx.Companies.ToDictionary(c => c.Id, c => c.Name);
 
@@ -41,7 +41,7 @@ namespace CybeZa.WPF.Services.Data
 
         public List<PurchaseRow> GetForSupplier(int supplierId, int take = 20)
         {
-            using var ctx = _ctx();
+            using var ctx = _factory();
 
             var companies = ctx.Companies.ToDictionary(c => c.Id, c => c.Name);
 
@@ -74,7 +74,7 @@ namespace CybeZa.WPF.Services.Data
 
         public List<PurchaseItemRow> GetItems(int purchaseId)
         {
-            using var ctx = _ctx();
+            using var ctx = _factory();
             var items = ctx.PurchaseItems
                 .Where(i => i.PurchaseId == purchaseId)
                 .OrderBy(i => i.Id)

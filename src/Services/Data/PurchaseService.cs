@@ -10,8 +10,8 @@ namespace CybeZa.WPF.Services.Data
 {
     public partial class PurchaseService
     {
-        private readonly Func<EczaDbContext> _ctx;
-        public PurchaseService(Func<EczaDbContext> factory) => _ctx = factory;
+        private readonly Func<EczaDbContext> _factory;
+        public PurchaseService(Func<EczaDbContext> factory) => _factory = factory;
 
         private static decimal R(decimal d) => decimal.Round(d, 2, MidpointRounding.AwayFromZero);
 
@@ -42,7 +42,7 @@ namespace CybeZa.WPF.Services.Data
 
         public int RegisterPurchase(PurchaseRequest req)
         {
-            using var ctx = _ctx();
+            using var ctx = _factory();
             using var tx = ctx.Database.BeginTransaction();
             global::CybeZa.WPF.Models.EventBroadcaster.SuppressAll(ctx);
             var id = RegisterPurchaseInCtx(ctx, req);
@@ -138,7 +138,7 @@ namespace CybeZa.WPF.Services.Data
         {
             Validate(req.Lines);
 
-            using var ctx = _ctx();
+            using var ctx = _factory();
             using var tx = ctx.Database.BeginTransaction();
 
             global::CybeZa.WPF.Models.EventBroadcaster.SuppressAll(ctx);
