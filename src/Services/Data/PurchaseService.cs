@@ -107,20 +107,20 @@ namespace CybeZa.WPF.Services.Data
                 if (product.IsService != 1)
                 {
                     int prev = product.Quantity;
-                    int now2 = prev + line.Quantity;
+                    int newStock = prev + line.Quantity;
                     ctx.StockMovements.Add(new StockMovement
                     {
                         ProductId      = product.Id,
                         MovementTypeId = mType.Id,
                         Quantity       = line.Quantity,
                         PreviousStock  = prev,
-                        NewStock       = now2,
+                        NewStock       = newStock,
                         UnitPrice      = (double)line.UnitCost,
                         Notes          = req.InvoiceNo,
                         CreatedAt      = now,
                         CreatedBy      = Session.StampName
                     });
-                    product.Quantity = now2;
+                    product.Quantity = newStock;
                 }
 
                 var priceRow = product.Prices.FirstOrDefault(p => p.IsCurrent == 1 && p.PriceType == PriceTypes.Purchase);
@@ -183,20 +183,20 @@ namespace CybeZa.WPF.Services.Data
                             $"Stok yetersiz: {product.Name} (iade miktarı mevcut stoktan fazla)");
 
                     int prev = product.Quantity;
-                    int now2 = prev - line.Quantity;
+                    int newStock = prev - line.Quantity;
                     ctx.StockMovements.Add(new StockMovement
                     {
                         ProductId      = product.Id,
                         MovementTypeId = mType.Id,
                         Quantity       = line.Quantity,
                         PreviousStock  = prev,
-                        NewStock       = now2,
+                        NewStock       = newStock,
                         UnitPrice      = (double)line.UnitCost,
                         Notes          = req.InvoiceNo,
                         CreatedAt      = now,
                         CreatedBy      = Session.StampName
                     });
-                    product.Quantity = now2;
+                    product.Quantity = newStock;
                 }
             }
 
