@@ -54,7 +54,7 @@ namespace CybeZa.WPF.Services.Data
         {
             Validate(req.Lines);
             var mType = GetOrCreateMovementType(ctx, MovementTypeCodes.Purchase, MovementGroups.Purchase, 1);
-            var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var now = DateTime.Now.ToString(DateFormats.DateTimeErp);
             decimal Line(PurchaseLine l) => R(l.UnitCost * l.Quantity);
 
             var total = R(req.Lines.Sum(Line));
@@ -143,7 +143,7 @@ namespace CybeZa.WPF.Services.Data
 
             global::CybeZa.WPF.Models.EventBroadcaster.SuppressAll(ctx);
             var mType = GetOrCreateMovementType(ctx, "PURCHASE_RET", "Alış İadesi", -1);
-            var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            var now = DateTime.Now.ToString(DateFormats.DateTimeErp);
             decimal Line(PurchaseLine l) => R(l.UnitCost * l.Quantity);
 
             var total = R(req.Lines.Sum(Line));
