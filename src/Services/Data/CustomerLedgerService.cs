@@ -68,7 +68,7 @@ public class CustomerLedgerService
         return new CollectionResult(entry.Id, receiptNo, debtBefore, D2((decimal)newBalance));
     }
 
-    private static bool IsOpeningBalance(CustomerLedgerEntry e) =>
+    private static bool IsInvoiceCredit(CustomerLedgerEntry e) =>
         e.EntryType == LedgerEntryType.Credit && e.EntryKind == null && e.InvoiceId != null;
 
     private static string ReceiptKind(CustomerLedgerEntry e)
@@ -79,7 +79,7 @@ public class CustomerLedgerService
         if (e.EntryKind == LedgerEntryKind.OpeningBalance)
             return e.CancelledAt == null ? "Devir" : "Devir (İptal)";
         if (e.EntryKind == LedgerEntryKind.OpeningBalanceReversal) return "Devir İptali";
-        if (IsOpeningBalance(e)) return "İade";
+        if (IsInvoiceCredit(e)) return "İade";
         if (e.EntryType == LedgerEntryType.Debit) return "Satış";
         return e.CancelledAt == null ? "Tahsilat" : "Tahsilat (İptal)";
     }
