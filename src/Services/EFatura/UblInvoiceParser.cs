@@ -38,7 +38,7 @@ public static class UblInvoiceParser
         var party = E(E(root, "AccountingSupplierParty"), "Party");
         string tax = Children(party, "PartyIdentification").Select(pi => E(pi, "ID"))
             .FirstOrDefault(id => id?.Attribute("schemeID")?.Value is "VKN" or "TCKN")?.Value.Trim() ?? "";
-        string? name = FirstParty(party);
+        string? name = PartyName(party);
 
         var lines = Children(root, "InvoiceLine").Select(Line).ToList();
         return new UblInvoice(invoiceNo, date, name ?? "", tax, lines);
@@ -58,18 +58,18 @@ public static class UblInvoiceParser
 
     /// <summary>Tedarikçi adı: <c>schemeName</c> niteliği yasal/ticari unvan olan kayıt,
     /// yoksa ilk kayıt; boşsa null.</summary>
-    private static string? FirstParty(XElement? party)
+    private static string? PartyName(XElement? party)
     {
         if (party is null) return null;
-        var entities = Children(party, "PartyName").ToList();
+        var partyNames = Children(party, "PartyName").ToList();
         XElement? name = null;
-        foreach (var pn in entities)
+        foreach (var pn in partyNames)
         {
             var nm = E(pn, "Name");
-            var k = nm?.Attribute("schemeName")?.Value;
-            if (k == "YASAL_UNVAN" || k == "TICARET_UNVANI") { name = nm; break; }
+            var scheme = nm?.Attribute("schemeName")?.Value;
+            if (scheme == "YASAL_UNVAN" || scheme == "TICARET_UNVANI") { name = nm; break; }
         }
-        if (name is null) name = entities.Count > 0 ? E(entities[0], "Name") : null;
+        if (name is null) name = partyNames.Count > 0 ? E(partyNames[0], "Name") : null;
         var person = E(party, "Person");
         var text = name?.Value.Trim() ?? $"{E(person, "FirstName")?.Value} {E(person, "FamilyName")?.Value}".Trim();
         return string.IsNullOrWhiteSpace(text) ? null : text;
