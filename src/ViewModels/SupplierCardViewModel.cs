@@ -21,7 +21,7 @@ public partial class SupplierCardViewModel : ObservableObject
     [ObservableProperty] private bool _hasRecent;
     [ObservableProperty] private string? _statusInfo;
 
-    /// <summary>Bu tedarikçiye ait son alım/iade kayıtları (EPC-3.144).</summary>
+    /// <summary>Bu tedarikçiye ait son alım/iade kayıtları.</summary>
     public ObservableCollection<SupplierPurchaseRow> Recent { get; } = [];
 
     public SupplierCardViewModel(CariService svc, PurchaseService purchaseSvc, int? supplierId)
@@ -57,7 +57,7 @@ public partial class SupplierCardViewModel : ObservableObject
 
     public event Action<bool>? RequestClose;
 
-    /// <summary>Doğrulayıp kaydet. Hata varsa bilgi mesajı set'ler ve false döner, başarıda true döner (EPC-3.69).</summary>
+    /// <summary>Doğrulayıp kaydet. Hata varsa bilgi mesajı set'ler ve false döner, başarıda true döner.</summary>
     private bool SaveCore()
     {
         if (string.IsNullOrWhiteSpace(Name)) { Info = "Ünvan zorunlu"; return false; }
