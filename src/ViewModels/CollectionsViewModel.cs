@@ -168,8 +168,8 @@ public partial class CollectionsViewModel : BaseViewModel
         {
             try
             {
-                var adhoc = _ledger.BuildCollectionVoucher(res.LedgerId, settings, false);
-                var text = ReceiptFormatter.FormatVoucher(adhoc, 32);
+                var voucher = _ledger.BuildCollectionVoucher(res.LedgerId, settings, false);
+                var text = ReceiptFormatter.FormatVoucher(voucher, 32);
                 receiptFailed = !(PrintOverride ?? ((t, title) =>
                     ReceiptRouter.Print(t, settings.PrinterName, interactiveFallback: true, title: title)))(
                     text, "Makbuz " + res.ReceiptNo);
