@@ -189,7 +189,7 @@ public partial class CustomerAccountViewModel : ObservableObject
         var faturaRows = Sales.Select(s => new object[] { s.Date, s.SaleNo, s.Type, s.Total });
         rep.WriteTable(wsAlisveris, 4, "ALIŞVERİŞ GEÇMİŞİ", ["Tarih", "Fiş No", "Tip", "Tutar"],
             faturaRows, moneyColumns: [3],
-            totalRow: Sales.Count > 0 ? [(object)"Toplam", null!, null!, SalesNet] : null);
+            totalRow: Sales.Count > 0 ? ["Toplam", null!, null!, SalesNet] : null);
 
         var saved = ExcelExportHelper.SaveWithDialog(rep, $"musteri-hesap-{SafeFileNamePart(CustomerName)}.xlsx");
         if (saved != null) Info = saved;
