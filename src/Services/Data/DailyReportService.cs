@@ -19,9 +19,9 @@ namespace CybeZa.WPF.Services.Data
             using var db = _factory();
 
             var sales = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Sales && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
-            var purchases = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Purchase && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
-            var returns = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Return && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
-            var all = sales.Concat(purchases).Concat(returns).ToList();
+            var returns = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Purchase && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
+            var returnCancellations = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Return && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
+            var all = sales.Concat(returns).Concat(returnCancellations).ToList();
             var ids = all.Select(f => f.Id).ToList();
 
             var items = db.InvoiceItems.Where(r => ids.Contains(r.InvoiceId)).ToList()
@@ -54,9 +54,9 @@ namespace CybeZa.WPF.Services.Data
                 .GroupBy(x => x.Type)
                 .Select(g => new PaymentBreakdown(g.Key, g.Count(), R(g.Sum(x => x.Amount))))
                 .OrderByDescending(p => p.Amount).ToList();
-            var refundTotal = R((decimal)purchases.Sum(f => f.Total) - (decimal)returns.Sum(f => f.Total));
-            var cashRefund = R(purchases.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId))
-                             - returns.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId)));
+            var refundTotal = R((decimal)returns.Sum(f => f.Total) - (decimal)returnCancellations.Sum(f => f.Total));
+            var cashRefund = R(returns.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId))
+                             - returnCancellations.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId)));
             var cash = payments;
             if (cashRefund != 0)
             {
@@ -68,7 +68,7 @@ namespace CybeZa.WPF.Services.Data
             }
             var collections = new CustomerLedgerService(_factory).CollectionsOn(dateYmd);
             var deposits = (decimal)db.CustomOrders.Where(c => c.CreatedAt != null && c.CreatedAt.StartsWith(dateYmd) && c.Status != "İptal").Sum(c => c.DepositAmount);
-            var netTax = R((decimal)sales.Sum(f => f.TaxAmount) - (decimal)purchases.Sum(f => f.TaxAmount) + (decimal)returns.Sum(f => f.TaxAmount));
+            var netTax = R((decimal)sales.Sum(f => f.TaxAmount) - (decimal)returns.Sum(f => f.TaxAmount) + (decimal)returnCancellations.Sum(f => f.TaxAmount));
             return new DailyReport(dateYmd, sales.Count, R((decimal)sales.Sum(f => f.Total)), netTax, vatLines, cash, collections, deposits, -refundTotal);
         }
     }
