@@ -12,7 +12,7 @@ namespace CybeZa.WPF.Services.Data
         private readonly Func<EczaDbContext> _factory;
         public DailyReportService(Func<EczaDbContext> factory) => _factory = factory;
 
-        private static decimal R(decimal d) => decimal.Round(d, 2, MidpointRounding.AwayFromZero);
+        private static decimal Round(decimal d) => decimal.Round(d, 2, MidpointRounding.AwayFromZero);
 
         public DailyReport Get(string dateYmd)
         {
@@ -32,7 +32,7 @@ namespace CybeZa.WPF.Services.Data
                 if (!items.TryGetValue(f.Id, out var rows)) continue;
                 var sign = f.InvoiceType == InvoiceType.Purchase ? -1m : 1m;
                 var eff = DiscountAllocation.EffectiveForItems(
-                    rows.Select(r => (Total: R((decimal)r.Total), Disc: R((decimal)r.Discount))).ToList(), (decimal)f.Discount);
+                    rows.Select(r => (Total: Round((decimal)r.Total), Disc: Round((decimal)r.Discount))).ToList(), (decimal)f.Discount);
                 for (int i = 0; i < rows.Count; i++)
                 {
                     var rate = (decimal)rows[i].TaxRate;
@@ -41,7 +41,7 @@ namespace CybeZa.WPF.Services.Data
                     vat[rate] = (agg.Net + sign * eff[i], agg.Tax + sign * tax);
                 }
             }
-            var vatLines = vat.Select(kv => new VatReportLine(kv.Key, R(kv.Value.Net), R(kv.Value.Tax))).ToList();
+            var vatLines = vat.Select(kv => new VatReportLine(kv.Key, Round(kv.Value.Net), Round(kv.Value.Tax))).ToList();
 
             var payments = sales.SelectMany(f =>
                 {
@@ -52,24 +52,24 @@ namespace CybeZa.WPF.Services.Data
                         : new[] { (Type: f.PaymentType ?? "Bilinmiyor", Amount: first) };
                 })
                 .GroupBy(x => x.Type)
-                .Select(g => new PaymentBreakdown(g.Key, g.Count(), R(g.Sum(x => x.Amount))))
+                .Select(g => new PaymentBreakdown(g.Key, g.Count(), Round(g.Sum(x => x.Amount))))
                 .OrderByDescending(p => p.Amount).ToList();
-            var refundTotal = R((decimal)returns.Sum(f => f.Total) - (decimal)returnCancellations.Sum(f => f.Total));
-            var cashRefund = R(returns.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId))
+            var refundTotal = Round((decimal)returns.Sum(f => f.Total) - (decimal)returnCancellations.Sum(f => f.Total));
+            var cashRefund = Round(returns.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId))
                              - returnCancellations.Sum(f => ReturnService.CashRefundPortion(f.PaymentType, f.Payment2Type, f.Payment2Amount, f.Total, f.CustomerId)));
             var cash = payments;
             if (cashRefund != 0)
             {
                 cash = new List<PaymentBreakdown>(payments);
                 var ci = cash.FindIndex(p => p.PaymentType == "Nakit");
-                if (ci >= 0) cash[ci] = cash[ci] with { Amount = R(cash[ci].Amount - cashRefund) };
+                if (ci >= 0) cash[ci] = cash[ci] with { Amount = Round(cash[ci].Amount - cashRefund) };
                 else cash.Add(new PaymentBreakdown("Nakit", 0, -cashRefund));
                 cash = cash.OrderByDescending(p => p.Amount).ToList();
             }
             var collections = new CustomerLedgerService(_factory).CollectionsOn(dateYmd);
             var deposits = (decimal)db.CustomOrders.Where(c => c.CreatedAt != null && c.CreatedAt.StartsWith(dateYmd) && c.Status != "İptal").Sum(c => c.DepositAmount);
-            var netTax = R((decimal)sales.Sum(f => f.TaxAmount) - (decimal)returns.Sum(f => f.TaxAmount) + (decimal)returnCancellations.Sum(f => f.TaxAmount));
-            return new DailyReport(dateYmd, sales.Count, R((decimal)sales.Sum(f => f.Total)), netTax, vatLines, cash, collections, deposits, -refundTotal);
+            var netTax = Round((decimal)sales.Sum(f => f.TaxAmount) - (decimal)returns.Sum(f => f.TaxAmount) + (decimal)returnCancellations.Sum(f => f.TaxAmount));
+            return new DailyReport(dateYmd, sales.Count, Round((decimal)sales.Sum(f => f.Total)), netTax, vatLines, cash, collections, deposits, -refundTotal);
         }
     }
 }
