@@ -67,7 +67,7 @@ public partial class DailyReportViewModel : BaseViewModel
             new object?[] { "Özet", "Toplam KDV (dahil, iade düşülmüş)", null, Report.VatTotal },
         };
         foreach (var v in Report.ByVat)
-            rows.Add(new object?[] { "KDV", $"%{v.Rate:N0}", (decimal?)v.Gross, v.Vat });
+            rows.Add(new object?[] { "KDV", $"%{v.Rate:N0}", v.Gross, v.Vat });
         foreach (var p in Report.ByPayment)
             rows.Add(new object?[] { "Ödeme", p.PaymentType, p.Count, p.Amount });
         rows.Add(new object?[] { "Kasa", "Veresiye Tahsilatı", null, Report.Collections });

@@ -236,7 +236,7 @@ public class AccountingReportService
                 var unitPrice = consumerPrices.TryGetValue(p.Id, out var cp)
                     ? (decimal)cp
                     : generalPrices.TryGetValue(p.Id, out var gp) ? (decimal)gp : 0m;
-                var value = Round((decimal)p.Quantity * unitPrice);
+                var value = Round(p.Quantity * unitPrice);
                 lastSaleByProduct.TryGetValue(p.Id, out var last);
                 return new SlowMoverRow(p.Id, p.Name, p.Category, p.Quantity, value, last);
             })
@@ -326,7 +326,7 @@ public class AccountingReportService
                 var unitPrice = consumerPrices.TryGetValue(m.ProductId, out var cp)
                     ? (decimal)cp
                     : generalPrices.TryGetValue(m.ProductId, out var gp) ? (decimal)gp : 0m;
-                var cost = Round(unitPrice * (decimal)m.Quantity);
+                var cost = Round(unitPrice * m.Quantity);
                 return new WasteRow(m.CreatedAt ?? AppConstants.Ui.Unknown, name, m.Quantity, cost, m.Notes, m.ProductId);
             })
             .OrderByDescending(row => row.Date)
