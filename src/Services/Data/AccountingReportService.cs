@@ -171,7 +171,7 @@ public class AccountingReportService
             .Select(i => i.Id)
             .ToHashSet();
 
-        var rows = items
+        return items
             .GroupBy(it => new { it.ProductId, it.ProductName })
             .Select(g =>
             {
@@ -196,8 +196,6 @@ public class AccountingReportService
             .OrderByDescending(r => r.Revenue)
             .Take(take)
             .ToList();
-
-        return rows;
     }
 
     /// <summary>
@@ -231,7 +229,7 @@ public class AccountingReportService
             .Select(g => new { Key = g.Key, LastSale = g.Max(x => x.InvoiceDate) })
             .ToDictionary(x => x.Key, x => x.LastSale);
 
-        var rows = unsold.Select(p =>
+        return unsold.Select(p =>
             {
                 var unitPrice = consumerPrices.TryGetValue(p.Id, out var cp)
                     ? (decimal)cp
@@ -241,9 +239,8 @@ public class AccountingReportService
                 return new SlowMoverRow(p.Id, p.Name, p.Category, p.Quantity, value, last);
             })
             .OrderByDescending(r => r.StockValue)
-            .Take(take);
-
-        return rows.ToList();
+            .Take(take)
+            .ToList();
     }
 
     /// <summary>
