@@ -61,14 +61,14 @@ public partial class AccountingViewModel : ReportPeriodViewModelBase
             Stroke = null
         });
         if (ShowProfitData) {
-            var k = ChartPalette.Series(1);
+            var profitColor = ChartPalette.Series(1);
             series.Add(new LineSeries<double>
             {
                 Name = "Kâr",
                 Values = _dailyRaw.Select(p => (double)p.Profit).ToArray(),
                 Fill = null,
-                Stroke = new SolidColorPaint(k) { StrokeThickness = 3 },
-                GeometryStroke = new SolidColorPaint(k) { StrokeThickness = 3 },
+                Stroke = new SolidColorPaint(profitColor) { StrokeThickness = 3 },
+                GeometryStroke = new SolidColorPaint(profitColor) { StrokeThickness = 3 },
                 GeometryFill = new SolidColorPaint(SKColors.White),
                 GeometrySize = 7
             });

@@ -59,8 +59,8 @@ public partial class DailyReportViewModel : BaseViewModel
     {
         if (Report == null) return;
 
-        var b = new ExcelReportBuilder("GÜN SONU RAPORU", Report.Date);
-        var r = b.AddSheet("Gün Sonu");
+        var builder = new ExcelReportBuilder("GÜN SONU RAPORU", Report.Date);
+        var ws = builder.AddSheet("Gün Sonu");
         var rows = new List<object?[]>
         {
             new object?[] { "Özet", "Satış Toplamı", Report.SaleCount, Report.Total },
@@ -73,11 +73,11 @@ public partial class DailyReportViewModel : BaseViewModel
         rows.Add(new object?[] { "Kasa", "Veresiye Tahsilatı", null, Report.Collections });
         rows.Add(new object?[] { "Kasa", "Alınan Kaporalar", null, Report.Deposits });
         rows.Add(new object?[] { "Kasa", "İadeler", null, Report.Returns });
-        b.WriteTable(r, 4, "GÜN SONU",
+        builder.WriteTable(ws, 4, "GÜN SONU",
             new[] { "Bölüm", "Kalem", "Adet/Matrah", "Tutar" },
             rows, new[] { 3 });
 
-        var path = ExcelExportHelper.SaveWithDialog(b, $"gun-sonu-{Report.Date}.xlsx");
+        var path = ExcelExportHelper.SaveWithDialog(builder, $"gun-sonu-{Report.Date}.xlsx");
         if (path != null)
             Info = path;
     }

@@ -103,14 +103,14 @@ public partial class ExpensesViewModel : ReportPeriodViewModelBase
         var (from, to) = (FromYmd, ToYmd);
         var report = new ExcelReportBuilder("GİDERLER", $"{from} - {to}");
 
-        var list = report.AddSheet("Giderler");
-        report.WriteTable(list, 4, "GİDERLER",
+        var expensesSheet = report.AddSheet("Giderler");
+        report.WriteTable(expensesSheet, 4, "GİDERLER",
             ["Tarih", "Kategori", "Tutar", "Not"],
             Expenses.Select(e => new object[] { e.Date, e.Category, e.Amount, e.Note ?? "—" }),
             moneyColumns: [2], totalRow: ["Toplam", null, Total, null]);
 
-        var cats = report.AddSheet("Kategori Toplamları");
-        report.WriteTable(cats, 4, "KATEGORİ TOPLAMLARI",
+        var categorySheet = report.AddSheet("Kategori Toplamları");
+        report.WriteTable(categorySheet, 4, "KATEGORİ TOPLAMLARI",
             ["Kategori", "Tutar"],
             CategoryTotals.Select(c => new object[] { c.Category, c.Total }),
             moneyColumns: [1], totalRow: ["Toplam", CategoryTotals.Sum(c => c.Total)]);

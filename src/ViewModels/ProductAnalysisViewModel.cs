@@ -39,10 +39,10 @@ public partial class ProductAnalysisViewModel : ReportPeriodViewModelBase
     [RelayCommand]
     protected override void Refresh()
     {
-        var f = FromYmd;
-        var t = ToYmd;
-        _topRaw = _svc.GetTopProducts(f, t, 10);
-        _slowRaw = _svc.GetSlowMovers(f, t, 20);
+        var from = FromYmd;
+        var to = ToYmd;
+        _topRaw = _svc.GetTopProducts(from, to, 10);
+        _slowRaw = _svc.GetSlowMovers(from, to, 20);
 
         var maxRev = _topRaw.Count > 0 ? _topRaw.Max(r => r.Revenue) : 0m;
 
@@ -50,12 +50,12 @@ public partial class ProductAnalysisViewModel : ReportPeriodViewModelBase
         foreach (var r in _topRaw)
         {
             var pct = maxRev > 0 ? (double)(r.Revenue / maxRev) : 0;
-            var cost = r.CostKnown ? "" : "~";
+            var estimateMark = r.CostKnown ? "" : "~";
             TopProducts.Add(new TopProductDisplayRow(
                 r.Name,
                 r.Quantity,
                 $"₺{r.Revenue:N2}",
-                $"{cost}₺{r.Profit:N2}",
+                $"{estimateMark}₺{r.Profit:N2}",
                 r.CostKnown,
                 pct * MaxBarWidth,
                 r.ProductId));
@@ -139,23 +139,23 @@ public partial class ProductAnalysisViewModel : ReportPeriodViewModelBase
     [RelayCommand]
     private void ExportExcel()
     {
-        var f = FromYmd;
-        var t = ToYmd;
-        var b = new ExcelReportBuilder("ÜRÜN ANALİZİ RAPORU", $"{f} - {t}");
+        var from = FromYmd;
+        var to = ToYmd;
+        var builder = new ExcelReportBuilder("ÜRÜN ANALİZİ RAPORU", $"{from} - {to}");
 
-        var wsTop = b.AddSheet("En Çok Satanlar");
+        var wsTop = builder.AddSheet("En Çok Satanlar");
         var topRows = _topRaw.Select(r => new object[]
             { r.Name, r.Quantity, r.Revenue, r.Profit, r.CostKnown ? "" : "~tahmini" });
-        b.WriteTable(wsTop, 4, "EN ÇOK SATANLAR",
+        builder.WriteTable(wsTop, 4, "EN ÇOK SATANLAR",
             ["Ürün", "Adet", "Ciro", "Kâr", "Not"], topRows, [2, 3]);
 
-        var wsSlow = b.AddSheet("Yavaş Gidenler");
+        var wsSlow = builder.AddSheet("Yavaş Gidenler");
         var slowRows = _slowRaw.Select(r => new object[]
             { r.Name, r.Category ?? "—", r.Stock, r.StockValue, r.LastSaleDate ?? "—" });
-        b.WriteTable(wsSlow, 4, "YAVAŞ GİDENLER",
+        builder.WriteTable(wsSlow, 4, "YAVAŞ GİDENLER",
             ["Ürün", "Kategori", "Stok", "Stok Değeri", "Son Satış"], slowRows, [3]);
 
-        var saved = ExcelExportHelper.SaveWithDialog(b, $"urun-analizi-{f}-{t}.xlsx");
+        var saved = ExcelExportHelper.SaveWithDialog(builder, $"urun-analizi-{from}-{to}.xlsx");
         if (saved != null) Info = saved;
     }
 }
