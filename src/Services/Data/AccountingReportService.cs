@@ -182,11 +182,11 @@ public class AccountingReportService
                 {
                     var allocated = allocatedTotals[it.Id];
                     var sign = signByInvoice.TryGetValue(it.InvoiceId, out var s) ? s : 1m;
-                    var d = SplitCostAndProfit(it, allocated, consumerPrices, productsById);
+                    var split = SplitCostAndProfit(it, allocated, consumerPrices, productsById);
                     revenue += sign * allocated;
                     if (!nonSaleInvoiceIds.Contains(it.InvoiceId)) qty += it.Quantity;
-                    allTagged &= d.Tagged;
-                    if (d.Tagged) profit += sign * d.Profit;
+                    allTagged &= split.Tagged;
+                    if (split.Tagged) profit += sign * split.Profit;
                 }
                 // One untagged line means the product has no complete cost basis.
                 if (!allTagged) profit = 0;
@@ -281,9 +281,9 @@ public class AccountingReportService
                     revenue += sign * allocated;
                     if (!nonSaleInvoiceIds.Contains(it.InvoiceId))
                         qty += it.Quantity;
-                    var d = SplitCostAndProfit(it, allocated, consumerPrices, productsById);
-                    if (d.Tagged)
-                        profit += sign * d.Profit;
+                    var split = SplitCostAndProfit(it, allocated, consumerPrices, productsById);
+                    if (split.Tagged)
+                        profit += sign * split.Profit;
                 }
                 return new CategoryBreakdownRow(
                     g.Key, Round(revenue), Round(profit), qty);
@@ -360,9 +360,9 @@ public class AccountingReportService
             var key = parsed.ToString("yyyy-MM-dd");
             zeroFill.TryGetValue(key, out var agg);
             var allocated = allocatedTotals[it.Id];
-            var s = signByInvoiceId.TryGetValue(it.InvoiceId, out var sign) ? sign : 1m;
+            var sign = signByInvoiceId.TryGetValue(it.InvoiceId, out var s) ? s : 1m;
             var (_, profit, tagged) = SplitCostAndProfit(it, allocated, consumerPrices, productsById);
-            zeroFill[key] = (agg.Revenue + s * allocated, agg.Profit + (tagged ? s * profit : 0m));
+            zeroFill[key] = (agg.Revenue + sign * allocated, agg.Profit + (tagged ? sign * profit : 0m));
         }
 
         return zeroFill
