@@ -90,7 +90,7 @@ public class CategoryService
         var trimmed = (name ?? string.Empty).Trim();
         if (trimmed.Length == 0)
         {
-            throw new InvalidOperationException(BC.Localization.L.T("category.err_empty"));
+            throw new InvalidOperationException(Localization.L.T("category.err_empty"));
         }
 
         using var context = _factory();
@@ -100,7 +100,7 @@ public class CategoryService
         if (exists)
         {
             throw new InvalidOperationException("\'" + trimmed + "\'" +
-                BC.Localization.L.T("category.err_dup_suffix"));
+                Localization.L.T("category.err_dup_suffix"));
         }
 
         var category = new Category
@@ -124,7 +124,7 @@ public class CategoryService
         var trimmed = (newName ?? string.Empty).Trim();
         if (trimmed.Length == 0)
         {
-            throw new InvalidOperationException(BC.Localization.L.T("category.err_empty"));
+            throw new InvalidOperationException(Localization.L.T("category.err_empty"));
         }
 
         using var context = _factory();
@@ -138,7 +138,7 @@ public class CategoryService
             .Any(c => string.Equals(c.Name, trimmed, StringComparison.OrdinalIgnoreCase));
         if (taken)
         {
-            throw new InvalidOperationException("\'" + trimmed + "\'" + BC.Localization.L.T("category.err_dup_suffix"));
+            throw new InvalidOperationException("\'" + trimmed + "\'" + Localization.L.T("category.err_dup_suffix"));
         }
 
         string oldName = target.Name;
@@ -164,7 +164,7 @@ public class CategoryService
     {
         if (sourceId == targetId)
         {
-            throw new InvalidOperationException(BC.Localization.L.T("category.err_same"));
+            throw new InvalidOperationException(Localization.L.T("category.err_same"));
         }
 
         using var context = _factory();

@@ -1,4 +1,4 @@
-namespace CybeZa.WPF.BC.Localization;
+namespace CybeZa.WPF.Localization;
 
 /// <summary>Hata metinleri tablosu (anahtar → Türkçe metin); bilinmeyen anahtar kendisini döndürür.</summary>
 public static class L
