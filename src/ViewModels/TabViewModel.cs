@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CybeZa.WPF.ViewModels;
 
-/// <summary>Workspace sekmesinin soyut tabanı (B4 / Karar T1): açılan sayfa(lar)
+/// <summary>Workspace sekmesinin soyut tabanı: açılan sayfa(lar)
 /// doğrudan workspace'te bir sekme olarak gösterilir.</summary>
 public partial class TabViewModel : ObservableObject
 {
@@ -14,7 +14,7 @@ public partial class TabViewModel : ObservableObject
         Id = $"tab-{Interlocked.Increment(ref _counter)}";
     }
 
-    /// <summary>Ana sekme ayırt edici anahtarı (EPC-3.51): sadece Topbar'dan sabit
+    /// <summary>Ana sekme ayırt edici anahtarı: sadece Topbar'dan sabit
     /// bir ana nav hedefine atlanınca set edilir; ikincil (list-item tıklama) atlama
     /// "generic" kalır. Chrome = Home hangi sekmenin ana/ikincil olduğunu bu alan ve
     /// Title'dan çözer — Title'ın çok-locale geçmişinden bağımsız, 3 dilde de doğru.</summary>
