@@ -14,16 +14,16 @@ public static class BackupHealth
         int staleAfterDays = StaleAfterDays)
     {
         if (!string.IsNullOrWhiteSpace(lastBackupError))
-            return new(BackupHealthLevel.Failed, Strings.Son_yedekleme_basarisiz + lastBackupError.Trim() + Strings.Ana_Bilgisayar_sekmesindeki_Hesapla_butonuyla_surucu);
+            return new(BackupHealthLevel.Failed, Strings.Son_yedekleme_basarisiz + lastBackupError.Trim() + Strings.Simdi_Yedekle_ile_yeniden_alin);
 
         if (!DateTime.TryParseExact(lastBackupDate, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out var last))
-            return new(BackupHealthLevel.Never, Strings.Henuz_surucu_yedegi_alinmamis);
+            return new(BackupHealthLevel.Never, Strings.Henuz_yedek_alinmamis);
 
         var days = (today.Date - last.Date).Days;
         return days > staleAfterDays
-            ? new(BackupHealthLevel.Stale, Strings.Son_surucu_yedegi + days + Strings.gun_once_asiri_surucu_yedegi_haftalik_politikadir)
+            ? new(BackupHealthLevel.Stale, Strings.Son_yedek + days + Strings.gun_once_alindi_her_gun_alinmali)
             : new(BackupHealthLevel.Ok, null);
     }
 }

@@ -65,7 +65,7 @@ public static class HostPresenceService
         }
         catch (Exception ex)
         {
-            CrashReporter.LogNote($"{Strings.Haliveri_temizlenemedi} {ex.Message}");
+            CrashReporter.LogNote($"{Strings.Ana_bilgisayar_kaydi_temizlenemedi} {ex.Message}");
         }
     }
 
@@ -77,7 +77,7 @@ public static class HostPresenceService
             _ =>
             {
                 try { Beat(connectionString, appVersion); }
-                catch (Exception ex) { CrashReporter.LogNote($"{Strings.Heartbeat_atlanddi} {ex.Message}"); }
+                catch (Exception ex) { CrashReporter.LogNote($"{Strings.Ana_bilgisayar_nabzi_atlandi} {ex.Message}"); }
             }, null, TimeSpan.Zero, TimeSpan.FromSeconds(BeatIntervalSeconds));
     }
 
