@@ -16,7 +16,7 @@ public static class Strings
 }
 
 /// <summary>Çalışma modu ve veri klasörü sözleşmesi (WorkModeGuard, NetworkAddressResolver).</summary>
-public static class CaytContracts
+public static class WorkModeContracts
 {
     public const string PgData_Folder = "pgdata";
     public const string PgData_MarkerFile = "PG_VERSION";

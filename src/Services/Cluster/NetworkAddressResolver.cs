@@ -34,7 +34,7 @@ public static class NetworkAddressResolver
     /// Adres APIPA onekiyle mi basliyor.
     public static bool IsApipaAddress(string address)
     {
-        return address.StartsWith(CaytContracts.HostAdres_ApipaPrefix);
+        return address.StartsWith(WorkModeContracts.HostAdres_ApipaPrefix);
     }
 
     static List<Candidate> CandidatesFromInterfaces()

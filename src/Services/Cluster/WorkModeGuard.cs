@@ -10,11 +10,11 @@ public static class WorkModeGuard
 
     public static bool PgDataInitialized(string appDataDir) =>
         !string.IsNullOrEmpty(appDataDir)
-        && File.Exists(Path.Combine(appDataDir, CaytContracts.PgData_Folder, CaytContracts.PgData_MarkerFile));
+        && File.Exists(Path.Combine(appDataDir, WorkModeContracts.PgData_Folder, WorkModeContracts.PgData_MarkerFile));
 
     public static Role CurrentRole(string workMode, bool pgdataInitialized)
     {
-        if (workMode == CaytContracts.WorkMode_Terminal) return Role.Terminal;
+        if (workMode == WorkModeContracts.WorkMode_Terminal) return Role.Terminal;
         return pgdataInitialized ? Role.AnaBilgisayar : Role.Fresh;
     }
 
@@ -46,9 +46,9 @@ public static class WorkModeGuard
         if (!isPatron) return Strings.Calisma_modunu_yalnizca_patron_degistirebilir;
 
         var role = CurrentRole(fromMode, pgdataInitialized);
-        if (toMode == CaytContracts.WorkMode_Terminal && role == Role.AnaBilgisayar)
+        if (toMode == WorkModeContracts.WorkMode_Terminal && role == Role.AnaBilgisayar)
             return Strings.Ana_bilgisayar_terminale_cevrilemez;
-        if (toMode != CaytContracts.WorkMode_Terminal && role == Role.Terminal)
+        if (toMode != WorkModeContracts.WorkMode_Terminal && role == Role.Terminal)
             return Strings.Terminal_ana_bilgisayara_cevrilemez;
         return null;
     }
