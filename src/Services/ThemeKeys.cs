@@ -9,7 +9,7 @@ public static class ZoneIds
 }
 
 /// <summary>Bölge rengi seçilmemişken kullanılan yedek renkler.</summary>
-public static class AliskanColors
+public static class FallbackColors
 {
     public const string ToolbarColor = "#E6EDF9";
 }

@@ -89,7 +89,7 @@ public static class ThemeService
         ZoneIds.Toolbar         => _s.ToolbarColor,
         ZoneIds.LeftRail        => _s.LeftRailColor,
         ZoneIds.RightRail       => _s.RightRailColor,
-        _                       => AliskanColors.ToolbarColor,
+        _                       => FallbackColors.ToolbarColor,
     };
 
     public static void SetZoneColor(string zoneId, string hex)
