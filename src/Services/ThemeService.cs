@@ -128,10 +128,10 @@ public static class ThemeService
     private static void ApplyColors()
     {
         var accent = (Color)ColorConverter.ConvertFromString(_s.AccentColor);
-        var accentHover = Alisan(accent, LightTextPrimary, 0.82);
-        var accentPressed = Alisan(accent, LightTextPrimary, 0.65);
-        var subtleFill = IsDark ? Alisan(accent, DarkSubtleFill, 0.14) : Alisan(accent, Colors.White, 0.08);
-        var textOnAccent = IsDark ? Alisan(accent, Colors.White, 0.7) : Alisan(accent, LightTextPrimary, 0.85);
+        var accentHover = Blend(accent, LightTextPrimary, 0.82);
+        var accentPressed = Blend(accent, LightTextPrimary, 0.65);
+        var subtleFill = IsDark ? Blend(accent, DarkSubtleFill, 0.14) : Blend(accent, Colors.White, 0.08);
+        var textOnAccent = IsDark ? Blend(accent, Colors.White, 0.7) : Blend(accent, LightTextPrimary, 0.85);
 
         var d = Application.Current.Resources;
 
@@ -151,18 +151,18 @@ public static class ThemeService
                        Math.Min(accent.R, Math.Min(accent.G, accent.B)) >= 36;
 
         var neutralBg = IsDark ? DarkBackground : LightBackground;
-        var neutralBgTint = isChroma ? Alisan(accent, neutralBg, IsDark ? 0.05 : 0.03) : neutralBg;
+        var neutralBgTint = isChroma ? Blend(accent, neutralBg, IsDark ? 0.05 : 0.03) : neutralBg;
         SetColor(d, ColorKeys.BackgroundBase, neutralBgTint);
         SetColor(d, ColorKeys.BackgroundCanvas, neutralBgTint);
         SetColor(d, ColorKeys.Background, neutralBgTint);
 
         // Card yüzey tokenleri
         var darkSurface = IsDark ? DarkCardSurface : LightCardSurface;
-        var cardTinted = isChroma ? Alisan(accent, darkSurface, 0.1) : darkSurface;
+        var cardTinted = isChroma ? Blend(accent, darkSurface, 0.1) : darkSurface;
         SetColor(d, ColorKeys.CardSurface, cardTinted);
 
         // Toolbar rengi seçili değilse kullanılacak yedek renk
-        var border = IsDark ? Alisan(accent, DarkBackground, 0.72) : Alisan(accent, LightTextPrimary, 0.88);
+        var border = IsDark ? Blend(accent, DarkBackground, 0.72) : Blend(accent, LightTextPrimary, 0.88);
 
         // Bölge tokenleri
         SetToolbarTokens(d, border);
@@ -170,7 +170,7 @@ public static class ThemeService
         SetZoneTokens(d, ColorKeys.ZoneRight, _s.RightRailColor, neutralBgTint, accent);
 
         // Secondary text tokenleri
-        var tertiaryText = Alisan(accent, Colors.White, 0.7);
+        var tertiaryText = Blend(accent, Colors.White, 0.7);
         SetColor(d, ColorKeys.SecondaryText, tertiaryText);
 
         // Accent gradient brush
@@ -207,12 +207,12 @@ public static class ThemeService
     {
         var zColor = ResolveZoneColor(_s.ToolbarColor, fallback);
         // Metin rengi, zeminin parlaklığına (eşik 0.55) göre koyu ya da beyaz seçilir.
-        var isLight = IsColorLightFloat(zColor) > 0.55;
+        var isLight = Luminance(zColor) > 0.55;
         var zText = isLight ? LightTextPrimary : Colors.White;
 
         SetColor(d, ColorKeys.ZoneToolbar, zColor);
         SetColor(d, ColorKeys.ZoneToolbar + ColorKeys.Foreground,  zText);
-        SetColor(d, ColorKeys.ZoneToolbar + ColorKeys.SecondaryText,  Alisan(zText, zColor, 0.86));
+        SetColor(d, ColorKeys.ZoneToolbar + ColorKeys.SecondaryText,  Blend(zText, zColor, 0.86));
         SetColor(d, ColorKeys.ZoneToolbar + ColorKeys.Border, isLight
             ? Color.FromArgb(0x1A, 0x00, 0x00, 0x00)
             : Color.FromArgb(0x1F, 0xFF, 0xFF, 0xFF));
@@ -235,18 +235,18 @@ public static class ThemeService
         }
         
         var zColor = ResolveZoneColor(zoneHex, neutralBg);
-        var isLight = IsColorLightFloat(zColor) > 0.55;
+        var isLight = Luminance(zColor) > 0.55;
         var zText = isLight ? LightTextPrimary : Colors.White;
 
         SetColor(d, zoneKey, zColor);
         SetColor(d, zoneKey + ColorKeys.Foreground, zText);
-        SetColor(d, zoneKey + ColorKeys.SecondaryText, Alisan(zText, zColor, 0.72));
+        SetColor(d, zoneKey + ColorKeys.SecondaryText, Blend(zText, zColor, 0.72));
         SetColor(d, zoneKey + ColorKeys.Border,
             isLight ? Color.FromArgb(0x17, 0x00, 0x00, 0x00) : Color.FromArgb(0x21, 0xFF, 0xFF, 0xFF));
         SetColor(d, zoneKey + ColorKeys.TextMuted, zText);
     }
 
-    private static double IsColorLightFloat(Color c) =>
+    private static double Luminance(Color c) =>
         (0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B) / 255.0;
 
     private static Color ResolveZoneColor(string hex, Color fallback)
@@ -270,7 +270,7 @@ public static class ThemeService
         d[key + ColorKeys.Brush] = brush;
     }
 
-    private static Color Alisan(Color a, Color b, double aWeight)
+    private static Color Blend(Color a, Color b, double aWeight)
     {
         var bw = 1 - aWeight;
         return Color.FromRgb(
