@@ -157,15 +157,15 @@ public static class ThemeService
         SetColor(d, ColorKeys.Background, neutralBgTint);
 
         // Card yüzey tokenleri
-        var darkSurface = IsDark ? DarkCardSurface : LightCardSurface;
-        var cardTinted = isChroma ? Blend(accent, darkSurface, 0.1) : darkSurface;
+        var cardSurface = IsDark ? DarkCardSurface : LightCardSurface;
+        var cardTinted = isChroma ? Blend(accent, cardSurface, 0.1) : cardSurface;
         SetColor(d, ColorKeys.CardSurface, cardTinted);
 
         // Toolbar rengi seçili değilse kullanılacak yedek renk
-        var border = IsDark ? Blend(accent, DarkBackground, 0.72) : Blend(accent, LightTextPrimary, 0.88);
+        var toolbarFallback = IsDark ? Blend(accent, DarkBackground, 0.72) : Blend(accent, LightTextPrimary, 0.88);
 
         // Bölge tokenleri
-        SetToolbarTokens(d, border);
+        SetToolbarTokens(d, toolbarFallback);
         SetZoneTokens(d, ColorKeys.ZoneLeft, _s.LeftRailColor, neutralBgTint, accent);
         SetZoneTokens(d, ColorKeys.ZoneRight, _s.RightRailColor, neutralBgTint, accent);
 
