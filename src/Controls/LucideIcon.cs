@@ -29,14 +29,13 @@ public class LucideIcon : Viewbox
     {
         Stretch = Stretch.Uniform;
 
-        var path = new System.Windows.Shapes.Path
+        _path = new System.Windows.Shapes.Path
         {
             StrokeThickness = 2,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round,
             StrokeLineJoin = PenLineJoin.Round
         };
-        _path = path;
 
         _path.SetBinding(System.Windows.Shapes.Path.StrokeProperty,
             new System.Windows.Data.Binding(nameof(Foreground)) { Source = this });

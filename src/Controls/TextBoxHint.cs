@@ -148,13 +148,12 @@ public static class TextBoxHint
         clip.SetBinding(FrameworkElement.HeightProperty,
             new System.Windows.Data.Binding("ActualHeight") { Source = control, Mode = BindingMode.OneWay });
 
-        var brush = new VisualBrush(clip)
+        return new VisualBrush(clip)
         {
             Stretch = Stretch.None,
             AlignmentX = AlignmentX.Left,
             AlignmentY = AlignmentY.Top,
             TileMode = TileMode.None,
         };
-        return brush;
     }
 }
