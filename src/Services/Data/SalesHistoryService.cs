@@ -36,7 +36,7 @@ public class SalesHistoryService
         _ => d.InvoiceType
     };
 
-    // Highest current retail price per product.
+    // Highest current purchase price per product.
     private static Dictionary<int, double> LoadPriceLookup(EczaDbContext db) =>
         db.Set<CybeZa.WPF.Data.Entities.ProductPrice>()
             .Where(p => p.PriceType == PriceTypes.Purchase && p.IsCurrent == 1)
