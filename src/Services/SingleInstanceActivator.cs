@@ -18,17 +18,17 @@ internal static class SingleInstanceActivator
     {
         try
         {
-            using Process c = Process.GetCurrentProcess();
-            string d = c.ProcessName;
-            foreach (Process i in Process.GetProcessesByName(d))
+            using Process current = Process.GetCurrentProcess();
+            string processName = current.ProcessName;
+            foreach (Process other in Process.GetProcessesByName(processName))
             {
-                using (i)
+                using (other)
                 {
-                    if (i.Id == c.Id) continue;
-                    nint h = i.MainWindowHandle;
-                    if (h == nint.Zero) continue;
-                    if (IsIconic(h)) ShowWindow(h, SwRestore);
-					SetForegroundWindow(h);
+                    if (other.Id == current.Id) continue;
+                    nint handle = other.MainWindowHandle;
+                    if (handle == nint.Zero) continue;
+                    if (IsIconic(handle)) ShowWindow(handle, SwRestore);
+					SetForegroundWindow(handle);
                     break;
                 }
             }

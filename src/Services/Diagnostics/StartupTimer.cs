@@ -72,32 +72,32 @@ public sealed class StartupTimer
 		}
 		StringBuilder stringBuilder = new StringBuilder(tm.adg.MZ()).Append(seconds.ToString(tm.adg.Mz(), CultureInfo.InvariantCulture));
 		stringBuilder.Append(tm.adg.mA());
-		double num = 0d;
-		foreach (var (name, seconds2) in marks)
+		double previous = 0d;
+		foreach (var (name, markSeconds) in marks)
 		{
 			stringBuilder.Append(' ').Append(name).Append('=')
-				.Append((seconds2 - num).ToString(tm.adg.Mz(), CultureInfo.InvariantCulture));
-			num = seconds2;
+				.Append((markSeconds - previous).ToString(tm.adg.Mz(), CultureInfo.InvariantCulture));
+			previous = markSeconds;
 			AppendSubMarks(stringBuilder, name, subMarks);
 		}
 		stringBuilder.Append(tm.adg.ma()).Append(version).Append(')');
 		return stringBuilder.ToString();
 	}
-	private static void AppendSubMarks(StringBuilder b, string c, IReadOnlyList<(string ParentName, string Name, double Seconds)> subMarks)
+	private static void AppendSubMarks(StringBuilder builder, string parentName, IReadOnlyList<(string ParentName, string Name, double Seconds)> subMarks)
 	{
 		List<(string Name, double Seconds)> list = new List<(string, double)>();
-		foreach (var (text2, name2, seconds) in subMarks)
+		foreach (var (subParent, subName, seconds) in subMarks)
 		{
-			if (!(text2 != c))
+			if (!(subParent != parentName))
 			{
-				int k = list.FindIndex(m => m.Name == name2);
-				if (k >= 0)
+				int index = list.FindIndex(m => m.Name == subName);
+				if (index >= 0)
 				{
-					list[k] = (Name: list[k].Name, Seconds: list[k].Seconds + seconds);
+					list[index] = (Name: list[index].Name, Seconds: list[index].Seconds + seconds);
 				}
 				else
 				{
-					list.Add((name2, seconds));
+					list.Add((subName, seconds));
 				}
 			}
 		}
@@ -105,16 +105,16 @@ public sealed class StartupTimer
 		{
 			return;
 		}
-		b.Append('[');
+		builder.Append('[');
 		for (int i = 0; i < list.Count; i++)
 		{
 			if (i > 0)
 			{
-				b.Append(' ');
+				builder.Append(' ');
 			}
-			b.Append(list[i].Name).Append('=').Append(list[i].Seconds.ToString(tm.adg.Mz(), CultureInfo.InvariantCulture));
+			builder.Append(list[i].Name).Append('=').Append(list[i].Seconds.ToString(tm.adg.Mz(), CultureInfo.InvariantCulture));
 		}
-		b.Append(']');
+		builder.Append(']');
 	}
 	public static bool IsSlow(IReadOnlyList<(string Name, double Seconds)> marks)
 	{
@@ -148,10 +148,10 @@ public sealed class StartupTimer
 			{
 				return;
 			}
-			string text = CrashReporter.BuildPayloadJson(UpdateService.CurrentVersion, CrashReporter.MachineHash(Environment.MachineName, Environment.UserName), CrashReporter.CurrentWorkMode(), tm.adg.TP(), summary, null, DateTime.Now);
-			if (!await current.TrySendAsync(text).ConfigureAwait(continueOnCapturedContext: false))
+			string payload = CrashReporter.BuildPayloadJson(UpdateService.CurrentVersion, CrashReporter.MachineHash(Environment.MachineName, Environment.UserName), CrashReporter.CurrentWorkMode(), tm.adg.TP(), summary, null, DateTime.Now);
+			if (!await current.TrySendAsync(payload).ConfigureAwait(continueOnCapturedContext: false))
 			{
-				current.Enqueue(text);
+				current.Enqueue(payload);
 			}
 		}
 		catch
