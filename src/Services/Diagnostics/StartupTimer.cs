@@ -57,7 +57,7 @@ public sealed class StartupTimer
 	}
 	public static string Format(IReadOnlyList<(string Name, double Seconds)> marks, string version)
 	{
-		return StartupTimer.Format(marks, (IReadOnlyList<(string, string, double)>)Array.Empty<(string, string, double)>(), version);
+		return StartupTimer.Format(marks, Array.Empty<(string, string, double)>(), version);
 	}
 	public static string Format(IReadOnlyList<(string Name, double Seconds)> marks, IReadOnlyList<(string ParentName, string Name, double Seconds)> subMarks, string version)
 	{
@@ -88,7 +88,7 @@ public sealed class StartupTimer
 		List<(string Name, double Seconds)> list = new List<(string, double)>();
 		foreach (var (subParent, subName, seconds) in subMarks)
 		{
-			if (!(subParent != parentName))
+			if (subParent == parentName)
 			{
 				int index = list.FindIndex(m => m.Name == subName);
 				if (index >= 0)
