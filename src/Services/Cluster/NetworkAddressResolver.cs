@@ -24,10 +24,10 @@ public static class NetworkAddressResolver
     public static IReadOnlyList<string> OtherLanAddresses() =>
         Rank(CandidatesFromInterfaces()).Select(c => c.Ip).Skip(1).ToList();
 
-    static IOrderedEnumerable<Candidate> Rank(IReadOnlyList<Candidate> b) =>
+    static IOrderedEnumerable<Candidate> Rank(IReadOnlyList<Candidate> candidates) =>
         // APIPA adresleri en sona; sonra gateway'li adaptorler one,
         // sanal adaptorler arkaya.
-        b.OrderBy(c => c.IsApipa)
+        candidates.OrderBy(c => c.IsApipa)
          .ThenByDescending(c => c.HasGateway)
          .ThenBy(c => c.IsVirtual);
 

@@ -66,9 +66,9 @@ public static class LegacyMigrator
             }
 
             // Kopyalama süresince FK tetikleyicileri bu transaction için devre dışı bırakılır.
-            using var refreshFk = new NpgsqlCommand(
+            using var disableFkTriggers = new NpgsqlCommand(
                 "SET LOCAL session_replication_role = 'replica'", pg, tx);
-            refreshFk.ExecuteNonQuery();
+            disableFkTriggers.ExecuteNonQuery();
 
             var counts = new List<MigrationTableCount>();
             var failed = new List<string>();
@@ -187,9 +187,9 @@ public static class LegacyMigrator
         var hasId = commonCols.Any(c => string.Equals(c.Name, "id", StringComparison.OrdinalIgnoreCase));
         var orderBy = hasId ? " ORDER BY id" : "";
 
-        using var sqlReader = sqlite.CreateCommand();
-        sqlReader.CommandText = $"SELECT {colList} FROM \"{table}\"{orderBy}";
-        using var rd = sqlReader.ExecuteReader();
+        using var selectCmd = sqlite.CreateCommand();
+        selectCmd.CommandText = $"SELECT {colList} FROM \"{table}\"{orderBy}";
+        using var rd = selectCmd.ExecuteReader();
 
         var paramList = string.Join(", ", Enumerable.Range(1, commonCols.Count).Select(i => "$" + i));
         var overriding = hasId ? " OVERRIDING SYSTEM VALUE" : "";

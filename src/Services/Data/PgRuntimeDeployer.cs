@@ -80,10 +80,10 @@ public static class PgRuntimeDeployer
         string bin = Path.Combine(target, "bin");
         string sentinel = Path.Combine(target, VersionSentinelFile);
 
-        string? curN = File.Exists(sentinel) ? File.ReadAllText(sentinel) : null;
-        string? srcV = TryReadPgBundleVersion(sourceBinDir);
+        string? currentVersion = File.Exists(sentinel) ? File.ReadAllText(sentinel) : null;
+        string? sourceVersion = TryReadPgBundleVersion(sourceBinDir);
 
-        if (DecideDeploy(File.Exists(sentinel), curN, srcV) == DeployDecision.Skip)
+        if (DecideDeploy(File.Exists(sentinel), currentVersion, sourceVersion) == DeployDecision.Skip)
             return new PgDeployResult(bin, false, false);
 
         if (serviceRunning)
@@ -112,8 +112,8 @@ public static class PgRuntimeDeployer
                 File.Copy(src, Path.Combine(target, rf), true);
         }
 
-        File.WriteAllText(sentinel, srcV ?? "unknown");
-        CrashReporter.LogNote($"PG şablonu hedefe konuldu: {target} (versiyon {srcV ?? "?"}).");
+        File.WriteAllText(sentinel, sourceVersion ?? "unknown");
+        CrashReporter.LogNote($"PG şablonu hedefe konuldu: {target} (versiyon {sourceVersion ?? "?"}).");
         return new PgDeployResult(bin, true, false);
     }
 
