@@ -203,7 +203,7 @@ public sealed class CrashReporter
                     "yyyy-MM-dd", CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out var d))
             {
-                if ((now.Date - d.Date).TotalDays > 30)
+                if ((now.Date - d.Date).TotalDays > LogRetentionDays)
                 {
                     try { File.Delete(f); } catch { }
                 }
