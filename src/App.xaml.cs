@@ -102,7 +102,7 @@ public partial class App : Application
                     // Ayarlarda düzeltilen ana kasa adresi ve parolası yeni denemede kullanılır.
                     var s = SettingsService.Load();
                     if (s.WorkMode == "Client" && PgCredentialStore.TryLoadClientPassword(appDataDir, out var pwd))
-                        connection = PgServerManager.BuildConnectionString(s.ClientHostAddress, 5433, "sytato", pwd, "pelmedex");
+                        connection = PgServerManager.BuildConnectionString(s.ClientHostAddress, ViewModels.SettingsViewModel.PgPort, "sytato", pwd, "pelmedex");
                 }
             }
         }

@@ -26,7 +26,7 @@ namespace CybeZa.WPF.ViewModels;
 public partial class SettingsViewModel : BaseViewModel
 {
     /// <summary>Yerel veritabanı sunucusunun portu.</summary>
-    private const int PgPort = 5433;
+    internal const int PgPort = 5433;
 
     // ── Update ───────────────────────────────────────────────────────────
     /// <summary>Kendi kendine güncelleme durumu ve eylemleri.</summary>

@@ -53,7 +53,7 @@ public partial class PgServiceOfferWindow : Window
 
         var dataDir = Path.Combine(DbConfig.AppDataDir, "pgdata");
         bool ok = await System.Threading.Tasks.Task.Run(() =>
-            PgServerManager.TryAdoptService(dataDir, 5433));
+            PgServerManager.TryAdoptService(dataDir, ViewModels.SettingsViewModel.PgPort));
         _busy = false;
         BusyBar.Visibility = Visibility.Collapsed;
         DismissButton.IsEnabled = true;
