@@ -5,9 +5,9 @@ using CybeZa.WPF.Services.Diagnostics;
 namespace CybeZa.WPF.ViewModels;
 
 /// <summary>
-/// <b>Ana-Kasa kilidi (3.7/H-2).</b> CS modlarında (Client) periyodik sunucu nabız denetimini sarar;
+/// <b>Ana-Kasa kilidi.</b> CS modlarında (Client) periyodik sunucu nabız denetimini sarar;
 /// sunucuya ulaşılamayınca <see cref="IsLocked"/> = true olur → UI ana-kasayı gösteren
-/// HostLockedView'a geçer (eski Safe Mode, RE-6 L1). Sunucu kendi makinesindeyse (Single/Host) veya
+/// HostLockedView'a geçer (eski Safe Mode). Sunucu kendi makinesindeyse (Single/Host) veya
 /// erişilirse kilit açılır. Saf mantık: nabız fonksiyonu dışarıdan enjekte edilir (testlenebilir).
 /// </summary>
 public partial class HostGateViewModel : ObservableObject
