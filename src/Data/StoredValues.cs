@@ -36,8 +36,8 @@ public static class InvoiceClassification
 public static class InvoiceType
 {
     public const string Sales = InvoiceTypes.Satis;
-    public const string Purchase = InvoiceTypes.Iade;
-    public const string Return = InvoiceTypes.IadeIptal;
+    public const string Return = InvoiceTypes.Iade;
+    public const string ReturnCancel = InvoiceTypes.IadeIptal;
 }
 
 /// <summary>invoices.payment_type / payment2_type.</summary>

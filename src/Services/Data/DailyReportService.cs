@@ -19,8 +19,8 @@ namespace CybeZa.WPF.Services.Data
             using var db = _factory();
 
             var sales = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Sales && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
-            var returns = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Purchase && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
-            var returnCancellations = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Return && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
+            var returns = db.Invoices.Where(i => i.InvoiceType == InvoiceType.Return && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
+            var returnCancellations = db.Invoices.Where(i => i.InvoiceType == InvoiceType.ReturnCancel && i.Status == 1 && i.InvoiceDate != null && i.InvoiceDate.StartsWith(dateYmd)).ToList();
             var all = sales.Concat(returns).Concat(returnCancellations).ToList();
             var ids = all.Select(f => f.Id).ToList();
 
@@ -30,7 +30,7 @@ namespace CybeZa.WPF.Services.Data
             foreach (var f in all)
             {
                 if (!items.TryGetValue(f.Id, out var rows)) continue;
-                var sign = f.InvoiceType == InvoiceType.Purchase ? -1m : 1m;
+                var sign = f.InvoiceType == InvoiceType.Return ? -1m : 1m;
                 var eff = DiscountAllocation.EffectiveForItems(
                     rows.Select(r => (Total: Round((decimal)r.Total), Disc: Round((decimal)r.Discount))).ToList(), (decimal)f.Discount);
                 for (int i = 0; i < rows.Count; i++)
