@@ -98,10 +98,10 @@ public static class PgServerManager
                 InitCluster(bin, pgData, port, password, superUser);
                 phaseTiming?.Invoke("initdb", sw.Elapsed.TotalSeconds);
             }
-            var pid = Path.Combine(pgData, "postmaster.pid");
+            var pidFile = Path.Combine(pgData, "postmaster.pid");
             if (Run(Path.Combine(bin, Exe("pg_ctl")), $"status -D \"{pgData}\"").Code != 0)
             {
-                if (File.Exists(pid)) File.Delete(pid); // kalmış kilit dosyası
+                if (File.Exists(pidFile)) File.Delete(pidFile); // kalmış kilit dosyası
                 progress?.Invoke("Veritabanı başlatılıyor…");
                 sw.Restart();
                 var r = StartProcessMode(Path.Combine(bin, Exe("pg_ctl")), pgData, port);
