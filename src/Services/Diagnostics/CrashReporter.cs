@@ -32,7 +32,7 @@ public sealed class CrashReporter
 
     private const int LogRetentionDays = 30;
 
-    internal const string EarlyOpenFallbackMessage =
+    internal const string RecoverableErrorMessage =
         "Beklenmeyen bir hata oluştu — rapor kaydedildi ve geliştiriciye iletilecek.\n\nProgramı kullanmaya devam edebilirsiniz.";
 
     internal const string EarlyOpenCrashMessage =
@@ -81,7 +81,7 @@ public sealed class CrashReporter
             if (visibleWindow)
             {
                 MessageBox.Show(
-                    EarlyOpenFallbackMessage,
+                    RecoverableErrorMessage,
                     Branding.ProductName,
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
