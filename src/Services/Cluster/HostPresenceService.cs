@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Npgsql;
 using CybeZa.WPF.Services.Diagnostics;
-using CybeZa.WPF.Services.ErrorHandling;
 
 namespace CybeZa.WPF.Services.Cluster;
 
