@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using MidpointRounding = System.MidpointRounding;
 
 namespace CybeZa.WPF.Models;
 
