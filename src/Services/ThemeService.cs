@@ -41,10 +41,10 @@ public static class ThemeService
     private static readonly Uri LightExt = new("Themes/LightExt.xaml", UriKind.Relative);
     private static readonly Uri DarkExt = new("Themes/DarkExt.xaml", UriKind.Relative);
 
-    private static AppSettings _s = new();
+    private static AppSettings _settings = new();
 
-    public static bool IsDark => _s.ThemeMode == "Dark";
-    public static string AccentHex => _s.AccentColor;
+    public static bool IsDark => _settings.ThemeMode == "Dark";
+    public static string AccentHex => _settings.AccentColor;
 
     // Yardımcı sabit renkler (fluent token tutarlılığı için sabit değerlere sabitlenir)
     private static readonly Color LightTextPrimary  = (Color)ColorConverter.ConvertFromString("#0F172A");
@@ -57,7 +57,7 @@ public static class ThemeService
     /// <summary>Program açılışında bir kez: kayıtlı ayarı uygula.</summary>
     public static void Initialize()
     {
-        _s = SettingsService.Load();
+        _settings = SettingsService.Load();
         Apply(persist: false);
     }
 
@@ -65,13 +65,13 @@ public static class ThemeService
 
     public static void SetTheme(bool dark)
     {
-        _s.ThemeMode = dark ? "Dark" : "Light";
+        _settings.ThemeMode = dark ? "Dark" : "Light";
         Apply(persist: true);
     }
 
     public static void SetAccent(string hex)
     {
-        _s.AccentColor = hex;
+        _settings.AccentColor = hex;
         ApplyColors();
         Save(s => s.AccentColor = hex);
     }
@@ -86,9 +86,9 @@ public static class ThemeService
 
     public static string GetZoneColor(string zoneId) => zoneId switch
     {
-        ZoneIds.Toolbar         => _s.ToolbarColor,
-        ZoneIds.LeftRail        => _s.LeftRailColor,
-        ZoneIds.RightRail       => _s.RightRailColor,
+        ZoneIds.Toolbar         => _settings.ToolbarColor,
+        ZoneIds.LeftRail        => _settings.LeftRailColor,
+        ZoneIds.RightRail       => _settings.RightRailColor,
         _                       => FallbackColors.ToolbarColor,
     };
 
@@ -102,7 +102,7 @@ public static class ThemeService
             _ => null,
         };
         if (set is null) return;
-        set(_s);
+        set(_settings);
         ApplyColors();
         Save(set);
     }
@@ -122,12 +122,12 @@ public static class ThemeService
         ApplyColors();
 
         if (persist)
-            Save(s => s.ThemeMode = _s.ThemeMode);
+            Save(s => s.ThemeMode = _settings.ThemeMode);
     }
 
     private static void ApplyColors()
     {
-        var accent = (Color)ColorConverter.ConvertFromString(_s.AccentColor);
+        var accent = (Color)ColorConverter.ConvertFromString(_settings.AccentColor);
         var accentHover = Blend(accent, LightTextPrimary, 0.82);
         var accentPressed = Blend(accent, LightTextPrimary, 0.65);
         var subtleFill = IsDark ? Blend(accent, DarkSubtleFill, 0.14) : Blend(accent, Colors.White, 0.08);
@@ -166,8 +166,8 @@ public static class ThemeService
 
         // Bölge tokenleri
         SetToolbarTokens(d, toolbarFallback);
-        SetZoneTokens(d, ColorKeys.ZoneLeft, _s.LeftRailColor, neutralBgTint, accent);
-        SetZoneTokens(d, ColorKeys.ZoneRight, _s.RightRailColor, neutralBgTint, accent);
+        SetZoneTokens(d, ColorKeys.ZoneLeft, _settings.LeftRailColor, neutralBgTint, accent);
+        SetZoneTokens(d, ColorKeys.ZoneRight, _settings.RightRailColor, neutralBgTint, accent);
 
         // Secondary text tokenleri
         var tertiaryText = Blend(accent, Colors.White, 0.7);
@@ -205,7 +205,7 @@ public static class ThemeService
 
     private static void SetToolbarTokens(ResourceDictionary d, Color fallback)
     {
-        var zColor = ResolveZoneColor(_s.ToolbarColor, fallback);
+        var zColor = ResolveZoneColor(_settings.ToolbarColor, fallback);
         // Metin rengi, zeminin parlaklığına (eşik 0.55) göre koyu ya da beyaz seçilir.
         var isLight = Luminance(zColor) > 0.55;
         var zText = isLight ? LightTextPrimary : Colors.White;
