@@ -193,7 +193,10 @@ public class MarketSyncService
             var (ok, error) = await api.UpdateStockAsync(
                 x.p.Id.ToString(), x.p.Quantity);
             if (!ok)
+            {
+                db.SaveChanges(); // o ana dek gönderilenlerin yerel kaydı korunur
                 return new MarketStockSyncResult(MarketSyncStatus.Failed, synced, error);
+            }
             x.mp.LastStock = x.p.Quantity;
             x.mp.PushedAt = now;
             synced++;

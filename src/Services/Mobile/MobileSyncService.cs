@@ -237,17 +237,18 @@ public class MobileSyncService
 
     public async Task<MobileSyncResult> PushAsync()
     {
-        var settings = _settings();
-        if (settings.WorkMode == "Client")
-            return Done(new MobileSyncResult(MobileSyncStatus.SkippedClientMode, 0));
-
-        var client = _clientFactory();
-        if (client is null)
-            return Done(new MobileSyncResult(MobileSyncStatus.NotConfigured, 0));
-
+        // Ayarlar ve istemci kilitten sonra okunur: önceki gönderimin imleci, backfill bayrağı ve kaydı görülür.
         await _pushLock.WaitAsync();
         try
         {
+            var settings = _settings();
+            if (settings.WorkMode == "Client")
+                return Done(new MobileSyncResult(MobileSyncStatus.SkippedClientMode, 0));
+
+            var client = _clientFactory();
+            if (client is null)
+                return Done(new MobileSyncResult(MobileSyncStatus.NotConfigured, 0));
+
             var registered = false;
             if (!MobileCredentialStore.TryLoad(_appDataDir, out _, out var apiKey) ||
                 apiKey.Length == 0)
