@@ -46,6 +46,7 @@ public partial class CategoryRowModel : ObservableObject
     {
         if (_suppressPersist) return;
         var txt = (value ?? "").Trim();
+        if (txt.Length > 0 && !int.TryParse(txt, out _)) return; // sayı olmayan sıra yazılmaz, kayıtlı sıra kalır
         int? order = txt.Length > 0 && int.TryParse(txt, out var o) ? o : null;
         _svc.SetPosOrder(Id, order);
     }

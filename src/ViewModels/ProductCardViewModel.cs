@@ -233,6 +233,8 @@ public partial class ProductCardViewModel : ObservableObject
             ShelfLocation, price, purchasePrice, VatRate, IsService, quickKey, PosVisible,
             ImagePath, SelectedCompany?.Id, _loadedQuantity);
         Id = _svc.SaveDetail(detail);
+        OnPropertyChanged(nameof(IsExisting));
+        OnPropertyChanged(nameof(CanWaste));
         _loadedQuantity = Quantity; // sonraki Kaydet bu adetle karşılaştırılır
         var newImagePath = ImagePath;
         _imageSaveFailed = false;

@@ -108,6 +108,9 @@ public class ProductsTests
         Assert.Throws<InvalidOperationException>(() => svc.Merge(yazi, yazi));
 
         var id = svc.Add("Boya");
+        NewProduct("Pastel", category: "Boya");
+        NewProduct("Guaj", category: "BOYA"); // yalnız harf büyüklüğü farklı
+        Assert.Equal(2, svc.GetAll().Single(c => c.Id == id).ProductCount);
         Assert.Throws<InvalidOperationException>(() => svc.Add(" boya "));
         svc.SetPosOrder(id, 1);
         svc.SetPosVisible(yazi, false);

@@ -63,7 +63,7 @@ public class CategoryService
         var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var dc in distinctCounts)
         {
-            counts[dc.Category] = dc.Count;
+            counts[dc.Category] = counts.GetValueOrDefault(dc.Category) + dc.Count; // yalnız harf büyüklüğü farklı adlar toplanır
         }
 
         return existing
