@@ -536,7 +536,9 @@ public partial class SalesViewModel : BaseViewModel
         { LastSaleInfo = "⚠ İskonto için yetki gerekli."; return; }
         if (TotalDiscount > 0 && !EnsureWithinDiscountLimit(TotalDiscount)) return;
 
-        var shortages = Cart.Where(c => !c.IsService && int.TryParse(c.Id, out _) && c.Qty > c.Stock).ToList();
+        // Aynı ürün birden çok satırdaysa stok, satırların toplam adediyle karşılaştırılır.
+        var shortages = Cart.Where(c => !c.IsService && int.TryParse(c.Id, out _) && Cart.Where(o => o.Id == c.Id).Sum(o => o.Qty) > c.Stock)
+            .DistinctBy(c => c.Id).ToList();
         if (shortages.Count > 0 && !_stockConfirmed)
         {
             LastSaleInfo = "⚠ Stok yetersiz: " + string.Join(", ", shortages.Select(s => s.Name)) + " — onaylamak için tekrar basın";

@@ -3,6 +3,7 @@ using CybeZa.WPF.Data.Entities;
 using CybeZa.WPF.Services;
 using CybeZa.WPF.Services.Data;
 using CybeZa.WPF.Services.Printing;
+using Npgsql;
 
 namespace CybeZa.WPF.Tests;
 
@@ -115,6 +116,48 @@ public class SalesTests
         }
         Assert.Throws<InvalidOperationException>(() => returns.CancelReturn(ret.ReturnInvoiceId));
         Assert.Equal(2, returns.GetReturnableItems(sale.InvoiceId).Single(i => i.ProductId == a.Id).ReturnableQty);
+    }
+
+    // Faturalar tablosu başka bir bağlantıda kilitliyken aynı işlem iki kez başlar; ikisi de kilidi bekleyince kilit bırakılır.
+    private (List<int> Done, int Refused) TwiceAtOnce(Func<int> action)
+    {
+        var runs = new List<Task<int>>();
+        using (var holder = new NpgsqlConnection(_cs))
+        {
+            holder.Open();
+            using var tx = holder.BeginTransaction();
+            new NpgsqlCommand("LOCK TABLE invoices IN SHARE ROW EXCLUSIVE MODE", holder, tx).ExecuteNonQuery();
+            runs.Add(Task.Run(action));
+            runs.Add(Task.Run(action));
+            using var waiting = new NpgsqlCommand("SELECT count(*) FROM pg_locks WHERE NOT granted", holder, tx);
+            while ((long)waiting.ExecuteScalar()! < 2) Thread.Sleep(20);
+            tx.Commit();
+        }
+        var done = new List<int>();
+        var refused = 0;
+        foreach (var t in runs)
+            try { done.Add(t.Result); }
+            catch (AggregateException e) when (e.InnerException is InvalidOperationException) { refused++; }
+        return (done, refused);
+    }
+
+    [Fact]
+    public void SameReturnOrCancelFromTwoTills_OnlyOneGoesThrough()
+    {
+        var (a, _) = TwoGoods();
+        var sale = Sales.CompleteSale(new SaleRequest([Line(a, 2, 10m)], 20m, "Nakit", null, null!));
+        var returns = new ReturnService(Db);
+        var itemId = returns.GetReturnableItems(sale.InvoiceId).Single().InvoiceItemId;
+        returns.RegisterReturn(new ReturnRequest(sale.InvoiceId, [new ReturnLine(itemId, 1)], null));
+
+        var (done, refused) = TwiceAtOnce(() =>
+            returns.RegisterReturn(new ReturnRequest(sale.InvoiceId, [new ReturnLine(itemId, 1)], null)).ReturnInvoiceId);
+        Assert.Equal(1, refused);
+        var retId = Assert.Single(done);
+        (done, refused) = TwiceAtOnce(() => returns.CancelReturn(retId).CancelInvoiceId);
+        Assert.Equal((1, 1), (done.Count, refused));
+        using var db = Db();
+        Assert.Equal(9, db.Products.Single(p => p.Id == a.Id).Quantity); // 10 - 2 satış + 1 iade
     }
 
     [Fact]

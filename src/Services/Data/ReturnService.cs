@@ -199,6 +199,7 @@ public class ReturnService
         using var db = _dbFactory();
         using var tx = db.Database.BeginTransaction();
         SalesSavePipeline.EnableForeignKeysIfSupported(db);
+        db.TakePaymentTablockLock(); // önceki iadeler kilitten sonra okunur: aynı satışa eşzamanlı iade sınırı aşamaz
 
         var parent = db.Invoices.FirstOrDefault(i => i.Id == req.InvoiceId)
                      ?? throw new InvalidOperationException(Translations.ReturnParentNotFound);
@@ -218,7 +219,6 @@ public class ReturnService
         var returnMovementType = GetOrCreateReturnMovementType(
             db, Translations.MovementReturnCode, Translations.MovementReturnName, 1);
 
-        db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
         var invDate = nowDt.ToString(Translations.FormatIsoDateTime);
         var returnPrefix = Translations.ReturnInvoiceNumberPrefix + nowDt.ToString(Translations.FormatDatePrefixYmd) + Translations.ReturnInvoiceNumberSeparator;
@@ -451,6 +451,7 @@ public class ReturnService
         using var db = _dbFactory();
         using var tx = db.Database.BeginTransaction();
         SalesSavePipeline.EnableForeignKeysIfSupported(db);
+        db.TakePaymentTablockLock(); // iptal durumu kilitten sonra okunur: aynı iade iki kez iptal edilemez
 
         var ret = db.Invoices.FirstOrDefault(i => i.Id == returnInvoiceId)
                   ?? throw new InvalidOperationException(Translations.ReturnNotFound);
@@ -461,7 +462,6 @@ public class ReturnService
 
         var returnItems = db.InvoiceItems.Where(i => i.InvoiceId == ret.Id).OrderBy(i => i.Id).ToList();
 
-        db.TakePaymentTablockLock();
         var nowDt = DateTime.Now;
         var invDate = nowDt.ToString(Translations.FormatIsoDateTime);
         var cancelPrefix = Translations.ReturnCancelPrefix + nowDt.ToString(Translations.FormatDatePrefixYmd) + Translations.ReturnInvoiceNumberSeparator;
