@@ -45,6 +45,11 @@ public class PurchasingTests
         Assert.Equal(["Tükenmez Kalem", "Defter A4"], _purchases.GetItems(id).Select(i => i.ProductName));
         using var c = _db();
         Assert.Equal(2, c.StockMovements.Count(m => m.Notes == "F-1"));
+
+        // Aynı tablodaki müşteri kaydı tedarikçi seçeneği olarak gelmez.
+        c.Companies.Add(new CybeZa.WPF.Data.Entities.Company { Name = "Ayşe Hanım", CompanyType = "Musteri" });
+        c.SaveChanges();
+        Assert.Equal(sup, Assert.Single(_cari.GetSuppliers()).Id);
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class CariService
     {
         using var ctx = _factory();
         return ctx.Companies
-            .Where(c => c.IsActive == 1)
+            .Where(c => c.IsActive == 1 && (c.CompanyType == null || c.CompanyType == "Tedarikci")) // müşteri kayıtları tedarikçi seçeneği olmaz
             .OrderBy(c => c.Name)
             .Select(c => new SupplierOption(c.Id, c.Name))
             .ToList();
