@@ -556,7 +556,8 @@ public partial class SettingsViewModel : BaseViewModel
         var s = SettingsService.Load();
         s.BackupFolder = BackupFolder;
         SettingsService.Save(s);
-        BackupInfo = "✓ Yedek klasörü güncellendi";
+        BackupInfo = SettingsService.LastSaveError is { } saveError
+            ? "✗ Yedek klasörü KAYDEDİLEMEDİ: " + saveError : "✓ Yedek klasörü güncellendi";
         RefreshBackups();
     }
 
@@ -573,7 +574,8 @@ public partial class SettingsViewModel : BaseViewModel
         var s = SettingsService.Load();
         s.SecondaryBackupFolder = SecondaryBackupFolder;
         SettingsService.Save(s);
-        BackupInfo = "✓ İkincil (harici) yedek klasörü ayarlandı";
+        BackupInfo = SettingsService.LastSaveError is { } saveError
+            ? "✗ İkincil yedek klasörü KAYDEDİLEMEDİ: " + saveError : "✓ İkincil (harici) yedek klasörü ayarlandı";
     }
 
     [RelayCommand]
@@ -583,7 +585,8 @@ public partial class SettingsViewModel : BaseViewModel
         var s = SettingsService.Load();
         s.SecondaryBackupFolder = "";
         SettingsService.Save(s);
-        BackupInfo = "İkincil (harici) yedek hedefi kapatıldı";
+        BackupInfo = SettingsService.LastSaveError is { } saveError
+            ? "✗ İkincil yedek ayarı KAYDEDİLEMEDİ: " + saveError : "İkincil (harici) yedek hedefi kapatıldı";
     }
 
     [RelayCommand(CanExecute = nameof(IsBackupIdle))]
