@@ -58,9 +58,13 @@ public static class GridFilter
         else
             grid.Loaded += (_, _) => SetUpColumns(grid, state);
 
-        // ItemsSource degisince filtre yeni kaynaga yeniden uygulanir.
-        DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid))
-            .AddValueChanged(grid, (_, _) => ApplyFilter(grid, state));
+        // ItemsSource degisince filtre yeni kaynaga yeniden uygulanir; grid kaldirilinca
+        // dinleyici birakilir (descriptor grid'i tutmasin), yeniden yuklenince tekrar eklenir.
+        var itemsSource = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid));
+        EventHandler onItemsSource = (_, _) => ApplyFilter(grid, state);
+        itemsSource.AddValueChanged(grid, onItemsSource);
+        grid.Unloaded += (_, _) => itemsSource.RemoveValueChanged(grid, onItemsSource);
+        grid.Loaded += (_, _) => { itemsSource.RemoveValueChanged(grid, onItemsSource); itemsSource.AddValueChanged(grid, onItemsSource); };
     }
 
     private static void SetUpColumns(DataGrid grid, GridFilterState state)

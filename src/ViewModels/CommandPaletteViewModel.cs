@@ -61,6 +61,7 @@ public partial class CommandPaletteViewModel : ObservableObject
         foreach (var it in filtered.Take(9))
             Results.Add(it);
         SelectedIndex = Results.Count > 0 ? 0 : -1;
+        OnSelectedIndexChanged(SelectedIndex); // sıra 0'da kaldıysa da yeni ilk satır seçili görünür
     }
 
     /// <summary>Yukarı/aşağı ok ile seçimi döndürerek hareket ettirir.</summary>

@@ -62,6 +62,7 @@ public partial class HomeViewModel : BaseViewModel
     [ObservableProperty] private string? _loadWarning;
 
     internal Task? RefreshTask;
+    private bool _refreshAgain; // yükleme sürerken istenen yenileme, bitince yapılır
     internal Func<HomeDashboardSnapshot>? FetchOverride;
 
     #region Yardımcılar
@@ -85,7 +86,7 @@ public partial class HomeViewModel : BaseViewModel
     internal async Task RefreshAsync()
     {
         // Arka plan yenilemesi sırasında panonun üstüne ikinci çalışma binmesin.
-        if (IsLoading) return;
+        if (IsLoading) { _refreshAgain = true; return; }
         IsLoading = true;
         var panoSaat = System.Diagnostics.Stopwatch.StartNew();
         try
@@ -123,7 +124,11 @@ public partial class HomeViewModel : BaseViewModel
             CrashReporter.LogNote($"Ana Sayfa panosu yüklenemedi (yok sayıldı): {ex.Message}");
             LoadWarning = "⚠ Pano verileri yüklenemedi — kartlar güncel olmayabilir, Yenile'ye basın.";
         }
-        finally { IsLoading = false; }
+        finally
+        {
+            IsLoading = false;
+            if (_refreshAgain) { _refreshAgain = false; Refresh(); }
+        }
     }
 
     private HomeDashboardSnapshot FetchDashboard(string todayYmd, bool includeMoney)

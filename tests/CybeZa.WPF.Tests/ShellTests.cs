@@ -50,7 +50,8 @@ public class ShellTests
             palette.ItemChosen += i => chosen = i.Id;
             palette.OpenCommand.Execute(null);
             palette.Query = "GÜN SONU"; // Türkçe büyük/küçük harf
-            Assert.Equal("dailyreport", Assert.Single(palette.Results).Id);
+            var hit = Assert.Single(palette.Results);
+            Assert.Equal(("dailyreport", true), (hit.Id, hit.IsSelected)); // sıra 0'da kalsa da yeni ilk satır seçili
             palette.ChooseSelected();
             Assert.Equal("dailyreport", chosen);
             Assert.False(palette.IsOpen);
