@@ -327,6 +327,12 @@ public partial class UsersViewModel : BaseViewModel
             NumberStyles.Float,
             CultureInfo.InvariantCulture,
             out var parsedAmount) ? parsedAmount : (double?)null;
+        if ((maxPct is null && MaxDiscountPctText.Trim().Length > 0) ||
+            (maxAmount is null && MaxDiscountAmountText.Trim().Length > 0))
+        {
+            Info = "Maksimum iskonto değeri sayı olmalı; kayıtlı sınır değişmedi.";
+            return;
+        }
 
         try
         {
