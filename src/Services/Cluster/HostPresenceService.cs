@@ -85,7 +85,8 @@ public static class HostPresenceService
         var timer = _hostBeatTimer;
         _hostBeatTimer = null;
         if (timer == null) return;
-        timer.Dispose();
+        using (var ticksDone = new System.Threading.ManualResetEvent(false))
+            if (timer.Dispose(ticksDone)) ticksDone.WaitOne(); // süren nabız bitmeden kayıt silinmez
         var cs = _hostBeatConnectionString;
         if (cs != null) ClearBeat(cs);
     }

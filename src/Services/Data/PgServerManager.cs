@@ -198,7 +198,7 @@ public static class PgServerManager
             Run(pgCtl, $"stop -D \"{dataDir}\" -m fast -w -t 30");
             var script = $"/c icacls \"{dataDir}\" /grant \"NT AUTHORITY\\NETWORK SERVICE\":(OI)(CI)F /T /Q"
                 + $" && \"{pgCtl}\" register -N {ServiceName} -D \"{dataDir}\" -S auto -o \"-p {port}\""
-                + $" && sc start {ServiceName}";
+                + $" && (sc start {ServiceName} || \"{pgCtl}\" unregister -N {ServiceName})"; // başlamayan servis kaydı geri alınır
             if (RunElevated("cmd.exe", script) && PgServiceManager.IsRegistered()) return true;
         }
         catch (Exception ex) { CrashReporter.LogNote("Servis kurulamadı: " + ex.Message); }
