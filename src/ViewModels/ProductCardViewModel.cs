@@ -385,6 +385,6 @@ public partial class ProductCardViewModel : ObservableObject
     {
         if (!CanWaste) return;
         if (!WasteWindow.Open(Id, Name, Quantity)) return;
-        if (_svc.GetDetail(Id) is { } updated) Quantity = updated.Quantity;
+        if (_svc.GetDetail(Id) is { } updated) { Quantity = updated.Quantity; _loadedQuantity = updated.Quantity; }
     }
 }

@@ -108,8 +108,8 @@ public class ProductsTests
         Assert.Throws<InvalidOperationException>(() => svc.Merge(yazi, yazi));
 
         var id = svc.Add("Boya");
-        NewProduct("Pastel", category: "Boya");
-        NewProduct("Guaj", category: "BOYA"); // yalnız harf büyüklüğü farklı
+        var pastel = NewProduct("Pastel", category: "Boya");
+        var guaj = NewProduct("Guaj", category: "BOYA"); // yalnız harf büyüklüğü farklı
         Assert.Equal(2, svc.GetAll().Single(c => c.Id == id).ProductCount);
         Assert.Throws<InvalidOperationException>(() => svc.Add(" boya "));
         svc.SetPosOrder(id, 1);
@@ -118,6 +118,9 @@ public class ProductsTests
 
         svc.Delete(yazi);
         Assert.Null(_products.GetDetail(a)!.Category);
+
+        svc.Rename(id, "Pastel Boya");
+        Assert.Equal(("Pastel Boya", "Pastel Boya"), (_products.GetDetail(pastel)!.Category, _products.GetDetail(guaj)!.Category));
     }
 
     [Fact]

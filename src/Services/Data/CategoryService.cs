@@ -144,8 +144,9 @@ public class CategoryService
         string oldName = target.Name;
         target.Name = trimmed;
 
-        // Bu ada sahip ürünlerin Category alanını da güncelle.
-        IQueryable<Product> affected = context.Products.Where(p => p.Category == oldName);
+        // Bu ada sahip ürünlerin Category alanını da güncelle (GetAll gibi harf büyüklüğüne bakmadan).
+        IEnumerable<Product> affected = context.Products.Where(p => p.Category != null).AsEnumerable()
+            .Where(p => string.Equals(p.Category, oldName, StringComparison.OrdinalIgnoreCase));
         foreach (Product product in affected.ToList())
         {
             product.Category = trimmed;
@@ -174,7 +175,8 @@ public class CategoryService
         Category source = context.Categories.First(c => c.Id == sourceId);
         Category target = context.Categories.First(c => c.Id == targetId);
 
-        var products = context.Products.Where(p => p.Category == source.Name).ToList();
+        var products = context.Products.Where(p => p.Category != null).AsEnumerable()
+            .Where(p => string.Equals(p.Category, source.Name, StringComparison.OrdinalIgnoreCase)).ToList();
         foreach (Product product in products)
         {
             product.Category = target.Name;
@@ -197,7 +199,8 @@ public class CategoryService
 
         Category category = context.Categories.First(c => c.Id == id);
 
-        var products = context.Products.Where(p => p.Category == category.Name).ToList();
+        var products = context.Products.Where(p => p.Category != null).AsEnumerable()
+            .Where(p => string.Equals(p.Category, category.Name, StringComparison.OrdinalIgnoreCase)).ToList();
         foreach (Product product in products)
         {
             product.Category = null;
