@@ -155,6 +155,7 @@ public partial class SalesViewModel : BaseViewModel
     {
         var existing = Cart.FirstOrDefault(c => c.Id == r.Id.ToString());
         if (existing is not null) { existing.Qty++; Recalculate(); return; }
+        if (_products.GetDetail(r.Id) is { } d) r = r with { Price = d.Price, Quantity = d.Quantity }; // pano listesi açılışta okunur: güncel fiyat ve stok
         AddRowToCart(r);
     }
 
