@@ -85,7 +85,7 @@ public static class PgServerManager
             {
                 progress?.Invoke("Veritabanı servisi başlatılıyor…");
                 using var sc = new System.ServiceProcess.ServiceController(ServiceName);
-                sc.Start();
+                if (state != ServiceState.StartPending) sc.Start(); // açılışta zaten başlıyorsa yalnız beklenir
                 sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
             }
         }
