@@ -144,9 +144,8 @@ public class CategoryService
         string oldName = target.Name;
         target.Name = trimmed;
 
-        // Bu ada sahip ürünlerin Category alanını da güncelle (GetAll gibi harf büyüklüğüne bakmadan).
-        IEnumerable<Product> affected = context.Products.Where(p => p.Category != null).AsEnumerable()
-            .Where(p => string.Equals(p.Category, oldName, StringComparison.OrdinalIgnoreCase));
+        // Bu ada sahip ürünlerin Category alanını da güncelle.
+        IEnumerable<Product> affected = ProductsIn(context, oldName);
         foreach (Product product in affected.ToList())
         {
             product.Category = trimmed;
@@ -155,6 +154,11 @@ public class CategoryService
         context.SaveChanges();
         transaction.Commit();
     }
+
+    /// <summary>Kategorisi bu ad olan ürünler; GetAll gibi harf büyüklüğüne bakılmaz.</summary>
+    private static List<Product> ProductsIn(EczaDbContext context, string name) =>
+        context.Products.Where(p => p.Category != null).AsEnumerable()
+            .Where(p => string.Equals(p.Category, name, StringComparison.OrdinalIgnoreCase)).ToList();
 
     /// <summary>
     /// Kaynak kategoriyi hedef kategoriyle birleştirir: kaynağa ait ürünlerin
@@ -175,8 +179,7 @@ public class CategoryService
         Category source = context.Categories.First(c => c.Id == sourceId);
         Category target = context.Categories.First(c => c.Id == targetId);
 
-        var products = context.Products.Where(p => p.Category != null).AsEnumerable()
-            .Where(p => string.Equals(p.Category, source.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var products = ProductsIn(context, source.Name);
         foreach (Product product in products)
         {
             product.Category = target.Name;
@@ -199,8 +202,7 @@ public class CategoryService
 
         Category category = context.Categories.First(c => c.Id == id);
 
-        var products = context.Products.Where(p => p.Category != null).AsEnumerable()
-            .Where(p => string.Equals(p.Category, category.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var products = ProductsIn(context, category.Name);
         foreach (Product product in products)
         {
             product.Category = null;
